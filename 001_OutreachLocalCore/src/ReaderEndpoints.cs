@@ -1,0 +1,19 @@
+namespace Outreach.Local.Core;
+
+/// <summary>
+/// The ports a reader board listens on, and the cap on how many sessions one board allows at once.
+/// </summary>
+public static class ReaderEndpoints
+{
+    /// <summary>
+    /// These are fixed ports, and every board is reached on the same numbers.
+    /// </summary>
+    public const int DataPort = 23;
+    public const int ResetPort = 8001;
+    public const int DiscoveryPort = 2000;
+
+    /// <summary>
+    /// A single board allows at most three clients at once.
+    /// </summary>
+    public const int MaxConnectionsPerReader = 3;
+}
