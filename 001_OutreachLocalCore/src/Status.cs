@@ -94,14 +94,3 @@ public sealed record BoxStatus
     /// <summary>When <see cref="RtcTime"/> was last refreshed.</summary>
     public DateTimeOffset? RtcSeenAt { get; init; }
 }
-
-/// <summary>A box's relay role.</summary>
-public enum RelayRole
-{
-    /// <summary>
-    /// Listed first, so a box row that never sets RelayRole reads as NotRelaying.
-    /// </summary>
-    NotRelaying,
-    Master,
-    Client,
-}

@@ -14,8 +14,6 @@ using Outreach.Local.Core.Storage;
 using Outreach.Local.Core.Timing;
 using Outreach.Protocol;
 using Outreach.Protocol.Local;
-using Outreach.Protocol.Uhf;
-using UhfReadMode = Outreach.Protocol.Uhf.ReadMode;
 
 namespace Outreach.Local.App;
 

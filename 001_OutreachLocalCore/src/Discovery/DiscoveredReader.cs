@@ -26,7 +26,7 @@ public sealed record DiscoveredReader(
         {
             // Only colons are removed, so 00:1A:2B:63:00:D3 becomes 001A2B6300D3 and the key
             // 6300D3. If fewer than six characters remain, Substring throws.
-            string mac = MacAddress.Replace(":", string.Empty, StringComparison.Ordinal);
+            string mac = MacAddress.Replace(":", string.Empty);
             return mac.Substring(mac.Length - 6).ToUpperInvariant();
         }
     }

@@ -82,7 +82,7 @@ public static class ReaderDiscovery
     {
         // Listens at least 500 ms past the last probe. Three probes 1 s apart give 2.5 s, so a
         // listenFor of 1 s becomes 2.5 s while 5 s stays 5 s.
-        var probingSpan = probeInterval * (probeCount - 1) + TimeSpan.FromMilliseconds(500);
+        var probingSpan = TimeSpan.FromTicks(probeInterval.Ticks * (probeCount - 1)) + TimeSpan.FromMilliseconds(500);
         return listenFor > probingSpan ? listenFor : probingSpan;
     }
 

@@ -290,10 +290,10 @@ public static class ExportFormatter
         {
             "seconds" => sign + magnitude.TotalSeconds.ToString("F3", CultureInfo.InvariantCulture),
             "ms" => sign + ((long)magnitude.TotalMilliseconds).ToString(CultureInfo.InvariantCulture),
-            "hms" => string.Create(CultureInfo.InvariantCulture, $"{sign}{(int)magnitude.TotalHours}:{magnitude.Minutes:00}:{magnitude.Seconds:00}"),
+            "hms" => FormattableString.Invariant($"{sign}{(int)magnitude.TotalHours}:{magnitude.Minutes:00}:{magnitude.Seconds:00}"),
 
             // h:mm:ss.fff - the default.
-            _ => string.Create(CultureInfo.InvariantCulture, $"{sign}{(int)magnitude.TotalHours}:{magnitude.Minutes:00}:{magnitude.Seconds:00}.{magnitude.Milliseconds:000}"),
+            _ => FormattableString.Invariant($"{sign}{(int)magnitude.TotalHours}:{magnitude.Minutes:00}:{magnitude.Seconds:00}.{magnitude.Milliseconds:000}"),
         };
     }
 

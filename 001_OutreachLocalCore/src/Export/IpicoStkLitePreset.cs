@@ -32,6 +32,9 @@ public sealed class IpicoStkLitePreset : IExportPreset
         + "iPico always writes the tag in hex. Set the base below to whatever your boxes are "
         + "producing -- decimal, normally.";
 
+    /// <summary>The tag field holds any UHF code, or a six-character one of another kind.</summary>
+    public bool CanWrite(ExportRead read) => read.IsUhf || read.ChipCode.Length == 6;
+
     /// <summary>
     /// Writes one read as a 38 character iPico line.
     /// </summary>

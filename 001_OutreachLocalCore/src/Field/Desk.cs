@@ -21,4 +21,4 @@ public sealed record HeldWave(long WaveId, string Name, DateTime? StartsLocal);
 /// the event's field of play: a bib (RaceNumber) and the chip code that is that entrant's.</summary>
 public sealed record DeskEntrant(
     long LocalId, int? RaceNumber, string Name, string Club, string ChipCode, int CodeKind,
-    string Gender, string Category, DateOnly? DateOfBirth = null);
+    string Gender, string Category, DateTime? DateOfBirth = null);

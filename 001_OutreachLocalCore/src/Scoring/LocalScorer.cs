@@ -173,19 +173,18 @@ public static class LocalScorer
                 _ => (finish.TryGetValue(entrant.EntrantId, out var reached), reached),
             };
             // A split time is given even to an entrant who did not finish. An entrant with no
-            // chips is NotStarted; any other entrant without a finish is NoTime.
+            // chips is NoChip; any other entrant without a finish is NoFinish.
             rows.Add(new LocalResultRow(
-                RunId: null,
                 Entrant: entrant,
                 Elapsed: completed ? at - gun : null,
-                ElapsedToSplit: split.TryGetValue(entrant.EntrantId, out var onSplit) ? onSplit - gun : null,
-                FinishTime: completed ? at : null,
-                Status: completed ? ResultStatus.Finished : entrant.Chips.Count == 0 ? ResultStatus.NotStarted : ResultStatus.NoTime,
+                Split: split.TryGetValue(entrant.EntrantId, out var onSplit) ? onSplit - gun : null,
+                FinishAt: completed ? at : null,
+                Status: completed ? ResultStatus.Finished : entrant.Chips.Count == 0 ? ResultStatus.NoChip : ResultStatus.NoFinish,
                 Position: null,
                 CategoryPosition: null,
                 Laps: tallied.Laps,
                 GenderPosition: null,
-                ManuallyScored: manuallyScored.Contains(entrant.EntrantId)));
+                Manual: manuallyScored.Contains(entrant.EntrantId)));
         }
 
         // Under laps in a window the chip that has done the most laps by the time the window closes

@@ -19,7 +19,7 @@ public interface IReaderTransport : IAsyncDisposable
     /// It is advice to the caller and not something the transport does itself:
     /// <see cref="WriteAsync"/> still accepts whatever it is given.
     /// </remarks>
-    int FrameSize => 0;
+    int FrameSize { get; }
 
     /// <summary>Open the connection; resolves once bytes can flow.</summary>
     ValueTask ConnectAsync(CancellationToken cancellationToken);

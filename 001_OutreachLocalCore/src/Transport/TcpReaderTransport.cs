@@ -29,6 +29,9 @@ public sealed class TcpReaderTransport : IReaderTransport
     /// <inheritdoc />
     public bool IsConnected => _client?.Connected ?? false;
 
+    /// <summary>A TCP stream has no write limit of its own.</summary>
+    public int FrameSize => 0;
+
     /// <inheritdoc />
     public async ValueTask ConnectAsync(CancellationToken cancellationToken)
     {

@@ -75,7 +75,7 @@ public static partial class HelpMatcher
     /// <summary>
     /// Anything outside a-z and 0-9 becomes a space, so an accented letter splits a word in two.
     /// </summary>
-    static readonly Regex NotAWord = CreateNotAWord();
+    static readonly Regex NotAWord = new("[^a-z0-9]+", RegexOptions.Compiled);
 
     /// <summary>
     /// Every topic scored against the question, best first.
@@ -222,9 +222,4 @@ public static partial class HelpMatcher
         return false;
     }
 
-    /// <summary>
-    /// Only lowercase letters are listed because Sequence lowercases before this runs.
-    /// </summary>
-    [GeneratedRegex("[^a-z0-9]+")]
-    private static partial Regex CreateNotAWord();
 }

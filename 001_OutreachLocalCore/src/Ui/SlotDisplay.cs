@@ -185,7 +185,7 @@ public static class SlotDisplay
         ArgumentNullException.ThrowIfNull(box);
         // Inclusive at six seconds, matching the strict test in BeatIsStale, so at exactly six
         // seconds a box is both in relay and not stale.
-        return box.RelayRole != RelayRole.NotInRelay
+        return box.RelayRole != RelayRole.None
             && box.RelaySeenUtc is { } seen
             && DateTimeOffset.UtcNow - seen <= StaleAfter;
     }
@@ -263,7 +263,7 @@ public static class SlotDisplay
 
     /// <summary>The battery reading for the review view, which is what a box in the field will die of.</summary>
     public static string Battery(int? percent) =>
-        percent is { } value ? string.Create(System.Globalization.CultureInfo.CurrentCulture, $"{value}%") : string.Empty;
+        percent is { } value ? $"{value}%" : string.Empty;
 }
 
 /// <summary>One traffic-light colour, as three bytes - what every sink here can take whole.</summary>

@@ -132,13 +132,13 @@ public static class SerialDongleDiscovery
     {
         byte[] buffer = new byte[512];
         List<byte> seen = new(MaxBufferedBytes);
-        // TickCount64 is a monotonic millisecond count, so wall-clock changes don't move the
+        // TickCount is a monotonic millisecond count, so wall-clock changes don't move the
         // deadline. A 3 s window ends 3000 ms from now.
-        long deadline = Environment.TickCount64 + (long)listenFor.TotalMilliseconds;
+        long deadline = Environment.TickCount + (long)listenFor.TotalMilliseconds;
         bool gotHello = false;
         int battery = 0;
 
-        while (Environment.TickCount64 < deadline && seen.Count < MaxBufferedBytes)
+        while (Environment.TickCount < deadline && seen.Count < MaxBufferedBytes)
         {
             cancellationToken.ThrowIfCancellationRequested();
 

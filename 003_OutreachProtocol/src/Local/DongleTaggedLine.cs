@@ -107,7 +107,7 @@ public static class DongleTaggedLine
 
         // Only the low 24 bits: "00:1A:2B:3C:4D:5E" gives the key "3C4D5E". This matches the
         // six-digit form of DeviceStatus.FormatDeviceMac.
-        deviceKey = new string(hex[^6..]);
+        deviceKey = hex[^6..].ToString();
         return true;
     }
 

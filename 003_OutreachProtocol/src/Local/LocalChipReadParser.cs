@@ -86,6 +86,9 @@ public static class LocalChipReadParser
     }
 
     private const byte Comma = (byte)',';
+    internal const byte CarriageReturn = (byte)'\r';
+    internal const byte LineFeed = (byte)'\n';
+    internal const byte Nul = 0;
 
     private static bool TrySplit(ReadOnlySpan<byte> line, Span<Range> fields)
     {

@@ -35,7 +35,7 @@ public static class LocalCommand
         written = 0;
         if (destination.Length < SetTimeLength) return false;
 
-        string text = string.Create(CultureInfo.InvariantCulture, $"t {readerTime:HH:mm:ss} {readerTime:dd-MM-yyyy}");
+        string text = FormattableString.Invariant($"t {readerTime:HH:mm:ss} {readerTime:dd-MM-yyyy}");
         // A year outside four digits changes the length, so such a time is refused rather than
         // sent with a shifted layout.
         if (text.Length != SetTimeLength) return false;

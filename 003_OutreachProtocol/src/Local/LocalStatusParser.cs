@@ -229,7 +229,7 @@ public static class LocalStatusParser
 
                 if (epochSeconds > 0)
                 {
-                    clock = OutreachTime.ToDateTime(epochSeconds);
+                    clock = OutreachTime.ToDateTime(epochSeconds, 0);
                 }
             }
 

@@ -36,7 +36,7 @@ public static class ChipCodes
     }
 
     /// <summary>
-    /// Parses what someone typed. A decimal number for a Numeric chip, or a leading "0x"
+    /// Parses what someone typed. A decimal number for a Uhf chip, or a leading "0x"
     /// for either kind; an Echo ACTIVE code is six characters and has no other spelling.
     /// </summary>
     /// <remarks>
@@ -49,9 +49,9 @@ public static class ChipCodes
         if (value.Length == 0)
             return null;
 
-        // Largest value each kind holds: 0xFFFFFFFF for Numeric, 0xFFFFFFFFFFFF (48 bits) for Echo
+        // Largest value each kind holds: 0xFFFFFFFF for Uhf, 0xFFFFFFFFFFFF (48 bits) for Echo
         // ACTIVE.
-        var width = kind == ChipCodeKind.Numeric ? uint.MaxValue : (1UL << (ChipCodes.EchoActiveLength * 8)) - 1;
+        var width = kind == ChipCodeKind.Uhf ? uint.MaxValue : (1UL << (ChipCodes.EchoActiveLength * 8)) - 1;
 
         if (value.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
         {
@@ -63,7 +63,7 @@ public static class ChipCodes
 
         // NumberStyles.None rejects signs, separators and inner spaces; an Echo ACTIVE code must
         // be its six characters.
-        return kind == ChipCodeKind.Numeric
+        return kind == ChipCodeKind.Uhf
             ? ulong.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var number) && number <= width
                 ? number
                 : null

@@ -38,7 +38,7 @@ public readonly record struct ChipRead
     /// </remarks>
     public string FormatChipCode()
     {
-        if (CodeKind == ChipCodeKind.Numeric)
+        if (CodeKind == ChipCodeKind.Uhf)
             return ChipCode.ToString(CultureInfo.InvariantCulture);
 
         // Takes the low 48 bits, most significant byte first, one byte per character.
@@ -47,6 +47,6 @@ public readonly record struct ChipRead
         for (var i = 0; i < ChipCodes.EchoActiveLength; i++)
             chars[i] = (char)(byte)(ChipCode >> (8 * (ChipCodes.EchoActiveLength - 1 - i)));
 
-        return new string(chars);
+        return chars.ToString();
     }
 }

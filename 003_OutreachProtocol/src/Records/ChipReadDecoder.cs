@@ -30,7 +30,7 @@ public static class ChipReadDecoder
         // The length byte alone picks the layout: 28 means a 4-byte code, 30 a 6-byte code.
         var (kind, codeLength) = frame[1] switch
         {
-            UhfDataLength => (ChipCodeKind.Numeric, 4),
+            UhfDataLength => (ChipCodeKind.Uhf, 4),
             EchoActiveDataLength => (ChipCodeKind.EchoActive, 6),
             _ => (default(ChipCodeKind), 0),
         };
@@ -56,7 +56,7 @@ public static class ChipReadDecoder
         // six bytes kept in read order, most significant byte first.
         ulong chipCode;
 
-        if (kind == ChipCodeKind.Numeric)
+        if (kind == ChipCodeKind.Uhf)
             chipCode = BinaryPrimitives.ReadUInt32LittleEndian(frame[offset..]);
         else
         {

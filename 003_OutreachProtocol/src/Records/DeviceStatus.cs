@@ -89,7 +89,7 @@ public sealed record DeviceStatus
 
     /// <summary><see cref="IpAddress"/> as dotted decimal.</summary>
     public string FormatIpAddress() =>
-        string.Create(CultureInfo.InvariantCulture,
+        FormattableString.Invariant(
             $"{IpAddress >> 24 & 0xFF}.{IpAddress >> 16 & 0xFF}.{IpAddress >> 8 & 0xFF}.{IpAddress & 0xFF}");
 }
 
