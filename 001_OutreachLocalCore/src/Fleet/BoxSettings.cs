@@ -140,7 +140,7 @@ public static class BoxSettings
     {
         // Every firmware but EchoActive, Unknown included, selects the legacy block list. Unknown
         // is then ruled out just below.
-        var block = firmware is ReaderFirmware.EchoActive ? EchoBlockWrites : LegacyBlockWrites;
+        var block = firmware is ReaderFirmware.Echo ? EchoBlockWrites : LegacyBlockWrites;
 
         // With firmware Unknown nothing goes through the block. The block lists hold neither 26
         // nor 27, so checking the block before the Joey rule does not change the Joey result.
@@ -155,7 +155,7 @@ public static class BoxSettings
 
         // Only LegacyCollector has direct writes. For example, code 1 on EchoActive ends as
         // ReadOnly.
-        var direct = firmware == ReaderFirmware.LegacyCollector ? LegacyDirectWrites : Array.Empty<byte>();
+        var direct = firmware == ReaderFirmware.Legacy ? LegacyDirectWrites : Array.Empty<byte>();
         return Array.IndexOf(direct, code) >= 0 ? BoxSettingRoute.Direct : BoxSettingRoute.ReadOnly;
     }
 
@@ -177,7 +177,7 @@ public static class BoxSettings
         {
             ReaderFirmware.Unknown => "Ask the box for its settings first.",
 
-            ReaderFirmware.EchoActive => Array.IndexOf(LegacyBlockWrites, code) >= 0
+            ReaderFirmware.Echo => Array.IndexOf(LegacyBlockWrites, code) >= 0
                 ? "EchoActive parses this and discards it. Set it on the box's own screen."
                 : "EchoActive has no setter for this. Set it on the box's own screen.",
 

@@ -206,9 +206,9 @@ public sealed class HeartbeatWatchdog
     }
 
     /// <summary>
-    /// Only a reader with its own link, over RRU or TCP, is reconnected; one
+    /// Only a reader with its own link, over USB or the network, is reconnected; one
     /// that shares its link with another reader is left alone.
     /// </summary>
     private static bool CanReconnect(Lost lost) =>
-        !lost.SharesLink && lost.Kind is TransportKind.Rru or TransportKind.Tcp;
+        !lost.SharesLink && lost.Kind is TransportKind.Usb or TransportKind.Network;
 }

@@ -17,8 +17,8 @@ public sealed record SeenBox(
     /// <summary>Stored NULL for a value it does not recognise, so an old build's rows are not treated as known.</summary>
     public static string? TransponderModeOf(ReaderMode mode) => mode switch
     {
-        ReaderMode.WiFiNonActivePassive => "active",
-        ReaderMode.UhfChip => "uhf",
+        ReaderMode.Active => "active",
+        ReaderMode.Uhf => "uhf",
         _ => null,
     };
 }

@@ -195,8 +195,8 @@ public static class SlotDisplay
     /// </summary>
     public static string Mode(ReaderMode mode) => mode switch
     {
-        ReaderMode.ActiveUhf => "Active",
-        ReaderMode.PassiveUhf => "UHF",
+        ReaderMode.Active => "Active",
+        ReaderMode.Uhf => "UHF",
         _ => string.Empty,
     };
 
@@ -206,7 +206,7 @@ public static class SlotDisplay
     /// and an unknown flag says nothing.
     /// </remarks>
     public static string Activity(ReaderMode mode, bool? reading) =>
-        mode == ReaderMode.ActiveUhf ? "reading" : reading switch { true => "reading", false => "idle", _ => string.Empty };
+        mode == ReaderMode.Active ? "reading" : reading switch { true => "reading", false => "idle", _ => string.Empty };
 
     /// <summary>
     /// How recently the box was heard, for the between-session grid.
