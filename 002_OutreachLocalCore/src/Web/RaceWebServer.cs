@@ -4,6 +4,7 @@ using System.Net.NetworkInformation;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Outreach.Local.Core.Export;
@@ -17,7 +18,7 @@ public sealed class RaceWebServer : IAsyncDisposable
 {
     private readonly SqliteReadStore _store;
     private readonly int _port;
-    private WebApplication? _app;
+    private IWebHost? _app;
 
     /// <summary>Creates a server for a local store and port.</summary>
     public RaceWebServer(SqliteReadStore store, int port)
@@ -40,15 +41,16 @@ public sealed class RaceWebServer : IAsyncDisposable
     public async Task StartAsync(CancellationToken cancellationToken = default)
     {
         if (_app is not null) return;
-        var builder = WebApplication.CreateBuilder();
+        var builder = new WebHostBuilder().UseKestrel();
         // Host logging is turned off.
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls("http://0.0.0.0:" + _port.ToString(CultureInfo.InvariantCulture));
-        builder.Services.AddSingleton(_store);
-        var app = builder.Build();
+        builder.ConfigureLogging(logging => logging.ClearProviders());
+        builder.UseUrls("http://0.0.0.0:" + _port.ToString(CultureInfo.InvariantCulture));
+        builder.ConfigureServices(services => services.AddRouting().AddSingleton(_store));
+        builder.Configure(web => web.UseRouter(app => {
         app.MapGet("/", () => Results.Content(Page(), "text/html; charset=utf-8"));
-        app.MapGet("/api/points", (SqliteReadStore store, long? race) =>
+        app.MapGet("/api/points", (SqliteReadStore store, IQueryCollection query) =>
         {
+            long? race = Query<long>(query, "race");
             // With a race id, only reads from that race's gun time onward are counted; a race with
             // no gun, or no race id, counts every read.
             DateTime? from = race is { } raceId ? store.RaceSetup(raceId).Gun : null;
@@ -56,8 +58,9 @@ public sealed class RaceWebServer : IAsyncDisposable
                 .Select(p => new { point = p.TimingPoint, devices = p.DeviceCount, reads = p.ReadCount, chips = p.UniqueChips,
                     last = p.LastReadUtc, gun = from }));
         });
-        app.MapGet("/api/reads", (SqliteReadStore store, int? minutes, int? limit) =>
+        app.MapGet("/api/reads", (SqliteReadStore store, IQueryCollection query) =>
         {
+            int? minutes = Query<int>(query, "minutes"), limit = Query<int>(query, "limit");
             // Out-of-range query values are clamped, not rejected: minutes runs 1 to 1440 (one
             // day), default 30; limit runs 1 to 1000, default 100.
             int window = Math.Clamp(minutes ?? 30, 1, 1440);
@@ -68,7 +71,7 @@ public sealed class RaceWebServer : IAsyncDisposable
                 .OrderByDescending(r => r.ReadTime).Take(take)
                 .Select(r => new { point = r.TimingPoint, device = r.DeviceMac, chip = r.ChipCode, read = r.ReadTime, r.Rssi, rewind = r.IsRewind }));
         });
-        app.MapGet("/api/races", (SqliteReadStore store) =>
+        app.MapGet("/api/races", (SqliteReadStore store, IQueryCollection query) =>
             Results.Json(store.HeldFields().SelectMany(eventId => store.HeldRaces(eventId.EventId)
                 .Select(race => { var setup = store.RaceSetup(race.RaceId); return new {
                     race = race.RaceId,
@@ -81,8 +84,9 @@ public sealed class RaceWebServer : IAsyncDisposable
                     lapPoint = setup.LapPoint,
                     format = setup.Format.ToString(),
                     locallyScorable = setup.Gun is not null && !string.IsNullOrWhiteSpace(setup.FinishPoint) }; })).ToList()));
-        app.MapGet("/api/results", (SqliteReadStore store, long race) =>
+        app.MapGet("/api/results", (SqliteReadStore store, IQueryCollection query) =>
         {
+            long race = Query<long>(query, "race") ?? throw new FormatException("race is required");
             var setup = store.RaceSetup(race);
             // Reads before the gun are left out of scoring; with no gun set, every stored read is
             // scored.
@@ -114,8 +118,9 @@ public sealed class RaceWebServer : IAsyncDisposable
                 }),
             });
         });
-        app.MapGet("/results.csv", (SqliteReadStore store, long race) =>
+        app.MapGet("/results.csv", (SqliteReadStore store, IQueryCollection query) =>
         {
+            long race = Query<long>(query, "race") ?? throw new FormatException("race is required");
             var setup = store.RaceSetup(race);
             // Scores the same way as /api/results, so the download matches what the page shows.
             var filter = setup.Gun is { } gun ? new ExportFilter { From = gun } : new ExportFilter();
@@ -142,10 +147,12 @@ public sealed class RaceWebServer : IAsyncDisposable
             return Results.File(System.Text.Encoding.UTF8.GetBytes(csv.ToString()),
                 "text/csv; charset=utf-8", name);
         });
+        }));
+        var host = builder.Build();
         // The field is set only after the host has started, so a failed start leaves Running false
         // and a later StartAsync builds a fresh app.
-        await app.StartAsync(cancellationToken).ConfigureAwait(false);
-        _app = app;
+        await host.StartAsync(cancellationToken).ConfigureAwait(false);
+        _app = host;
     }
 
     /// <summary>
@@ -154,11 +161,15 @@ public sealed class RaceWebServer : IAsyncDisposable
     /// </summary>
     private static string Clock(TimeSpan? span) => span is { } value ? value.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture) : string.Empty;
 
+    /// <summary>A query value read as a number the way a handler parameter binds it; absent or empty gives null.</summary>
+    private static T? Query<T>(IQueryCollection query, string name) where T : struct =>
+        string.IsNullOrEmpty(query[name]) ? null : (T)Convert.ChangeType(query[name].ToString(), typeof(T), CultureInfo.InvariantCulture);
+
     /// <summary>
     /// Wraps non-empty text in double quotes and doubles any quote inside, so commas and quotes in
     /// names stay inside one CSV field; null or empty gives an empty cell.
     /// </summary>
-    private static string Quote(string? text) => string.IsNullOrEmpty(text) ? string.Empty : "\"" + text.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
+    private static string Quote(string? text) => string.IsNullOrEmpty(text) ? string.Empty : "\"" + text.Replace("\"", "\"\"") + "\"";
 
     /// <summary>Stops and disposes the browser surface.</summary>
     public async Task StopAsync(CancellationToken cancellationToken = default)
@@ -169,7 +180,7 @@ public sealed class RaceWebServer : IAsyncDisposable
         var app = _app;
         _app = null;
         await app.StopAsync(cancellationToken).ConfigureAwait(false);
-        await app.DisposeAsync().ConfigureAwait(false);
+        app.Dispose();
     }
 
     /// <summary>Stops the browser surface.</summary>
