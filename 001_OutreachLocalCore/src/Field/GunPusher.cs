@@ -199,7 +199,7 @@ public sealed class GunPusher
     private async Task SignInAsync(CancellationToken cancellationToken)
     {
         using var login = await _client.PostAsJsonAsync(Address("api/login"),
-            new { email = _settings.Username, password = _settings.Password }, cancellationToken).ConfigureAwait(false);
+            new { username = _settings.Username, password = _settings.Password }, cancellationToken).ConfigureAwait(false);
 
         if (!login.IsSuccessStatusCode)
             throw new InvalidOperationException($"The server refused the sign-in for '{_settings.Username}' ({(int)login.StatusCode}).");
