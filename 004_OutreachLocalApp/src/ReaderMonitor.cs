@@ -84,7 +84,9 @@ public sealed class ReaderMonitor : IAsyncDisposable
     /// agrees with whatever has actually been stored.
     /// </summary>
     public IReadOnlyList<long> FindGaps()
-        => Status.DeviceMac is { } mac ? _store.FindMissingRecordNumbers(mac) : [];
+        => Status.DeviceMac is { } mac
+            ? [.. _store.FindGaps(mac).SelectMany(gap => Enumerable.Range(0, (int)gap.Count).Select(i => gap.FirstMissing + i))]
+            : [];
 
     private async Task DrainAsync(CancellationToken cancellationToken)
     {
