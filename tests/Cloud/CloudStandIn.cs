@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -50,6 +51,16 @@ public sealed class CloudStandIn : IDisposable
     }
 
     public string Url { get; } = null!;
+
+    /// <summary>What a 4G box does: sends reads up to the cloud.</summary>
+    public async Task BoxSendsAsync(params object[] reads)
+    {
+        using var client = new HttpClient();
+        (await client.PostAsJsonAsync(Url + "/api/reads", reads)).EnsureSuccessStatusCode();
+    }
+
+    /// <summary>A file for a new store of a test's own.</summary>
+    public static string NewStorePath() => Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N") + ".db");
 
     public const string User = "timer";
     public const string Password = "finish-line";

@@ -1,5 +1,9 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Json;
+using Outreach.Local.Core;
 using Outreach.Local.Core.Remote;
+using Outreach.Local.Core.Storage;
+using Outreach.Protocol.Local;
 using Xunit;
 
 namespace Outreach.Tests.Cloud;
@@ -61,5 +65,28 @@ public class PodiumChipFeedTests(CloudStandIn cloud)
         Assert.Equal((2L, "0A1B2C", "000000000000000000A102", 2), (row.Key, row.DeviceMac, row.ChipCode, row.AntennaNo));
         Assert.Equal(new DateTime(2026, 1, 1, 9, 31, 5, 500), row.ReadClock);
         Assert.True(await feed.GetLatestKeyAsync(default) >= 2);
+    }
+
+    [Fact]
+    public async Task ReplicatesNewReadsOfCollectedBoxesIntoTheStoreOnce()
+    {
+        using var store = new SqliteReadStore(CloudStandIn.NewStorePath());
+        using var feed = new PodiumChipFeed(cloud.Url, CloudStandIn.User, CloudStandIn.Password);
+        var rows = new ConcurrentQueue<ReadRow>();
+        var replicator = new RemoteReplicator(store, feed, rows, mac => mac == "0D0E0F");
+        await replicator.StartFromLatestAsync();
+        // The box sent this one to the machine itself as well (10:00:01 on 1 Jan 2026 in reader seconds).
+        store.InsertChipRead("0D0E0F", new LocalChipRead { ChipCode = "B2", Seconds = 1451728801 }, DateTimeOffset.UtcNow);
+
+        await cloud.BoxSendsAsync(
+            new { device_mac = "0D0E0F", chip_code = "B1", read_clock = "2026-01-01T10:00:00", reader_no = 1, antenna_no = 1 },
+            new { device_mac = "0D0E0F", chip_code = "B2", read_clock = "2026-01-01T10:00:01", reader_no = 1, antenna_no = 1 },
+            new { device_mac = "0A1B2C", chip_code = "C9", read_clock = "2026-01-01T10:00:02", reader_no = 1, antenna_no = 1 });
+
+        Assert.Equal(new RemoteBatch(1, 1), await replicator.PollAsync(500));
+        Assert.Equal(["B1", "B2"], rows.Select(r => r.ChipCode));
+        Assert.Equal([false, true], rows.Select(r => r.AlreadyHeld));
+        Assert.Equal(2, store.SummariseStoredReads().Reads);
+        Assert.Equal(new RemoteBatch(0, 0), await replicator.PollAsync(500));
     }
 }
