@@ -6,10 +6,10 @@ namespace Outreach.Local.Core.Push;
 public interface IChipPushTarget
 {
     /// <summary>
-    /// Proves the connection works and prepares the destination.
+    /// Proves the connection works and the sign-in is accepted.
     /// </summary>
-    /// <returns>A single line describing what was found, for the dialog to show.</returns>
-    Task<string> TestAsync(CancellationToken cancellationToken = default);
+    /// <returns>Null when it works; otherwise a single line describing what was found, for the dialog to show.</returns>
+    Task<string?> TestAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Pushes the reads, reporting the outcome.

@@ -86,7 +86,7 @@ public sealed record SqlPushSettings
     {
         // ConnectTimeout is in seconds. The builder quotes values itself, so a semicolon in a
         // password stays inside that value.
-        var builder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder
+        var builder = new System.Data.SqlClient.SqlConnectionStringBuilder
         {
             DataSource = Server,
             InitialCatalog = Database,
