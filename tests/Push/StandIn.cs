@@ -1,0 +1,56 @@
+using System.Diagnostics;
+
+namespace Outreach.Tests.Push;
+
+/// <summary>
+/// Starts a stand-in from stubs/ on a free loopback port (building it first if it was not built)
+/// and stops it on Dispose.
+/// </summary>
+internal sealed class StandIn : IDisposable
+{
+    private readonly Process _process;
+
+    public StandIn(string name, params string[] args)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Outreach.slnx")))
+        {
+            root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))!;
+        }
+
+        var project = Path.Combine(root, "stubs", name);
+        var dll = Path.Combine(project, "bin", "Debug", "net10.0", name + ".dll");
+        if (!File.Exists(dll))
+        {
+            using var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{project}\" -v q") { UseShellExecute = false })!;
+            build.WaitForExit();
+        }
+
+        var listening = new TaskCompletionSource<string>();
+        _process = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{dll}\" --port 0 {string.Join(" ", args)}") { UseShellExecute = false, RedirectStandardOutput = true } };
+        _process.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data?.StartsWith("listening on ", StringComparison.Ordinal) == true)
+            {
+                listening.TrySetResult(e.Data.Substring("listening on ".Length));
+            }
+        };
+        _process.Start();
+        _process.BeginOutputReadLine();
+        Address = listening.Task.Wait(TimeSpan.FromSeconds(30)) ? listening.Task.Result : throw new TimeoutException(name + " did not start.");
+    }
+
+    /// <summary>Where it listens: <c>127.0.0.1:port</c>, or a URL for an HTTP stand-in.</summary>
+    public string Address { get; }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited)
+        {
+            _process.Kill();
+            _process.WaitForExit();
+        }
+
+        _process.Dispose();
+    }
+}
