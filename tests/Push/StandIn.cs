@@ -22,7 +22,14 @@ internal sealed class StandIn : IDisposable
         var dll = Path.Combine(project, "bin", "Debug", "net10.0", name + ".dll");
         if (!File.Exists(dll))
         {
-            using var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{project}\" -v q") { UseShellExecute = false })!;
+            var start = new ProcessStartInfo("dotnet", $"build \"{project}\" -v q") { UseShellExecute = false };
+            // The test host's own MSBuild settings would steer the stand-in's build wrongly.
+            foreach (var key in start.EnvironmentVariables.Keys.Cast<string>().Where(k => k.StartsWith("MSBuild", StringComparison.OrdinalIgnoreCase)).ToList())
+            {
+                start.EnvironmentVariables.Remove(key);
+            }
+
+            using var build = Process.Start(start)!;
             build.WaitForExit();
         }
 
