@@ -82,7 +82,7 @@ sealed class Database
             var row = table.Columns.Select(c => c.Name == "TimeId" ? table.Rows.Count + 1L
                 : values.TryGetValue(c.Name, out var v) ? Convert(v, c.Type) : null).ToArray();
             table.Rows.Add(row);
-            Console.WriteLine("stored ChipTime row: " + string.Join(", ", table.Columns.Select((c, i) => $"{c.Name}={row[i]}")));
+            Console.WriteLine("stored ChipTime row: " + string.Join(", ", table.Columns.Select((c, i) => $"{c.Name}={(row[i] is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss.fff") : row[i])}")));
         }
 
         return null;

@@ -9,6 +9,7 @@ namespace Outreach.Tests.Push;
 internal sealed class StandIn : IDisposable
 {
     private readonly Process _process;
+    private bool _stopped;
 
     public StandIn(string name, params string[] args)
     {
@@ -50,8 +51,15 @@ internal sealed class StandIn : IDisposable
     /// <summary>Where it listens: <c>127.0.0.1:port</c>, or a URL for an HTTP stand-in.</summary>
     public string Address { get; }
 
+    /// <summary>Stops it; a second call does nothing.</summary>
     public void Dispose()
     {
+        if (_stopped)
+        {
+            return;
+        }
+
+        _stopped = true;
         if (!_process.HasExited)
         {
             _process.Kill();
