@@ -25,6 +25,9 @@ public static class ReaderDiscovery
 
     public const int DefaultProbeCount = 3;
 
+    /// <summary>Where the probes go, on port 2000: the broadcast address unless set to another.</summary>
+    public static IPAddress Destination { get; set; } = IPAddress.Broadcast;
+
     public static Task<IReadOnlyList<DiscoveredReader>> DiscoverAsync(TimeSpan listenFor, CancellationToken cancellationToken = default) =>
         DiscoverAsync(listenFor, DefaultProbeCount, DefaultProbeInterval, cancellationToken);
 
@@ -94,7 +97,7 @@ public static class ReaderDiscovery
         var downloaderProbe = new byte[DownloaderHeaderSize];
         downloaderProbe[0] = DownloaderQuery;
 
-        var destination = new IPEndPoint(IPAddress.Broadcast, 2000);
+        var destination = new IPEndPoint(Destination, 2000);
         var sent = 0;
         while (sent < probeCount)
         {

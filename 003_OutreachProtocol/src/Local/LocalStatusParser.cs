@@ -89,6 +89,28 @@ public static class LocalStatusParser
     public static bool IsDeviceMacLine(ReadOnlySpan<byte> line)
         => line.Length >= 2 && line[0] == (byte)'M' && line[1] == (byte)'=';
 
+    /// <summary>The device key a <c>M=XXXXXXXXXXXX</c> line carries: the last six of its twelve
+    /// hex digits, uppercased, as <see cref="DongleTaggedLine"/> keys a MAC tag; false on any other
+    /// line.</summary>
+    public static bool TryParseDeviceMac(ReadOnlySpan<byte> line, out string deviceMac)
+    {
+        deviceMac = string.Empty;
+        line = LocalChipReadParser.TrimTerminator(line);
+        if (!IsDeviceMacLine(line) || line.Length != 2 + MacHexDigits)
+        {
+            return false;
+        }
+
+        string hex = Encoding.ASCII.GetString(line[2..]);
+        if (!hex.All(Uri.IsHexDigit))
+        {
+            return false;
+        }
+
+        deviceMac = hex.Substring(MacHexDigits - 6).ToUpperInvariant();
+        return true;
+    }
+
     /// <summary><c>L=...</c> - a relay status line, see
     /// <see cref="TryParseRelay"/>.</summary>
     public static bool IsRelayLine(ReadOnlySpan<byte> line)
