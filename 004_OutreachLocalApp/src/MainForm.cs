@@ -621,7 +621,7 @@ public sealed partial class MainForm : Form
     /// <summary>The serial ports that a connected slot of the fleet already holds open.</summary>
     private IEnumerable<string> ConnectedSerialPorts()
         => _fleet.Slots
-            .Where(static s => s.Address is not null && SerialReaderTransport.LooksLikePortName(s.Address))
+            .Where(static s => s.Address is not null && SerialTransports.LooksLikePortName(s.Address))
             .Where(s => _fleet.GetStatus(s.Number).Connected)
             .Select(static s => s.Address!)
             .ToList();
@@ -638,7 +638,7 @@ public sealed partial class MainForm : Form
         }
 
         // The ports present right now, compared without case, like every port name here.
-        var answering = new HashSet<string>(SerialReaderTransport.AvailablePorts(), StringComparer.OrdinalIgnoreCase);
+        var answering = new HashSet<string>(SerialTransports.AvailablePorts(), StringComparer.OrdinalIgnoreCase);
         var done = 0;
 
         foreach (var dongle in dongles)
@@ -651,7 +651,7 @@ public sealed partial class MainForm : Form
 
             // The first slot that still points at a port which is not here and is not connected.
             var slot = _fleet.Slots.FirstOrDefault(s => s.Address is not null
-                && SerialReaderTransport.LooksLikePortName(s.Address)
+                && SerialTransports.LooksLikePortName(s.Address)
                 && !answering.Contains(s.Address)
                 && !_fleet.GetStatus(s.Number).Connected);
             // The slot is copied with only its address changed, and counted only when the fleet

@@ -1,3 +1,5 @@
+using System.IO.Ports;
+
 namespace Outreach.Local.Core.Transport;
 
 /// <summary>
@@ -12,6 +14,9 @@ public static class SerialTransports
     public static bool LooksLikePortName(string? value) =>
         !string.IsNullOrWhiteSpace(value)
         && (value.StartsWith("COM", StringComparison.OrdinalIgnoreCase) || value.StartsWith("/dev/", StringComparison.Ordinal));
+
+    /// <summary>The serial port names this machine has right now.</summary>
+    public static string[] AvailablePorts() => SerialPort.GetPortNames();
 
     /// <summary>The registered serial transport factory, or <c>null</c>.</summary>
     public static Func<string, IReaderTransport>? Factory { get; set; }
