@@ -1,10 +1,12 @@
 // A plain stand-in for SQL Server. A real SQL Server cannot run here, so this speaks just enough
 // TDS 7.4 for Mono's System.Data.SqlClient: pre-login (no encryption), login checking the user and
 // password it was started with, a call to the stored procedure it holds (spInsertTime, storing each
-// row in its ChipTime table) and a SELECT returning the rows it holds. It keeps rows in memory and
-// prints each row it stores. Loopback only.
+// row in its ChipTime table) and a SELECT returning the rows it holds, and the statements of the
+// legacy 4G feed (SqlServerChipFeed, RemoteAuthenticator) over its Clients, RemoteDevices and
+// RemoteReads tables, loaded from --data (legacy-data.json holds a sample). It keeps rows in memory
+// and prints each row it stores or changes. Loopback only.
 //
-//   dotnet run --project stubs/SqlServer -- [--port 14330] [--user sa] [--password secret] [--reader-antenna]
+//   dotnet run --project stubs/SqlServer -- [--port 14330] [--user sa] [--password secret] [--reader-antenna] [--data legacy-data.json]
 //
 // --port 0 picks a free port; the first line printed is "listening on 127.0.0.1:<port>".
 // --reader-antenna holds the six-parameter spInsertTime (with @ReaderNo and @AntennaNo).
@@ -12,11 +14,13 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 
 var port = 14330;
 string user = "sa", password = "secret";
 var readerAntenna = false;
+string? data = null;
 for (var i = 0; i < args.Length; i++)
 {
     switch (args[i])
@@ -25,10 +29,12 @@ for (var i = 0; i < args.Length; i++)
         case "--user": user = args[++i]; break;
         case "--password": password = args[++i]; break;
         case "--reader-antenna": readerAntenna = true; break;
+        case "--data": data = args[++i]; break;
     }
 }
 
 var db = new Database(readerAntenna);
+if (data is not null) db.Load(File.ReadAllText(data));
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
 Console.WriteLine($"listening on 127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
@@ -50,6 +56,14 @@ sealed class Database
         Tables["ChipTime"] = new Table("ChipTime",
             [("TimeId", typeof(long)), ("Location", typeof(string)), ("ChipCode", typeof(string)), ("ChipTime", typeof(DateTime)),
              ("ReaderTime", typeof(DateTime)), ("ReaderNo", typeof(int)), ("AntennaNo", typeof(int))]);
+        Tables["Clients"] = new Table("Clients",
+            [("ClientId", typeof(int)), ("ClientName", typeof(string)), ("UserName", typeof(string)), ("Password", typeof(string))]);
+        Tables["RemoteDevices"] = new Table("RemoteDevices",
+            [("ClientId", typeof(int)), ("DeviceMac", typeof(string)), ("DeviceName", typeof(string)), ("LastSeenUtc", typeof(DateTime)),
+             ("BatteryLevel", typeof(int)), ("IpAddress", typeof(string))]);
+        Tables["RemoteReads"] = new Table("RemoteReads",
+            [("ReadId", typeof(long)), ("ClientId", typeof(int)), ("DeviceMac", typeof(string)), ("ChipCode", typeof(string)),
+             ("ReadClock", typeof(DateTime)), ("SourceFile", typeof(string)), ("ReaderNo", typeof(int)), ("AntennaNo", typeof(int))]);
         ProcedureParameters = readerAntenna
             ? ["Location", "ChipCode", "ChipTime", "ReaderTime", "ReaderNo", "AntennaNo"]
             : ["Location", "ChipCode", "ChipTime", "ReaderTime"];
@@ -91,16 +105,71 @@ sealed class Database
     private static object? Convert(object? value, Type type) => value is null ? null
         : type == typeof(string) ? (value is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss.fff") : value.ToString()![..Math.Min(50, value.ToString()!.Length)])
         : type == typeof(int) ? System.Convert.ToInt32(value)
-        : type == typeof(DateTime) ? (value is DateTime ? value : DateTime.Parse(value.ToString()!))
+        : type == typeof(long) ? System.Convert.ToInt64(value)
+        : type == typeof(DateTime) ? (value is DateTime ? value : DateTime.Parse(value.ToString()!, System.Globalization.CultureInfo.InvariantCulture))
         : value;
 
-    /// <summary>
-    /// Statements sent as plain text. A SELECT of columns (or *) from a held table returns its
-    /// rows. The legacy 4G feed's statements (the cloud issue's SqlServerChipFeed and
-    /// RemoteAuthenticator) are to be added here, next to the SELECT, as they become known.
-    /// </summary>
-    public Result Execute(string sql)
+    /// <summary>Fills tables from JSON: an object of table names, each an array of rows keyed by column.</summary>
+    public void Load(string json)
     {
+        foreach (var table in JsonDocument.Parse(json).RootElement.EnumerateObject())
+        {
+            var held = Tables[table.Name];
+            foreach (var row in table.Value.EnumerateArray())
+                held.Rows.Add(held.Columns.Select(c => row.TryGetProperty(c.Name, out var v) && v.ValueKind != JsonValueKind.Null ? Convert(v.ToString(), c.Type) : null).ToArray());
+        }
+    }
+
+    /// <summary>
+    /// Statements sent as text, with their parameters: a SELECT of columns (or *) from a held table,
+    /// and the legacy 4G feed's statements (SqlServerChipFeed, RemoteAuthenticator), each worked out
+    /// from the rows held.
+    /// </summary>
+    public Result Execute(string sql, IReadOnlyDictionary<string, object?> p)
+    {
+        var text = Regex.Replace(sql, @"\s+", " ").Trim();
+        object? P(string name) => p.TryGetValue(name, out var v) ? v : null;
+        bool Is(object?[] row, Table t, string column, object? value) => Equals(row[t.Index(column)]?.ToString(), value?.ToString());
+        var clients = Tables["Clients"];
+        var devices = Tables["RemoteDevices"];
+        var reads = Tables["RemoteReads"];
+        lock (this)
+        {
+            if (text.StartsWith("SELECT ClientId, ClientName FROM Clients WHERE UserName = @user AND Password = @password", StringComparison.OrdinalIgnoreCase))
+                return clients.Select(["ClientId", "ClientName"], r => Is(r, clients, "UserName", P("@user")) && Is(r, clients, "Password", P("@password")));
+            if (text.StartsWith("SELECT DeviceMac, DeviceName, LastSeenUtc, BatteryLevel, IpAddress FROM RemoteDevices WHERE ClientId = @client", StringComparison.OrdinalIgnoreCase))
+                return devices.Select(["DeviceMac", "DeviceName", "LastSeenUtc", "BatteryLevel", "IpAddress"], r => Is(r, devices, "ClientId", P("@client")));
+            if (text.StartsWith("SELECT MAX(ReadId) FROM RemoteReads WHERE ClientId = @client", StringComparison.OrdinalIgnoreCase))
+            {
+                var ids = reads.Rows.Where(r => Is(r, reads, "ClientId", P("@client"))).Select(r => (long)r[0]!).ToList();
+                return new Result([("", typeof(long))], [[ids.Count == 0 ? null : ids.Max()]], null);
+            }
+
+            if (text.StartsWith("SELECT TOP (@max) r.ReadId, r.DeviceMac, r.ChipCode, r.ReadClock, r.SourceFile, d.DeviceName, r.ReaderNo, r.AntennaNo FROM RemoteReads r LEFT JOIN RemoteDevices d", StringComparison.OrdinalIgnoreCase))
+            {
+                var found = reads.Select(["ReadId", "DeviceMac", "ChipCode", "ReadClock", "SourceFile", "ReaderNo", "AntennaNo"],
+                    r => Is(r, reads, "ClientId", P("@client")) && (long)r[0]! > System.Convert.ToInt64(P("@after")));
+                var rows = found.Rows!.OrderBy(r => (long)r[0]!).Take(System.Convert.ToInt32(P("@max")))
+                    .Select(r => (object?[])[.. r[..5], devices.Rows.FirstOrDefault(d => Is(d, devices, "ClientId", P("@client")) && Is(d, devices, "DeviceMac", r[1]))?[2], .. r[5..]])
+                    .ToList();
+                var columns = found.Columns!.ToList();
+                columns.Insert(5, ("DeviceName", typeof(string)));
+                return new Result([.. columns], rows, null);
+            }
+
+            if (text.StartsWith("UPDATE RemoteDevices SET DeviceName = @name WHERE ClientId = @client AND DeviceMac = @mac", StringComparison.OrdinalIgnoreCase))
+            {
+                var changed = devices.Rows.Where(r => Is(r, devices, "ClientId", P("@client")) && Is(r, devices, "DeviceMac", P("@mac"))).ToList();
+                foreach (var row in changed)
+                {
+                    row[devices.Index("DeviceName")] = P("@name");
+                    Console.WriteLine($"renamed box {P("@mac")} of client {P("@client")} to '{P("@name")}'");
+                }
+
+                return new Result(null, null, null, changed.Count);
+            }
+        }
+
         var select = Regex.Match(sql.Trim(), @"^select\s+(?<cols>.+?)\s+from\s+(\[?dbo\]?\.)?\[?(?<table>\w+)\]?\s*;?$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         if (select.Success && Tables.TryGetValue(select.Groups["table"].Value, out var table))
@@ -125,11 +194,20 @@ sealed class Database
 sealed record Table(string Name, (string Name, Type Type)[] Columns)
 {
     public readonly List<object?[]> Rows = [];
+
+    public int Index(string column) => Array.FindIndex(Columns, c => c.Name.Equals(column, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The named columns of the rows that match.</summary>
+    public Result Select(string[] columns, Func<object?[], bool> match)
+    {
+        var index = columns.Select(Index).ToArray();
+        return new Result(index.Select(i => Columns[i]).ToArray(), Rows.Where(match).Select(r => index.Select(i => r[i]).ToArray()).ToList(), null);
+    }
 }
 
 sealed record SqlError(int Number, string Message, byte Class = 16);
 
-sealed record Result((string Name, Type Type)[]? Columns, List<object?[]>? Rows, SqlError? Error);
+sealed record Result((string Name, Type Type)[]? Columns, List<object?[]>? Rows, SqlError? Error, int Affected = 0);
 
 /// <summary>One client connection: TDS messages in, token streams out.</summary>
 sealed class Session(TcpClient client, Database db, string user, string password)
@@ -267,6 +345,16 @@ sealed class Session(TcpClient client, Database db, string user, string password
         }
 
         var tokens = new Tokens();
+        if (procedure is "#10" || procedure.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase))
+        {
+            // sp_executesql: the statement, its parameter declarations, then the parameters.
+            var result = db.Execute((string)parameters[0].Item2!, parameters.Skip(2).ToDictionary(p => p.Item1, p => p.Item2, StringComparer.OrdinalIgnoreCase));
+            tokens.Result(result, 0xFF);
+            tokens.Token(0x79, [0, 0, 0, 0], withLength: false);
+            tokens.Raw(Done(0xFE, (ushort)(result.Error is null ? 0 : 2), 0xE0, 0));
+            return tokens.ToArray();
+        }
+
         var error = db.Call(procedure, parameters);
         if (error is not null)
         {
@@ -288,21 +376,12 @@ sealed class Session(TcpClient client, Database db, string user, string password
     {
         var headers = (int)BinaryPrimitives.ReadUInt32LittleEndian(message);
         var sql = Encoding.Unicode.GetString(message, headers, message.Length - headers);
-        var result = db.Execute(sql);
         var tokens = new Tokens();
-        if (result.Error is not null)
-        {
-            tokens.Error(result.Error);
-            tokens.Raw(Done(0xFD, 0x0002, 0, 0));
-            return tokens.ToArray();
-        }
-
-        tokens.Rows(result.Columns!, result.Rows!);
-        tokens.Raw(Done(0xFD, 0x0010, 0xC1, result.Rows!.Count));
+        tokens.Result(db.Execute(sql, new Dictionary<string, object?>()), 0xFD);
         return tokens.ToArray();
     }
 
-    private static byte[] Done(byte token, ushort status, ushort command, long rows)
+    public static byte[] Done(byte token, ushort status, ushort command, long rows)
     {
         var done = new byte[13];
         done[0] = token;
@@ -403,6 +482,20 @@ sealed class Tokens
         body.AddRange([0, 0]);
         body.AddRange(BitConverter.GetBytes(1));
         Token(0xAA, [.. body]);
+    }
+
+    /// <summary>A statement's outcome: its error, its rows, or the count of rows it changed; then DONE (or DONEINPROC).</summary>
+    public void Result(Result result, byte done)
+    {
+        if (result.Error is not null)
+        {
+            Error(result.Error);
+            Raw(Session.Done(done, 0x0002, 0, 0));
+            return;
+        }
+
+        if (result.Columns is not null) Rows(result.Columns, result.Rows!);
+        Raw(Session.Done(done, (ushort)(0x0010 | (done == 0xFF ? 1 : 0)), (ushort)(result.Columns is null ? 0xC5 : 0xC1), result.Rows?.Count ?? result.Affected));
     }
 
     /// <summary>COLMETADATA and one ROW token a row: bigint/int as INTN, datetime as DATETIMN, text as NVARCHAR.</summary>
