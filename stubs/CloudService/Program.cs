@@ -5,12 +5,26 @@
 // reads serve back what it holds. Each call that changes something is written to the console.
 // Every account signs in with the relay tier; only a call to POST stub/tier sets another.
 //
-//   dotnet run -- data.json --urls http://127.0.0.1:5180
+//   dotnet run --project stubs/CloudService -- [--port 5180] [--data cloud-data.json]
+//
+// --port 0 picks a free port; the first line printed is "listening on http://127.0.0.1:<port>".
+// Without --data it loads the cloud-data.json built beside it.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-var data = JsonNode.Parse(File.ReadAllText(args[0]))!.AsObject();
+var port = "5180";
+var file = Path.Combine(AppContext.BaseDirectory, "cloud-data.json");
+for (var i = 0; i < args.Length; i++)
+{
+    switch (args[i])
+    {
+        case "--port": port = args[++i]; break;
+        case "--data": file = args[++i]; break;
+    }
+}
+
+var data = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
 var gate = new object();
 var sessions = new Dictionary<string, string>();
 var tiers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -40,8 +54,9 @@ async Task<JsonNode?> Body(HttpContext http)
 }
 IResult Refuse(int status, string why) => Results.Json(new { error = why }, statusCode: status);
 
-var builder = WebApplication.CreateBuilder(args[1..]);
-builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+var builder = WebApplication.CreateBuilder();
+builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
+builder.WebHost.UseUrls("http://127.0.0.1:" + port);
 var app = builder.Build();
 
 // Everything under api/ but the sign-in, the help desk, the releases and the boxes' own uploads
@@ -333,7 +348,9 @@ app.MapGet("/api/{product}/latest", (string product) =>
         return data["releases"]?[product] is { } release ? Results.Json(release) : Results.NoContent();
 });
 
-app.Run();
+app.Start();
+Console.WriteLine("listening on " + app.Urls.First());
+app.WaitForShutdown();
 
 static long MaxId(JsonNode? node) => node switch
 {
