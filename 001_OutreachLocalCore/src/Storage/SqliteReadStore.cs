@@ -520,6 +520,16 @@ public sealed class SqliteReadStore : IDisposable
         return saved with { Gun = waveStart };
     }
 
+    /// <summary>Saves a race's setup for scoring, replacing what was saved for it before.</summary>
+    public void SaveRaceSetup(LocalRaceSetup setup)
+        => Execute("""
+            INSERT OR REPLACE INTO race_setup (race_id, gun_ticks, finish_point, split_point, format, lap_point, lap_count, duration_ticks, lap_gap_ticks)
+            VALUES (@race, @gun, @finish, @split, @format, @lap, @laps, @duration, @gap)
+            """,
+            ("@race", setup.RaceId), ("@gun", setup.Gun?.Ticks), ("@finish", setup.FinishPoint), ("@split", setup.SplitPoint),
+            ("@format", (int)setup.Format), ("@lap", setup.LapPoint), ("@laps", setup.LapCount), ("@duration", setup.Duration?.Ticks),
+            ("@gap", setup.LapGap?.Ticks));
+
     /// <summary>Everyone entered in a race, with every chip registered to them packed for matching.</summary>
     public IReadOnlyList<ScoringEntrant> ScoringFieldFor(long raceId)
     {

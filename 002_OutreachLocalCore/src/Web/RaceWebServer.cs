@@ -37,6 +37,9 @@ public sealed class RaceWebServer : IAsyncDisposable
     /// <summary>The TCP port the browser surface uses.</summary>
     public int Port => _port;
 
+    /// <summary>The address the browser surface listens on; every network interface unless set (runs and tests set loopback).</summary>
+    public string ListenAddress { get; init; } = "0.0.0.0";
+
     /// <summary>Starts the browser surface on every network interface.</summary>
     public async Task StartAsync(CancellationToken cancellationToken = default)
     {
@@ -44,7 +47,7 @@ public sealed class RaceWebServer : IAsyncDisposable
         var builder = new WebHostBuilder().UseKestrel();
         // Host logging is turned off.
         builder.ConfigureLogging(logging => logging.ClearProviders());
-        builder.UseUrls("http://0.0.0.0:" + _port.ToString(CultureInfo.InvariantCulture));
+        builder.UseUrls("http://" + ListenAddress + ":" + _port.ToString(CultureInfo.InvariantCulture));
         builder.ConfigureServices(services => services.AddRouting().AddSingleton(_store));
         builder.Configure(web => web.UseRouter(app => {
         app.MapGet("/", () => Results.Content(Page(), "text/html; charset=utf-8"));
