@@ -70,7 +70,7 @@ public sealed class SqlChipPusher : IChipPushTarget
                 }
             }
         }
-        catch (Exception ex) when (ex is SqlException or InvalidOperationException or IOException)
+        catch (Exception ex) when (ex is SqlException or InvalidOperationException)
         {
             return new PushResult(pushed, true, ex.Message);
         }
