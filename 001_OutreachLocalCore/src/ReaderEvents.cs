@@ -29,3 +29,38 @@ public sealed record BatteryEvent : ReaderEvent { public required int Percent { 
 /// <summary>Reading-status events.</summary>
 public sealed record ReadingStatusEvent : ReaderEvent
 { public required Outreach.Protocol.Local.ReadingStatus Status { get; init; } }
+
+/// <summary>The reader mode a box reported.</summary>
+public sealed record ReaderModeEvent : ReaderEvent { public required ReaderMode Mode { get; init; } }
+
+/// <summary>A relay master's report on the slaves it hears.</summary>
+public sealed record RelayStatusEvent : ReaderEvent { public required RelayStatus Status { get; init; } }
+
+/// <summary>The reader's clock, as it answered a time request.</summary>
+public sealed record RtcTimeEvent : ReaderEvent { public required DateTime RtcTime { get; init; } }
+
+/// <summary>One setting from a box's settings reply.</summary>
+public sealed record BoxSettingEvent : ReaderEvent
+{
+    public required byte Code { get; init; }
+    public required string Value { get; init; }
+}
+
+/// <summary>The link to the reader came up or went down.</summary>
+public sealed record ConnectionEvent : ReaderEvent
+{
+    public required bool Connected { get; init; }
+
+    /// <summary>The transport's description.</summary>
+    public required string Transport { get; init; }
+
+    /// <summary>Why the link went down; null when it came up.</summary>
+    public string? Reason { get; init; }
+}
+
+/// <summary>Bytes off the reader that no decoder understood.</summary>
+public sealed record MalformedEvent : ReaderEvent
+{
+    public required byte[] Bytes { get; init; }
+    public required string Reason { get; init; }
+}
