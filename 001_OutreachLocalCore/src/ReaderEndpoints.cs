@@ -6,9 +6,10 @@ namespace Outreach.Local.Core;
 public static class ReaderEndpoints
 {
     /// <summary>
-    /// These are fixed ports, and every board is reached on the same numbers.
+    /// These are fixed ports, and every board is reached on the same numbers. The data port can be
+    /// set, so a run on one machine reaches stand-in boxes on a port of its own.
     /// </summary>
-    public const int DataPort = 23;
+    public static int DataPort { get; set; } = 23;
     public const int ResetPort = 8001;
     public const int DiscoveryPort = 2000;
 

@@ -58,7 +58,7 @@ public sealed class ReaderMonitor : IAsyncDisposable
         var captureFile = Path.Combine(capturesDirectory, $"{label}-{DateTime.Now:yyyyMMdd-HHmmss}.outrcap");
         var databasePath = Path.Combine(dataDirectory, "outreach-local.db");
 
-        var capture = new RawCaptureWriter(captureFile, compressed: true);
+        var capture = new RawCaptureWriter(captureFile, compress: true);
         var store = new SqliteReadStore(databasePath);
 
         var session = new ReaderSession(
@@ -93,7 +93,8 @@ public sealed class ReaderMonitor : IAsyncDisposable
         try
         {
             // The loop ends when the session completes its channel or the token is cancelled.
-            await foreach (var observed in _session.Events.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+            while (await _session.Events.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
+            while (_session.Events.TryRead(out var observed))
             {
                 Handle(observed);
             }
@@ -114,8 +115,8 @@ public sealed class ReaderMonitor : IAsyncDisposable
                 // A false insert means the store already held this read, so it is counted and
                 // flagged rather than dropped.
                 if (inserted) _stored++; else _alreadyHeld++;
-                _rows.Enqueue(new ReadRow(chip.ReceivedUtc, chip.DeviceMac, chip.Read.LogId, chip.Read.ChipCode,
-                    chip.Read.ReadTime, chip.Read.Rssi, chip.Read.Loop, chip.Read.IsRewind, Duplicate: !inserted));
+                _rows.Enqueue(new ReadRow(1, chip.ReceivedUtc, chip.DeviceMac, null, chip.Read.LogId, chip.Read.ChipCode,
+                    chip.Read.ReadTime, chip.Read.Rssi, chip.Read.Loop, chip.Read.IsRewind, AlreadyHeld: !inserted));
                 Update(s => s with { StoredReads = _stored, AlreadyHeldReads = _alreadyHeld });
                 break;
 

@@ -1,6 +1,3 @@
-using Outreach.Local.Core.Download;
-using Outreach.Local.Core.Health;
-
 namespace Outreach.Local.Core.Fleet;
 
 /// <summary>

@@ -166,7 +166,7 @@ public sealed class ReaderConnection : IAsyncDisposable
                 ? () => SerialTransports.Open(slot.Address)
                 : isBluetooth
                     ? () => BleTransports.Open(slot.Address)
-                    : () => new TcpReaderTransport(slot.Address, 23)),
+                    : () => new TcpReaderTransport(slot.Address, ReaderEndpoints.DataPort)),
             new ReaderSessionOptions
             {
                 KnownDeviceMac = slot.DeviceKey,
@@ -362,7 +362,8 @@ public sealed class ReaderConnection : IAsyncDisposable
     {
         try
         {
-            await foreach (var observed in _session.Events.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+            while (await _session.Events.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
+            while (_session.Events.TryRead(out var observed))
             {
                 Handle(observed);
             }

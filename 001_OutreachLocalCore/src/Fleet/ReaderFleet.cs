@@ -620,7 +620,7 @@ public sealed class ReaderFleet : IAsyncDisposable
         var family = FamilyOf(slotNumber, deviceMac);
         var route = BoxSettings.RouteFor(firmware, code, family);
         // Refused before anything is sent; the result carries the reason.
-        if (route == BoxSettingRoute.None)
+        if (route == BoxSettingRoute.ReadOnly)
             return new CommandResult(slotNumber, deviceMac, false,
                 BoxSettings.ReasonReadOnly(firmware, code, family));
 
@@ -659,10 +659,10 @@ public sealed class ReaderFleet : IAsyncDisposable
             31 => upload.SetChannel(bit).Build(),
             29 => upload.SetGatingMode(bit).Build(),
             30 => upload.SetGatingInterval(word).Build(),
-            24 => upload.SetReaderPower(ReaderNumber.One, word).Build(),
-            25 => upload.SetReaderPower(ReaderNumber.Two, word).Build(),
-            38 => upload.SetAntenna4IsBackup(ReaderNumber.One, bit != 0).Build(),
-            39 => upload.SetAntenna4IsBackup(ReaderNumber.Two, bit != 0).Build(),
+            24 => upload.SetReaderPower(ReaderNumber.Reader1, word).Build(),
+            25 => upload.SetReaderPower(ReaderNumber.Reader2, word).Build(),
+            38 => upload.SetAntenna4IsBackup(ReaderNumber.Reader1, bit != 0).Build(),
+            39 => upload.SetAntenna4IsBackup(ReaderNumber.Reader2, bit != 0).Build(),
             _ => throw new ArgumentOutOfRangeException(nameof(code), code, "No settings block carries this setting."),
         };
     }
@@ -870,7 +870,7 @@ public sealed class ReaderFleet : IAsyncDisposable
         {
             await Task.Delay(StateSettleTime).ConfigureAwait(false);
             await TrySendAsync(slotNumber, ReaderCommands.RequestReadingStatus, deviceMac).ConfigureAwait(false);
-            await Task.Delay(StateSettleTime * 2).ConfigureAwait(false);
+            await Task.Delay(StateSettleTime + StateSettleTime).ConfigureAwait(false);
             await TrySendAsync(slotNumber, ReaderCommands.RequestReadingStatus, deviceMac).ConfigureAwait(false);
         });
         return result;
@@ -890,7 +890,7 @@ public sealed class ReaderFleet : IAsyncDisposable
             _chipFormatDone.TryRemove(slotNumber, out _);
             return false;
         }
-        GetConnection(slotNumber)?.SetChipCodeBase(hex ? ChipCodeBase.Hexadecimal : ChipCodeBase.Decimal);
+        GetConnection(slotNumber)?.SetChipCodeBase(hex ? ChipCodeBase.Hex : ChipCodeBase.Decimal);
         // The slot number is in range here, because a slot outside it is never connected.
         if (Transports.Of(Slots[slotNumber - 1].Address) != TransportKind.Network)
         {
