@@ -1,0 +1,95 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using Outreach.Local.Core;
+using Outreach.Local.Core.Fleet;
+using Outreach.Local.Core.Storage;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Outreach.Tests.Readers;
+
+/// <summary>
+/// The README's run: the fleet on a store with two stand-in boxes (stubs/ReaderBox, built here) on
+/// 127.0.0.2 and 127.0.0.3. Each box prints the commands it takes.
+/// </summary>
+[Collection("readers")]
+public class StandInRunTests(ITestOutputHelper output)
+{
+    [Fact]
+    public async Task TwoStandInBoxesFeedTheFleetAndTakeItsCommands()
+    {
+        var run = Path.Combine(Path.GetTempPath(), "readers-run-" + Guid.NewGuid().ToString("N"));
+        var port = ReaderBoxRig.Port;
+        ReaderEndpoints.DataPort = port;
+        using (var build = Dotnet($"build \"{Path.Combine(RepositoryRoot(), "stubs", "ReaderBox")}\" -o \"{Path.Combine(run, "box")}\""))
+        {
+            var log = build.StandardOutput.ReadToEnd();
+            build.WaitForExit();
+            Assert.True(build.ExitCode == 0, log);
+        }
+        var said = new ConcurrentQueue<string>();
+        using var first = Box("127.0.0.2", "1001,1002");
+        using var second = Box("127.0.0.3", "2001,2002,2003");
+        try
+        {
+            await ReaderBoxRig.Until(() => said.Count(l => l.Contains("listening")) == 2, seconds: 10);
+            using var store = new SqliteReadStore(Path.Combine(run, "reads.db"));
+            await using (var fleet = new ReaderFleet(store, Path.Combine(run, "captures"), 2, restoreSlots: false))
+            {
+                fleet.ConfigureSlot(new ReaderSlot { Number = 1, Address = "127.0.0.2", TimingPoint = "Start" });
+                fleet.ConfigureSlot(new ReaderSlot { Number = 2, Address = "127.0.0.3", TimingPoint = "Finish" });
+                fleet.ConnectAll();
+
+                await ReaderBoxRig.Until(() => store.SummariseStoredReads() is { Reads: 5, Boxes: 2 }, seconds: 10);
+                Assert.True((await fleet.StartReadingAsync(1)).Sent);
+                Assert.True((await fleet.StopReadingAsync(2)).Sent);
+                Assert.True((await fleet.SetBeeperAsync(1, false)).Sent);
+                Assert.All(await fleet.SetClockOnAllAsync(), result => Assert.True(result.Sent));
+                Assert.True((await fleet.FetchEverythingAsync(2)).Sent);
+
+                string[] reached =
+                [
+                    $"127.0.0.2:{port} start reading", $"127.0.0.3:{port} stop reading", $"127.0.0.2:{port} beeper off",
+                    $"127.0.0.2:{port} clock set to", $"127.0.0.3:{port} clock set to", $"127.0.0.3:{port} rewind by record",
+                ];
+                await ReaderBoxRig.Until(() => reached.All(r => said.Any(l => l.StartsWith(r, StringComparison.Ordinal))));
+            }
+
+            var captures = Directory.GetFiles(Path.Combine(run, "captures"), "*.outrcap.gz");
+            Assert.Equal(2, captures.Length);
+            Assert.All(captures, capture => Assert.True(new FileInfo(capture).Length > 0));
+            output.WriteLine($"store {store.SummariseStoredReads()}");
+            foreach (var capture in captures) output.WriteLine($"capture {capture}");
+        }
+        finally
+        {
+            first.Kill();
+            second.Kill();
+            foreach (var line in said) output.WriteLine(line);
+        }
+
+        Process Box(string address, string reads)
+        {
+            var box = Dotnet($"\"{Path.Combine(run, "box", "ReaderBox.dll")}\" --address {address} --port {port} --reads {reads}");
+            box.OutputDataReceived += (_, e) => { if (e.Data is { } line) said.Enqueue(line); };
+            box.BeginOutputReadLine();
+            return box;
+        }
+    }
+
+    private static Process Dotnet(string arguments)
+    {
+        var start = new ProcessStartInfo("dotnet", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+        // The test host's own MSBuild settings are not for a build of the stand-in.
+        foreach (var name in start.EnvironmentVariables.Keys.Cast<string>().Where(n => n.StartsWith("MSBuild", StringComparison.OrdinalIgnoreCase)).ToList())
+            start.EnvironmentVariables.Remove(name);
+        return Process.Start(start)!;
+    }
+
+    private static string RepositoryRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory.FullName, "Outreach.slnx"))) directory = directory.Parent!;
+        return directory.FullName;
+    }
+}
