@@ -324,6 +324,7 @@ public sealed class ReaderBox
         lock (_gate) frame[18] = byte.Parse(_settings[33], CultureInfo.InvariantCulture) == 0 ? (byte)0 : (byte)1;
         BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(39), (uint)(Clock - Epoch).TotalSeconds);
         BinaryPrimitives.WriteInt16LittleEndian(frame.AsSpan(43), (short)_battery);
+        frame[45] = 1; // battery type: a percentage, not volts
         frame[46] = _reading ? (byte)1 : (byte)0;
         _options.Address.GetAddressBytes().CopyTo(frame, 48);
         Convert.FromHexString(Key).CopyTo(frame, 52);
