@@ -32,17 +32,17 @@ var puller = new FieldPuller(settings, store);
 foreach (var e in puller.EventsAsync().Result) Console.WriteLine("event: " + e);
 Console.WriteLine("pull: " + puller.PullAsync(2).Result);
 
-// A desk entry and a gun, as the window writes them into the store.
+// A desk entry written into the store as the desk would, a gun typed, and this box on a point.
 using (var connection = new SqliteConnection("Data Source=" + path))
 {
     connection.Open();
     var command = new SqliteCommand(
         "INSERT INTO desk_entrants (race_id, race_number, name, chip_code, code_kind, gender, category, birth_ticks) " +
-        "VALUES (21, 88, 'Cara Lind', 'C0FFEE', 1, 'F', 'F40', @born); INSERT INTO race_setup (race_id, gun_ticks) VALUES (21, @gun)", connection);
+        "VALUES (21, 88, 'Cara Lind', 'C0FFEE', 1, 'F', 'F40', @born)", connection);
     command.Parameters.AddWithValue("@born", new DateTime(1980, 5, 1).Ticks);
-    command.Parameters.AddWithValue("@gun", new DateTime(2026, 2, 1, 10, 2, 30).Ticks);
     command.ExecuteNonQuery();
 }
+store.SaveRaceSetup(new Outreach.Local.Core.Scoring.LocalRaceSetup(21, new DateTime(2026, 2, 1, 10, 2, 30), "Summit", null));
 store.BindDevice("0D0E0F", "Gate", DateTimeOffset.UtcNow);
 
 var desk = new DeskPusher(settings, store).PushAsync(21).Result;

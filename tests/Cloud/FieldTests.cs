@@ -3,6 +3,7 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Outreach.Local.Core.Field;
 using Outreach.Local.Core.Push;
+using Outreach.Local.Core.Scoring;
 using Outreach.Local.Core.Storage;
 using Xunit;
 
@@ -85,11 +86,10 @@ public class FieldTests(CloudStandIn cloud)
     [Fact]
     public async Task SendsTheGunAsTheWaveStart()
     {
-        var path = CloudStandIn.NewStorePath();
-        using var store = new SqliteReadStore(path);
+        using var store = new SqliteReadStore(CloudStandIn.NewStorePath());
         await new FieldPuller(Settings, store).PullAsync(2);
         var gun = new DateTime(2026, 2, 1, 10, 2, 30, 250);
-        Execute(path, "INSERT INTO race_setup (race_id, gun_ticks) VALUES (21, @gun)", ("@gun", gun.Ticks));
+        store.SaveRaceSetup(new LocalRaceSetup(21, gun, "Summit", null));
 
         var result = await new GunPusher(Settings, store).PushAsync(21);
 
