@@ -35,7 +35,7 @@ public sealed class LegacyFeedTests : IDisposable
     public async Task ListsTheClientsBoxesAndNamesOne()
     {
         var feed = new SqlServerChipFeed(_connection, 7);
-        Assert.Equal(["Finish arch", "0D0E0F"], (await feed.ListDevicesAsync(default)).Select(b => b.DeviceName));
+        Assert.Equal(["Finish arch", null], (await feed.ListDevicesAsync(default)).Select(b => b.DeviceName));
 
         await feed.SetDeviceNameAsync("0D0E0F", "Start", default);
 

@@ -41,7 +41,7 @@ public sealed class SqlServerChipFeed : IRemoteChipFeed
     public Task<IReadOnlyList<RemoteDeviceInfo>> ListDevicesAsync(CancellationToken cancellationToken)
         => QueryAsync(
             "SELECT DeviceMac, DeviceName, LastSeenUtc, BatteryLevel, IpAddress FROM RemoteDevices WHERE ClientId = @client",
-            r => new RemoteDeviceInfo(r.GetString(0), r.IsDBNull(1) ? r.GetString(0) : r.GetString(1),
+            r => new RemoteDeviceInfo(r.GetString(0), r.IsDBNull(1) ? null : r.GetString(1),
                 r.IsDBNull(2) ? null : DateTime.UtcNow - r.GetDateTime(2),
                 r.IsDBNull(3) ? null : r.GetInt32(3), r.IsDBNull(4) ? null : r.GetString(4)),
             cancellationToken);
