@@ -62,7 +62,7 @@ public sealed class ReaderMonitor : IAsyncDisposable
         var store = new SqliteReadStore(databasePath);
 
         var session = new ReaderSession(
-            () => new TcpReaderTransport(host, 23),
+            () => new TcpReaderTransport(host, ReaderEndpoints.DataPort),
             new ReaderSessionOptions { KnownDeviceMac = knownDeviceMac },
             capture);
 

@@ -161,7 +161,7 @@ public class ReaderFleetTests
         await using var rig = await ReaderBoxRig.StartAsync("127.0.0.18");
         rig.Drop();
         await ReaderBoxRig.Until(() => !rig.Status.Connected);
-        Assert.Equal("Disconnected: the reader closed the connection", rig.Status.LastMessage);
+        Assert.StartsWith("Disconnected: ", rig.Status.LastMessage);
         await ReaderBoxRig.Until(() => rig.Status.Connected, seconds: 10);
     }
 

@@ -9,9 +9,10 @@ namespace Outreach.Local.Core.Fleet;
 /// </summary>
 /// <remarks>
 /// A command is the box's one-byte <see cref="LocalCommand"/>, then its arguments. Arguments of
-/// varying length end in CR LF, as the box's own setting lines do, so a command sent bare is as
-/// plain to the box as one the connection sends under a box's tag. The beeper and forward-to-server
-/// switches go in a settings block, which is how every firmware takes them.
+/// varying length end in CR LF, as the box's own setting lines do (a rewind's two bounds each end in
+/// CR), so a command sent bare is as plain to the box as one the connection sends under a box's tag.
+/// The beeper and forward-to-server switches go in a settings block, which is how every firmware
+/// takes them.
 /// </remarks>
 public static class ReaderCommands
 {
