@@ -3,11 +3,12 @@ using System.Diagnostics;
 namespace Outreach.Tests.Push;
 
 /// <summary>
-/// Starts a stand-in from stubs/ on a free loopback port (building it first if it was not built)
-/// and stops it on Dispose.
+/// Starts a stand-in from stubs/ on a free loopback port (building it first, once a test run, so
+/// that a stale build is never started) and stops it on Dispose.
 /// </summary>
 internal sealed class StandIn : IDisposable
 {
+    private static readonly HashSet<string> Built = [];
     private readonly Process _process;
     private bool _stopped;
 
@@ -21,17 +22,20 @@ internal sealed class StandIn : IDisposable
 
         var project = Path.Combine(root, "stubs", name);
         var dll = Path.Combine(project, "bin", "Debug", "net10.0", name + ".dll");
-        if (!File.Exists(dll))
+        lock (Built)
         {
-            var start = new ProcessStartInfo("dotnet", $"build \"{project}\" -v q") { UseShellExecute = false };
-            // The test host's own MSBuild settings would steer the stand-in's build wrongly.
-            foreach (var key in start.EnvironmentVariables.Keys.Cast<string>().Where(k => k.StartsWith("MSBuild", StringComparison.OrdinalIgnoreCase)).ToList())
+            if (Built.Add(name))
             {
-                start.EnvironmentVariables.Remove(key);
-            }
+                var start = new ProcessStartInfo("dotnet", $"build \"{project}\" -v q") { UseShellExecute = false };
+                // The test host's own MSBuild settings would steer the stand-in's build wrongly.
+                foreach (var key in start.EnvironmentVariables.Keys.Cast<string>().Where(k => k.StartsWith("MSBuild", StringComparison.OrdinalIgnoreCase)).ToList())
+                {
+                    start.EnvironmentVariables.Remove(key);
+                }
 
-            using var build = Process.Start(start)!;
-            build.WaitForExit();
+                using var build = Process.Start(start)!;
+                build.WaitForExit();
+            }
         }
 
         var listening = new TaskCompletionSource<string>();
