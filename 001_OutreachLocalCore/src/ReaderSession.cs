@@ -115,11 +115,15 @@ public sealed class ReaderSession : IAsyncDisposable
             // The wait is raced rather than passed as a token: a socket read on .NET Framework does
             // not stop for a token once it has started. Disposing the transport ends it.
             var read = transport.ReadAsync(block, cancellationToken).AsTask();
-            var silence = Task.Delay(_options.HeartbeatTimeout, cancellationToken);
-            if (await Task.WhenAny(read, silence).ConfigureAwait(false) != read)
+            using (var heard = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
-                cancellationToken.ThrowIfCancellationRequested();
-                return $"nothing heard for {_options.HeartbeatTimeout.TotalSeconds:0} s";
+                if (await Task.WhenAny(read, Task.Delay(_options.HeartbeatTimeout, heard.Token)).ConfigureAwait(false) != read)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    return $"nothing heard for {_options.HeartbeatTimeout.TotalSeconds:0} s";
+                }
+                // Stops the silence timer, so a busy link does not leave one behind per block.
+                heard.Cancel();
             }
             var count = await read.ConfigureAwait(false);
             if (count == 0) return "the reader closed the connection";

@@ -129,5 +129,6 @@ internal sealed class ReaderBoxRig : IAsyncDisposable
         Store.Dispose();
         Drop();
         _listener.Stop();
+        System.IO.Directory.Delete(Directory, recursive: true);
     }
 }

@@ -41,6 +41,8 @@ public class StandInRunTests(ITestOutputHelper output)
                 fleet.ConnectAll();
 
                 await ReaderBoxRig.Until(() => store.SummariseStoredReads() is { Reads: 5, Boxes: 2 }, seconds: 10);
+                // The address comes from the box's status frame.
+                await ReaderBoxRig.Until(() => fleet.GetStatus(1) is { IpAddress: "127.0.0.2", DeviceMac: "000002", BatteryPercent: 87 });
                 Assert.True((await fleet.StartReadingAsync(1)).Sent);
                 Assert.True((await fleet.StopReadingAsync(2)).Sent);
                 Assert.True((await fleet.SetBeeperAsync(1, false)).Sent);
@@ -66,6 +68,7 @@ public class StandInRunTests(ITestOutputHelper output)
             first.Kill();
             second.Kill();
             foreach (var line in said) output.WriteLine(line);
+            Directory.Delete(run, recursive: true);
         }
 
         Process Box(string address, string reads)
