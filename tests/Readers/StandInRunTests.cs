@@ -21,7 +21,11 @@ public class StandInRunTests(ITestOutputHelper output)
         var run = Path.Combine(Path.GetTempPath(), "readers-run-" + Guid.NewGuid().ToString("N"));
         var port = ReaderBoxRig.Port;
         ReaderEndpoints.DataPort = port;
-        using (var build = Dotnet($"build \"{Path.Combine(RepositoryRoot(), "stubs", "ReaderBox")}\" -o \"{Path.Combine(run, "box")}\""))
+        // Built from a copy, so a build of the stand-in elsewhere in the run cannot share its obj folder.
+        var source = Directory.CreateDirectory(Path.Combine(run, "source")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(RepositoryRoot(), "stubs", "ReaderBox"), "*.cs*"))
+            File.Copy(file, Path.Combine(source, Path.GetFileName(file)));
+        using (var build = Dotnet($"build \"{source}\" -o \"{Path.Combine(run, "box")}\""))
         {
             var log = build.StandardOutput.ReadToEnd();
             build.WaitForExit();
