@@ -78,11 +78,9 @@ internal sealed class ReaderBoxRig : IAsyncDisposable
     public bool Connected => _client?.Connected == true;
 
     /// <summary>A line as the box sends it: its mac, '|', the line, CR LF.</summary>
-    public void Send(string line)
-    {
-        var bytes = Encoding.GetEncoding("ISO-8859-1").GetBytes($"{Mac}|{line}\r\n");
-        _client!.GetStream().Write(bytes, 0, bytes.Length);
-    }
+    public void Send(string line) => Send(Encoding.GetEncoding("ISO-8859-1").GetBytes($"{Mac}|{line}\r\n"));
+
+    public void Send(byte[] bytes) => _client!.GetStream().Write(bytes, 0, bytes.Length);
 
     /// <summary>A chip read line: record number, chip, reader seconds, and the fields after them.</summary>
     public void SendRead(uint record, string chip, uint seconds, bool rewind = false) =>

@@ -172,6 +172,11 @@ public class ReaderFleetTests
         rig.Send("1,1001,not a number,0,1,-60,0,0,80,0,0,1");
         await ReaderBoxRig.Until(() => rig.Status.MalformedBlocks == 1);
         Assert.EndsWith("bytes not understood: line not understood", rig.Status.LastMessage);
+
+        // A status frame whose length byte is neither status layout.
+        rig.Send([0x03, 0x05, 0x03, 0x0D, 0x0A]);
+        await ReaderBoxRig.Until(() => rig.Status.MalformedBlocks == 2);
+        Assert.Equal("5 bytes not understood: status frame: UnsupportedRecordLength", rig.Status.LastMessage);
     }
 
     [Fact]
