@@ -6,10 +6,12 @@
 //       [--reads 1001,1002,...] [--every 2 --chips 2001,2002] [--heartbeat 5]
 //
 // Every command it takes is printed on its own line, e.g. "127.0.0.2:23 start reading".
+// It also answers discovery and status questions on UDP port 2000 of its address (Discovery.cs):
+//       [--model Ultra] [--mode A|U] [--broadcast 127.255.255.255]
 
 var options = BoxOptions.Parse(args);
 using var stop = new CancellationTokenSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
 
 var box = new ReaderBox(options);
-await box.RunAsync(stop.Token);
+await Task.WhenAll(box.RunAsync(stop.Token), new BoxDiscovery(options, box).RunAsync(stop.Token));

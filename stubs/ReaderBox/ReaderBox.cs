@@ -8,7 +8,7 @@ using System.Text;
 /// <summary>What the box is started with.</summary>
 public sealed record BoxOptions(
     IPAddress Address, int Port, string Mac, IReadOnlyList<string> Reads, TimeSpan? Every,
-    IReadOnlyList<string> Chips, TimeSpan Heartbeat)
+    IReadOnlyList<string> Chips, TimeSpan Heartbeat, string Model, char Mode, IPAddress Broadcast)
 {
     public static BoxOptions Parse(string[] args)
     {
@@ -31,7 +31,8 @@ public sealed record BoxOptions(
             List(Value("--reads", "")),
             every.Length > 0 ? TimeSpan.FromSeconds(double.Parse(every, CultureInfo.InvariantCulture)) : null,
             List(Value("--chips", "2001")),
-            TimeSpan.FromSeconds(double.Parse(Value("--heartbeat", "5"), CultureInfo.InvariantCulture)));
+            TimeSpan.FromSeconds(double.Parse(Value("--heartbeat", "5"), CultureInfo.InvariantCulture)),
+            Value("--model", "Ultra"), Value("--mode", "A")[0], IPAddress.Parse(Value("--broadcast", "127.255.255.255")));
     }
 }
 
@@ -52,6 +53,8 @@ public sealed class ReaderBox
     private bool _reading = true;
     private bool _hex;
     private int _battery = 87;
+
+    public int Battery => _battery;
 
     public ReaderBox(BoxOptions options)
     {
