@@ -28,14 +28,18 @@ sealed class Socat : IDisposable
         _process.StandardInput.Flush();
     }
 
-    /// <summary>What came in on the port, read until <paramref name="count"/> characters.</summary>
+    /// <summary>What came in on the port, read until <paramref name="count"/> characters or 5 s of silence.</summary>
     public string Read(int count)
     {
         var buffer = new char[count];
         var read = 0;
         while (read < count)
-            read += _process.StandardOutput.Read(buffer, read, count - read);
-        return new string(buffer);
+        {
+            var next = _process.StandardOutput.ReadAsync(buffer, read, count - read);
+            if (!next.Wait(TimeSpan.FromSeconds(5))) break;
+            read += next.Result;
+        }
+        return new string(buffer, 0, read);
     }
 
     public void Dispose()
