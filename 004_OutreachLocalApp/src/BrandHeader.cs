@@ -37,7 +37,7 @@ internal sealed class BrandHeader : Panel
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        Height = LogicalToDeviceUnits(36);
+        Height = this.LogicalToDeviceUnits(36);
     }
 
     private static Image? LoadLogo()
@@ -61,10 +61,10 @@ internal sealed class BrandHeader : Panel
         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
         graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 
-        int text4 = LogicalToDeviceUnits(4);
-        int text10 = LogicalToDeviceUnits(10);
-        int text6 = LogicalToDeviceUnits(6);
-        int margin = LogicalToDeviceUnits(2);
+        int text4 = this.LogicalToDeviceUnits(4);
+        int text10 = this.LogicalToDeviceUnits(10);
+        int text6 = this.LogicalToDeviceUnits(6);
+        int margin = this.LogicalToDeviceUnits(2);
         // The white panel spans the bar height less a 2px margin top and bottom. The logo is inset
         // 6px inside it.
         int logoHeight = Height - (margin * 2);

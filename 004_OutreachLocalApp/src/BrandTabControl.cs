@@ -29,7 +29,7 @@ internal sealed class BrandTabControl : TabControl
     {
         base.OnHandleCreated(e);
         // ItemSize is in device pixels, so it is scaled once the handle exists.
-        ItemSize = LogicalToDeviceUnits(new Size(118, 30));
+        ItemSize = this.LogicalToDeviceUnits(new Size(118, 30));
     }
 
     protected override void OnSelectedIndexChanged(EventArgs e)
@@ -67,7 +67,7 @@ internal sealed class BrandTabControl : TabControl
         }
 
         graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-        int underlineHeight = LogicalToDeviceUnits(UnderlineHeight);
+        int underlineHeight = this.LogicalToDeviceUnits(UnderlineHeight);
         for (int i = 0; i < TabCount; i++)
         {
             var rect = GetTabRect(i);

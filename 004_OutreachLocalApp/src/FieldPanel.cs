@@ -107,23 +107,23 @@ internal sealed class FieldPanel : GroupBox
     /// buttons, the import button and the result line, all sized for the current scale.</summary>
     void LayoutBody()
     {
-        int g = LogicalToDeviceUnits(8);        // inside the group, between its neighbours and within a row
-        int gap = LogicalToDeviceUnits(10);     // between the two rows of one group
-        int spur = LogicalToDeviceUnits(8);     // before a button that reaches
-        int row = LogicalToDeviceUnits(18);     // between the rows
-        int h = LogicalToDeviceUnits(26);       // every button the one height, default or not
+        int g = this.LogicalToDeviceUnits(8);        // inside the group, between its neighbours and within a row
+        int gap = this.LogicalToDeviceUnits(10);     // between the two rows of one group
+        int spur = this.LogicalToDeviceUnits(8);     // before a button that reaches
+        int row = this.LogicalToDeviceUnits(18);     // between the rows
+        int h = this.LogicalToDeviceUnits(26);       // every button the one height, default or not
 
         foreach (Button b in new[] { _list, _pull, _import }) b.Height = h;
 
-        _show.Location = new(LogicalToDeviceUnits(12), LogicalToDeviceUnits(24));   // clear of the title
-        _state.Location = new(_show.Right + LogicalToDeviceUnits(12), _show.Top + LogicalToDeviceUnits(2));
+        _show.Location = new(this.LogicalToDeviceUnits(12), this.LogicalToDeviceUnits(24));   // clear of the title
+        _state.Location = new(_show.Right + this.LogicalToDeviceUnits(12), _show.Top + this.LogicalToDeviceUnits(2));
 
-        _body.Location = new(g, _show.Bottom + LogicalToDeviceUnits(12));
+        _body.Location = new(g, _show.Bottom + this.LogicalToDeviceUnits(12));
         // Never narrower than 320 logical units, so the event row does not collapse in a narrow
         // window.
-        _body.Width = Math.Max(LogicalToDeviceUnits(320), ClientSize.Width - g * 2);
+        _body.Width = Math.Max(this.LogicalToDeviceUnits(320), ClientSize.Width - g * 2);
         int w = _body.ClientSize.Width - g * 2;
-        int labelCol = LogicalToDeviceUnits(72);
+        int labelCol = this.LogicalToDeviceUnits(72);
 
         // A zero height lets the note wrap at the body width and grow as tall as it needs.
         _note.MaximumSize = new Size(w, 0);
@@ -131,22 +131,22 @@ internal sealed class FieldPanel : GroupBox
 
         // By event: the label, the list of events and the two buttons beside it.
         int y = _note.Bottom + row;
-        _events.Width = LogicalToDeviceUnits(300);
+        _events.Width = this.LogicalToDeviceUnits(300);
         _events.Location = new(g + labelCol, y);
         // Centred on the list's height. Max keeps it from going above the row when the label is
         // taller.
         _pick.Location = new(g, y + Math.Max(0, (_events.Height - _pick.Height) / 2));
-        _list.Width = LogicalToDeviceUnits(110);
+        _list.Width = this.LogicalToDeviceUnits(110);
         _list.Location = new(_events.Right + spur, y + Math.Max(0, (_events.Height - _list.Height) / 2));
-        _pull.Width = LogicalToDeviceUnits(150);
+        _pull.Width = this.LogicalToDeviceUnits(150);
         _pull.Location = new(_list.Right + spur, _list.Top);
 
         // By file: the import button, then the result line below it.
         y = Math.Max(_events.Bottom, _pull.Bottom) + gap;
-        _import.Width = LogicalToDeviceUnits(180);
+        _import.Width = this.LogicalToDeviceUnits(180);
         _import.Location = new(g, y);
         _result.Location = new(g, _import.Bottom + row);
-        _result.Size = new(w, LogicalToDeviceUnits(40));
+        _result.Size = new(w, this.LogicalToDeviceUnits(40));
     }
 
     /// <summary>The event chosen in the list, or null when there is none.</summary>

@@ -17,7 +17,7 @@ static class Program
         try { whereui.LocationDiagnostics.EnsureRegistered(); } catch { }
         try
         {
-            var form = new DeviceMonitorForm();
+            var form = new MainForm();
             Application.Run(form);
         }
         catch (Exception ex)

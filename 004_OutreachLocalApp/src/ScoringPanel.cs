@@ -526,24 +526,24 @@ internal sealed class ScoringPanel : GroupBox
 
     private void LayoutBody()
     {
-        var gap = LogicalToDeviceUnits(8);
-        var inner = LogicalToDeviceUnits(10);
-        var pair = LogicalToDeviceUnits(8);
-        var group = LogicalToDeviceUnits(18);
-        var column = LogicalToDeviceUnits(72);
+        var gap = this.LogicalToDeviceUnits(8);
+        var inner = this.LogicalToDeviceUnits(10);
+        var pair = this.LogicalToDeviceUnits(8);
+        var group = this.LogicalToDeviceUnits(18);
+        var column = this.LogicalToDeviceUnits(72);
 
         // The heights are set before Middle uses them to centre the buttons against their rows.
         foreach (Control button in new Control[] { _now, _save, _check, _course, _add, _sendWaves, _desk, _byHand })
-            button.Height = LogicalToDeviceUnits(26);
+            button.Height = this.LogicalToDeviceUnits(26);
 
-        _show.Location = new Point(LogicalToDeviceUnits(12), LogicalToDeviceUnits(24));
+        _show.Location = new Point(this.LogicalToDeviceUnits(12), this.LogicalToDeviceUnits(24));
         _state.Location = new Point(
-            _show.Right + LogicalToDeviceUnits(12), _show.Top + LogicalToDeviceUnits(2));
+            _show.Right + this.LogicalToDeviceUnits(12), _show.Top + this.LogicalToDeviceUnits(2));
 
-        _body.Location = new Point(gap, _show.Bottom + LogicalToDeviceUnits(12));
+        _body.Location = new Point(gap, _show.Bottom + this.LogicalToDeviceUnits(12));
         // The body is never narrower than 320 logical pixels, even in a narrow window. Below that
         // width, its contents run past the right edge rather than squeezing.
-        _body.Width = Math.Max(LogicalToDeviceUnits(320), ClientSize.Width - gap * 2);
+        _body.Width = Math.Max(this.LogicalToDeviceUnits(320), ClientSize.Width - gap * 2);
         var width = _body.ClientSize.Width - gap * 2;
 
         // The explanation up top, under the heading, so it is read before
@@ -555,87 +555,87 @@ internal sealed class ScoringPanel : GroupBox
         // The race, then the gun and the finish. The boxes are not laid out
         // with a FlowLayoutPanel so that the two columns line up down the
         // screen rather than moving about as words are typed.
-        _races.Width = LogicalToDeviceUnits(280);
+        _races.Width = this.LogicalToDeviceUnits(280);
         _races.Location = new Point(gap + column, rowTop);
         _raceLabel.Location = new Point(gap, Middle(rowTop, _races, _raceLabel));
 
         rowTop = _races.Bottom + inner;
-        _gun.Width = LogicalToDeviceUnits(220);
+        _gun.Width = this.LogicalToDeviceUnits(220);
         _gun.Location = new Point(gap + column, rowTop);
         _gunLabel.Location = new Point(gap, Middle(rowTop, _gun, _gunLabel));
-        _now.Width = LogicalToDeviceUnits(60);
+        _now.Width = this.LogicalToDeviceUnits(60);
         _now.Location = new Point(_gun.Right + pair, Middle(rowTop, _gun, _now));
 
         rowTop = _gun.Bottom + inner;
-        _finish.Width = LogicalToDeviceUnits(170);
+        _finish.Width = this.LogicalToDeviceUnits(170);
         _finish.Location = new Point(gap + column, rowTop);
         _finishLabel.Location = new Point(gap, Middle(rowTop, _finish, _finishLabel));
         _splitLabel.Location = new Point(_finish.Right + group, Middle(rowTop, _finish, _splitLabel));
-        _split.Width = LogicalToDeviceUnits(170);
+        _split.Width = this.LogicalToDeviceUnits(170);
         _split.Location = new Point(_splitLabel.Right + pair, rowTop);
 
-        _save.Width = LogicalToDeviceUnits(90);
+        _save.Width = this.LogicalToDeviceUnits(90);
         _save.Location = new Point(_split.Right + pair, Middle(rowTop, _finish, _save));
 
         // The check and the course, on a row of their own.
         rowTop = _finish.Bottom + inner;
-        _check.Width = LogicalToDeviceUnits(190);
+        _check.Width = this.LogicalToDeviceUnits(190);
         _check.Location = new Point(gap, rowTop);
-        _course.Width = LogicalToDeviceUnits(190);
+        _course.Width = this.LogicalToDeviceUnits(190);
         _course.Location = new Point(_check.Right + pair, rowTop);
 
         // The runner being added at the desk, one box to each detail.
         rowTop = _check.Bottom + group;
         _addLabel.Location = new Point(gap, rowTop);
-        rowTop = _addLabel.Bottom + LogicalToDeviceUnits(6);
-        _addNumber.Width = LogicalToDeviceUnits(58);
+        rowTop = _addLabel.Bottom + this.LogicalToDeviceUnits(6);
+        _addNumber.Width = this.LogicalToDeviceUnits(58);
         _addNumber.Location = new Point(gap, rowTop);
-        _addName.Width = LogicalToDeviceUnits(170);
+        _addName.Width = this.LogicalToDeviceUnits(170);
         _addName.Location = new Point(_addNumber.Right + pair, rowTop);
-        _addBorn.Width = LogicalToDeviceUnits(110);
+        _addBorn.Width = this.LogicalToDeviceUnits(110);
         _addBorn.Location = new Point(_addName.Right + pair, rowTop);
-        _addChip.Width = LogicalToDeviceUnits(110);
+        _addChip.Width = this.LogicalToDeviceUnits(110);
         _addChip.Location = new Point(_addBorn.Right + pair, rowTop);
-        _addGender.Width = LogicalToDeviceUnits(96);
+        _addGender.Width = this.LogicalToDeviceUnits(96);
         _addGender.Location = new Point(_addChip.Right + pair, rowTop);
-        _addCategory.Width = LogicalToDeviceUnits(80);
+        _addCategory.Width = this.LogicalToDeviceUnits(80);
         _addCategory.Location = new Point(_addGender.Right + pair, rowTop);
-        _add.Width = LogicalToDeviceUnits(80);
+        _add.Width = this.LogicalToDeviceUnits(80);
         _add.Location = new Point(_addCategory.Right + pair, Middle(rowTop, _addName, _add));
 
         // The desk's entries, then the work done by hand, under the boxes.
-        _desk.Width = LogicalToDeviceUnits(200);
+        _desk.Width = this.LogicalToDeviceUnits(200);
         // Combo boxes and text boxes differ in height, so the button row goes under the tallest of
         // them.
         _desk.Location = new Point(gap, LowestOf(_addNumber, _addName, _addBorn, _addChip, _addGender, _addCategory, _add) + inner);
-        _byHand.Width = LogicalToDeviceUnits(240);
+        _byHand.Width = this.LogicalToDeviceUnits(240);
         _byHand.Location = new Point(gap, _desk.Bottom + inner);
 
         // The waves, with what each one was entered at, and the button that
         // puts the times that differ back.
         rowTop = _byHand.Bottom + group;
         _waveLabel.Location = new Point(gap, rowTop);
-        rowTop = _waveLabel.Bottom + LogicalToDeviceUnits(6);
-        _sendWaves.Width = LogicalToDeviceUnits(200);
+        rowTop = _waveLabel.Bottom + this.LogicalToDeviceUnits(6);
+        _sendWaves.Width = this.LogicalToDeviceUnits(200);
         // The grid takes the width left beside the send button, kept between 260 and 440. For
         // example, at 96 dpi a width of 800 leaves 584, giving 440; a width of 400 leaves 184,
         // giving 260.
-        var boxWidth = Math.Min(LogicalToDeviceUnits(440), Math.Max(LogicalToDeviceUnits(260), width - _sendWaves.Width - pair * 2));
+        var boxWidth = Math.Min(this.LogicalToDeviceUnits(440), Math.Max(this.LogicalToDeviceUnits(260), width - _sendWaves.Width - pair * 2));
         // The grid is always sized for two to six rows. A seventh wave or more scrolls, which is
         // why only vertical scroll bars are on.
         var shown = Math.Clamp(_waves.Rows.Count, 2, 6);
-        var boxHeight = _waves.ColumnHeadersHeight + _waves.RowTemplate.Height * shown + LogicalToDeviceUnits(4);
+        var boxHeight = _waves.ColumnHeadersHeight + _waves.RowTemplate.Height * shown + this.LogicalToDeviceUnits(4);
         _waves.Location = new Point(gap, rowTop);
         _waves.Size = new Size(boxWidth, boxHeight);
         _sendWaves.Location = new Point(_waves.Right + pair, rowTop);
-        rowTop = _waves.Bottom + LogicalToDeviceUnits(6);
+        rowTop = _waves.Bottom + this.LogicalToDeviceUnits(6);
         _waveNote.MaximumSize = new Size(width, 0);
         _waveNote.Location = new Point(gap, rowTop);
 
         _result.Location = new Point(gap, _waveNote.Bottom + group);
         // A fixed height, rather than AutoSize, so a long result wraps within the width and does
         // not move the layout on every press.
-        _result.Size = new Size(width, LogicalToDeviceUnits(64));
+        _result.Size = new Size(width, this.LogicalToDeviceUnits(64));
     }
 
     /// <summary>
