@@ -8,7 +8,6 @@ using Microsoft.Data.Sqlite;
 using Outreach.Local.Core;
 using Outreach.Local.Core.Discovery;
 using Outreach.Local.Core.Fleet;
-using Outreach.Local.Core.Passings;
 using Outreach.Local.Core.Settings;
 using Outreach.Local.Core.Storage;
 using Outreach.Local.Core.Timing;
@@ -49,7 +48,7 @@ public sealed partial class MainForm : Form
                 Address = reader.Address.ToString(),
                 Model = reader.Model
             })
-                == SlotConfigurationResult.Saved)
+                == SlotConfigurationResult.Ok)
             {
                 placed++;
             }
@@ -152,9 +151,9 @@ public sealed partial class MainForm : Form
         var result = _fleet.ConfigureSlot(
             slot with { Address = address, TimingPoint = timingPoint });
 
-        if (result == SlotConfigurationResult.Saved)
+        if (result == SlotConfigurationResult.Ok)
         {
-            ShowTransport(row, address, probe: false);
+            ShowTransport(row, address, relayed: false);
             // Queued so the grid is refreshed after this end-edit handler has returned rather than
             // from inside it.
             BeginInvoke(() =>
@@ -177,7 +176,7 @@ public sealed partial class MainForm : Form
                 "Another slot already points at that address. Two connections to one box waste its three slots.",
             SlotConfigurationResult.DuplicateDevice =>
                 "Another slot already points at that box.",
-            SlotConfigurationResult.SlotBusy =>
+            SlotConfigurationResult.SlotIsConnected =>
                 "Switch Connect off before changing the address of a reader that is connected.",
             _ => "That slot could not be changed."
         };
@@ -562,7 +561,7 @@ public sealed partial class MainForm : Form
             ? null
             : BoxesForSlot(slot).FirstOrDefault(
                 b => string.Equals(b.DeviceMac, box, StringComparison.OrdinalIgnoreCase) &&
-                     b.RelayRole == RelayRole.Reply);
+                     b.RelayRole == RelayRole.Slave);
 
         return boxStatus is null ? _fleet.GetStatus(slot).BeeperOn : boxStatus.BeeperOn;
     }
@@ -687,7 +686,7 @@ public sealed partial class MainForm : Form
             var status = _fleet.GetStatus(slot.Number);
 
             // Readers whose mode is Empty are not asked.
-            if (!status.Connected || status.ReaderMode == ReaderMode.Empty)
+            if (!status.Connected || status.ReaderMode == ReaderMode.Unknown)
             {
                 continue;
             }

@@ -243,7 +243,7 @@ public sealed partial class MainForm : Form
 
         // A relayed link is coloured by its own signal, so the cell says whether the
         // link is sound at a glance rather than only when someone reads the number.
-        var signal = box is null ? RelaySignal.NotRelayed : SlotDisplay.RelaySignalOf(box);
+        var signal = box is null ? RelaySignal.None : SlotDisplay.RelaySignalOf(box);
         // Any other signal class maps to Color.Empty, which returns the cell to the grid's default
         // back colour.
         var colour = signal switch

@@ -372,7 +372,7 @@ public sealed partial class MainForm : Form
             states.Add(new ReadingState(
                 key: $"slot:{slot.Number}",
                 name: NameFor(slot.Number, null),
-                reading: status.Connected && status.ReaderMode != ReaderMode.Idle
+                reading: status.Connected && status.ReaderMode != ReaderMode.Unknown
                     ? status.Reading
                     : null));
         }
@@ -392,7 +392,7 @@ public sealed partial class MainForm : Form
             key: $"box:{slotNumber}:{box.DeviceMac}",
             name: NameFor(slotNumber, box.DeviceMac) + ", box " +
                 string.Join(" ", box.DeviceMac.ToCharArray()) + ",",
-            reading: fresh && box.ReaderMode != ReaderMode.Idle ? box.Reading : null);
+            reading: fresh && box.ReaderMode != ReaderMode.Unknown ? box.Reading : null);
     }
 
     // ----- Remote reading ---------------------------------------------------------------
@@ -751,7 +751,7 @@ public sealed partial class MainForm : Form
     /// A box has no UI of its own, so the name typed into the grid is bound locally and
     /// sent to the server too.
     /// </summary>
-    private async void RenameRemoteDeviceAsync(string deviceMac, string name)
+    private async Task RenameRemoteDeviceAsync(string deviceMac, string name)
     {
         if (!_remoteDevices.TryGetValue(deviceMac, out RemoteDevice? tracked))
         {

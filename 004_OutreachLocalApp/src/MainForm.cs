@@ -1,13 +1,21 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using Outreach.Local.Core;
 using Outreach.Local.Core.Discovery;
 using Outreach.Local.Core.Export;
 using Outreach.Local.Core.Fleet;
 using Outreach.Local.Core.Push;
+using Outreach.Local.Core.Remote;
+using Outreach.Local.Core.Settings;
 using Outreach.Local.Core.Storage;
+using Outreach.Local.Core.Timing;
 using Outreach.Local.Core.Transport;
+using Outreach.Local.Core.Ui;
+using Outreach.Local.Core.Update;
+using Outreach.Local.Core.Web;
 using Outreach.Local.Desktop;
 using Outreach.Protocol;
+using Outreach.Protocol.Local;
 
 namespace Outreach.Local.App;
 
@@ -16,6 +24,169 @@ namespace Outreach.Local.App;
 /// </summary>
 public sealed partial class MainForm : Form
 {
+    // Grid column names. ColumnTimingPoint and ColumnReads name the timing point table's columns too.
+    private const string ColumnSlotNumber = "slot";
+    private const string ColumnTransport = "link";
+    private const string ColumnDevice = "device";
+    private const string ColumnAddress = "address";
+    private const string ColumnTimingPoint = "point";
+    private const string ColumnState = "state";
+    private const string ColumnReaderMode = "mode";
+    private const string ColumnClock = "clock";
+    private const string ColumnBoxType = "type";
+    private const string ColumnRelay = "relay";
+    private const string ColumnReads = "reads";
+    private const string ColumnLastRead = "lastRead";
+    private const string ColumnBeat = "beat";
+    private const string ColumnBattery = "battery";
+    private const string ColumnAction = "action";
+
+    /// <summary>The UI timer's tick; five ticks make the two-second sweep the help promises.</summary>
+    private const int TickMilliseconds = 400;
+    /// <summary>The reads list keeps only the newest this many.</summary>
+    private const int MaxDisplayedReads = 1000;
+    /// <summary>Fifty ticks, twenty seconds, between asking the server which remote boxes there are.</summary>
+    private const int RemoteDeviceRefreshEveryTicks = 50;
+    /// <summary>The file in the data folder that names the remote server.</summary>
+    private const string RemoteConfigFile = "remote-server.txt";
+    /// <summary>Where the database, the captures and the settings files are kept.</summary>
+    private const string DatabaseFile = "outreach-local.db";
+
+    private static readonly TimeSpan AskReadingEvery = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan StaleHeartbeatAfter = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan PushRetryAfterFailure = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan RemoteOnlineWithin = TimeSpan.FromMinutes(2);
+
+    private static readonly Color CollectingColour = Brand.Green;
+    private static readonly Color NotCollectingColour = Brand.Muted;
+    private static readonly Color StaleColour = Brand.Red;
+    private static readonly Color RelayGoodBack = Color.FromArgb(220, 237, 200);
+    private static readonly Color RelayMarginalBack = Color.FromArgb(255, 236, 179);
+    private static readonly Color RelayNearLimitBack = Color.FromArgb(255, 205, 210);
+
+    private readonly string _dataDirectory;
+    private readonly SqliteReadStore _store;
+    private readonly ReaderFleet _fleet;
+    private readonly GeneralSettings _general;
+    private readonly UiPreferences _ui;
+    private readonly System.Windows.Forms.Timer _uiTimer;
+    private int _ticks;
+
+    private readonly List<ReadRow> _rows = [];
+    private readonly ConcurrentQueue<ReadRow> _remoteRows = new();
+    private readonly Dictionary<string, ReadTally> _tallies = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Where a cleared store starts counting again, by row key.</summary>
+    private readonly Dictionary<string, DateTimeOffset> _offloadCutOffs = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, ReaderMode> _lastKnownMode = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _lastKnownBattery = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<int, DateTime> _askedReading = [];
+    private readonly Dictionary<string, IReadOnlyList<DongleBox>> _discoveredBoxes = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>The kind of each serial port, by port name, as last listed.</summary>
+    private readonly Dictionary<string, SerialPortKind> _portKinds = new(StringComparer.OrdinalIgnoreCase);
+    private DateTime? _pointsSince;
+
+    private SqlPushSettings _push;
+    private bool _sqlLoading;
+    private bool _pushing;
+    private DateTimeOffset _pushRetryAfter = DateTimeOffset.MinValue;
+    private ServerPushSettings _localPush;
+    private ServerPushSettings _cloudPush;
+    private readonly HttpClient _localClient = new();
+    private readonly HttpClient _cloudClient = new();
+    private DateTimeOffset _localRetryAfter = DateTimeOffset.MinValue;
+    private DateTimeOffset _cloudRetryAfter = DateTimeOffset.MinValue;
+    private bool _timingPushing;
+    private bool _cloudWithheld;
+
+    private RemoteSettings _settings = new();
+    private string? _remoteTarget;
+    private string _remoteState = string.Empty;
+    private IRemoteChipFeed? _feed;
+    private RemoteReplicator? _remote;
+    private RemoteAccount? _account;
+    private bool _remotePollRunning;
+    private readonly Dictionary<string, RemoteDevice> _remoteDevices = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _boxPlaces = new(StringComparer.OrdinalIgnoreCase);
+
+    private readonly HeartbeatWatchdog _watchdog = new();
+    private readonly ClockDriftDetector _clockDrift = new();
+    private readonly ReadingStopDetector _readingStops = new();
+    private BoxAlarm? _readingAlarm;
+    private BoxAlarm? _alarm;
+    private LostReaderForm? _lostForm;
+    private readonly NetworkTime _networkTime = new();
+
+    private LiveExport? _liveExport;
+    private ReleaseNotice? _release;
+    private RaceWebServer? _raceServer;
+
+    private bool? _shownBeeperState;
+    private string? _shownRtcTip;
+    private readonly Font _beeperOnFont;
+    private readonly Font _beeperOffFont;
+
+    /// <summary>Where the data folder is: OUTREACH_LOCAL_DATA when set, else the user's local application data.</summary>
+    internal static string DefaultDataDirectory =>
+        Environment.GetEnvironmentVariable("OUTREACH_LOCAL_DATA") is { Length: > 0 } set
+            ? set
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Outreach Local");
+
+    /// <summary>
+    /// Builds the window, opens the store in the data folder, restores the fleet and the settings,
+    /// and starts the timer that keeps everything on screen current.
+    /// </summary>
+    public MainForm()
+    {
+        InitializeComponent();
+        _beeperOffFont = btnBeeper.Font;
+        _beeperOnFont = new Font(btnBeeper.Font, FontStyle.Bold);
+
+        _dataDirectory = DefaultDataDirectory;
+        var captures = Path.Combine(_dataDirectory, "captures");
+        Directory.CreateDirectory(captures);
+
+        _general = GeneralSettings.Load(_dataDirectory);
+        _ui = UiPreferences.Load(_dataDirectory);
+        _store = new SqliteReadStore(Path.Combine(_dataDirectory, DatabaseFile));
+        _fleet = new ReaderFleet(_store, captures, restoreSlots: _general.RememberBoxes);
+
+        _push = SqlPushStore.Load(_dataDirectory);
+        _localPush = ServerPushStore.Load(_dataDirectory, ServerPushStore.Role.Local);
+        _cloudPush = ServerPushStore.Load(_dataDirectory, ServerPushStore.Role.Cloud);
+        ShowSqlSettings();
+
+        chkRememberBoxes.Checked = _general.RememberBoxes;
+        chkChipCodesInHex.Checked = _general.ChipCodesInHex;
+        numServePort.Value = _general.ServePort;
+        chkAdvanced.Checked = _ui.Advanced;
+
+        WireTimingServer(grpLocalTiming, ServerPushStore.Role.Local);
+        WireTimingServer(grpCloudTiming, ServerPushStore.Role.Cloud);
+        grpField.Toggled += (_, _) => LayoutSettingsBoxes();
+        grpScoring.Toggled += (_, _) => LayoutSettingsBoxes();
+        gridPoints.MouseDown += OnTimingPointsMouseDown;
+        LayoutToolbars();
+        ShowScoringTab(_ui.Advanced);
+        LayoutSettingsBoxes();
+
+        StartRemote();
+        BuildSlotRows();
+        lblPaths.Text = "Data: " + _dataDirectory;
+
+        _uiTimer = new System.Windows.Forms.Timer(components) { Interval = TickMilliseconds };
+        _uiTimer.Tick += OnUiTick;
+
+        // Work that reports back through BeginInvoke waits until the window has its handle.
+        Load += (_, _) =>
+        {
+            PurgeOldReads();
+            // Served last, so the settings above are already in place when it starts.
+            chkServeRace.Checked = _general.ServeRace;
+            _uiTimer.Start();
+            CheckForUpdateAsync();
+        };
+    }
+
     private void OnSqlSettingChanged(object? sender, EventArgs e)
     {
         // While _sqlLoading is set this returns before reading the controls, so changes raised as
@@ -658,7 +829,7 @@ public sealed partial class MainForm : Form
             // accepts it. A refused slot stays a match, so the next dongle tries the same one
             // again.
             if (slot is not null && _fleet.ConfigureSlot(slot with { Address = dongle.PortName })
-                == SlotConfigurationResult.Configured)
+                == SlotConfigurationResult.Ok)
             {
                 done++;
             }
@@ -691,7 +862,7 @@ public sealed partial class MainForm : Form
 
             // A refused dongle does not use up the slot; the next dongle tries the same one.
             if (_fleet.ConfigureSlot(slot with { Address = dongle.PortName })
-                == SlotConfigurationResult.Configured)
+                == SlotConfigurationResult.Ok)
             {
                 placed++;
             }

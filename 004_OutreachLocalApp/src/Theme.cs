@@ -41,3 +41,42 @@ public class BrandForm : Form
         Theme.Apply(this);
     }
 }
+
+/// <summary>
+/// Puts the brand palette on a window: paper ground, ink text, and flat buttons lined in the rule
+/// colour. Buttons already styled flat keep the colours they were given.
+/// </summary>
+internal static class Theme
+{
+    /// <summary>Styles the control and everything inside it.</summary>
+    public static void Apply(Control root)
+    {
+        if (root is Form form)
+        {
+            form.BackColor = Brand.Paper;
+            form.ForeColor = Brand.Ink;
+        }
+
+        foreach (Control control in root.Controls)
+        {
+            if (control is Button { FlatStyle: FlatStyle.Standard } button)
+            {
+                button.FlatStyle = FlatStyle.Flat;
+                button.BackColor = Brand.Paper;
+                button.ForeColor = Brand.Ink;
+                button.FlatAppearance.BorderColor = Brand.Line;
+            }
+
+            Apply(control);
+        }
+    }
+
+    /// <summary>The one button a window leads with: red, with white text.</summary>
+    public static void Primary(Button button)
+    {
+        button.FlatStyle = FlatStyle.Flat;
+        button.BackColor = Brand.Red;
+        button.ForeColor = Brand.OnInk;
+        button.FlatAppearance.BorderColor = Brand.RedDark;
+    }
+}
