@@ -310,7 +310,7 @@ internal sealed class ScoringPanel : GroupBox
     // -- Adding at the desk --------------------------------------------------
 
     /// <summary>The runner being added, or null if no name has been typed.</summary>
-    public (int? number, string name, DateOnly? born, string? chip, string? gender, string? category)?
+    public (int? number, string name, DateTime? born, string? chip, string? gender, string? category)?
         ReadAddition()
     {
         var name = _addName.Text.Trim();
@@ -320,9 +320,9 @@ internal sealed class ScoringPanel : GroupBox
 
         // A birth date in none of BornFormats is dropped to null without complaint. For example,
         // "31/02/1990" gives no date.
-        var born = DateOnly.TryParseExact(
+        var born = DateTime.TryParseExact(
             _addBorn.Text.Trim(), BornFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-            ? d : (DateOnly?)null;
+            ? d : (DateTime?)null;
         // NumberStyles.None takes digits only, so "-5", " 12" after trimming aside, or "1,000"
         // give no number.
         var number = int.TryParse(_addNumber.Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var n)

@@ -61,6 +61,49 @@ public static class SqlPushStore
         catch (UnauthorizedAccessException) { }
     }
 
+    /// <summary>
+    /// The settings saved in <paramref name="dataDirectory"/>, or the defaults when there are none
+    /// or the file cannot be read. A key left out keeps its default.
+    /// </summary>
+    public static SqlPushSettings Load(string dataDirectory)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(dataDirectory);
+        var settings = new SqlPushSettings();
+        try
+        {
+            string path = PathIn(dataDirectory);
+            if (!File.Exists(path)) return settings;
+            foreach (string line in File.ReadAllLines(path))
+            {
+                int separator = line.IndexOf('=');
+                if (line.StartsWith('#') || separator <= 0) continue;
+                string value = line[(separator + 1)..];
+                settings = line[..separator] switch
+                {
+                    "Server" => settings with { Server = value },
+                    "Database" => settings with { Database = value },
+                    "WinAuth" => settings with { WindowsAuth = value == "1" },
+                    "User" => settings with { User = value },
+                    "Password" => settings with { Password = Unprotect(value) },
+                    "Procedure" => settings with { ProcedureName = value },
+                    "ReaderAndAntenna" => settings with { IncludeReaderAndAntenna = value == "1" },
+                    "PushLive" => settings with { PushLive = value == "1" },
+                    "Engine" when Enum.TryParse(value, out PushEngine engine) => settings with { Engine = engine },
+                    "LocationParam" => settings with { LocationParameter = value },
+                    "ChipCodeParam" => settings with { ChipCodeParameter = value },
+                    "ChipTimeParam" => settings with { ChipTimeParameter = value },
+                    "ReaderTimeParam" => settings with { ReaderTimeParameter = value },
+                    "ReaderNoParam" => settings with { ReaderNoParameter = value },
+                    "AntennaNoParam" => settings with { AntennaNoParameter = value },
+                    _ => settings,
+                };
+            }
+            return settings;
+        }
+        catch (IOException) { return new SqlPushSettings(); }
+        catch (UnauthorizedAccessException) { return new SqlPushSettings(); }
+    }
+
     private static string Protect(string value)
     {
         // Null and empty both save as an empty field, which Unprotect returns as empty, so a blank
