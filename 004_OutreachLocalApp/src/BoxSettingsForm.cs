@@ -139,11 +139,11 @@ public sealed class BoxSettingsForm : BrandForm
 
         _summary.Text = _firmware switch
         {
-            ReaderFirmware.EchoActive =>
+            ReaderFirmware.Echo =>
                 $"EchoActive, {settings.Count} settings. It reports these but accepts almost none - use the box's own screen.",
-            ReaderFirmware.Ultra when _family is BoxFamily.UltraV3 or BoxFamily.UltraV4 =>
+            ReaderFirmware.Legacy when _family is BoxFamily.Ultra =>
                 $"{_model}, {settings.Count} settings. UHF only. Changes are checked against the box after writing.",
-            ReaderFirmware.Ultra =>
+            ReaderFirmware.Legacy =>
                 $"Ultra or Joey, {settings.Count} settings. Discover it on the network to be told which. Changes are checked against the box after writing.",
             _ => $"{settings.Count} settings, firmware unrecognised.",
         };
@@ -154,7 +154,7 @@ public sealed class BoxSettingsForm : BrandForm
     {
         // The codes this box reports and will also take back, in catalogue order.
         var codes = BoxSettings.Known.Select(d => d.Code).Where(settings.ContainsKey)
-            .Where(c => BoxSettings.RouteFor(_firmware, c, _family) != BoxSettingRoute.None).ToList();
+            .Where(c => BoxSettings.RouteFor(_firmware, c, _family) != BoxSettingRoute.ReadOnly).ToList();
         if (codes.Count == 0)
         {
             _note.Text = "This box reports its settings but will not take any of them back. Use the box's own screen.";
@@ -189,7 +189,7 @@ public sealed class BoxSettingsForm : BrandForm
         }
 
         var route = BoxSettings.RouteFor(_firmware, code, _family);
-        if (route == BoxSettingRoute.None)
+        if (route == BoxSettingRoute.ReadOnly)
         {
             MessageBox.Show(this, BoxSettings.ReasonReadOnly(_firmware, code, _family), BoxSettings.LabelFor(code),
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -257,7 +257,7 @@ public sealed class BoxSettingsForm : BrandForm
             }
 
             sent.Add(code);
-            if (route == BoxSettingRoute.DirectBeforeCommit)
+            if (route == BoxSettingRoute.Direct)
             {
                 wroteDirect = true;
             }
@@ -372,10 +372,10 @@ public sealed class BoxSettingsForm : BrandForm
             BoxSettingKind.Address => LocalSettingsParser.AsAddress(value),
             BoxSettingKind.Text when value.Length > 0 && value.Length <= 28 && value.All(c => c is >= ' ' and <= '~') =>
                 [.. System.Text.Encoding.ASCII.GetBytes(value), 0xff],
-            BoxSettingKind.Number16 when ushort.TryParse(value,
+            BoxSettingKind.Word when ushort.TryParse(value,
                     System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var n) =>
                 [(byte)(n >> 8), (byte)(n & 0xff)],
-            BoxSettingKind.Number8 or BoxSettingKind.Switch when byte.TryParse(value,
+            BoxSettingKind.Byte or BoxSettingKind.Switch when byte.TryParse(value,
                     System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture,
                     out var n) => code is 0x01 or 0x22 ? [(byte)(n + 48)] : [n],
             _ => null,

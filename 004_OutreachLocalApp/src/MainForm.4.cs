@@ -370,9 +370,9 @@ public sealed partial class MainForm : Form
             // The "slot:N" and "box:N:MAC" keys never collide. A disconnected or idle slot gives a
             // null reading.
             states.Add(new ReadingState(
-                key: $"slot:{slot.Number}",
-                name: NameFor(slot.Number, null),
-                reading: status.Connected && status.ReaderMode != ReaderMode.Unknown
+                Key: $"slot:{slot.Number}",
+                Name: NameFor(slot.Number, null),
+                Reading: status.Connected && status.ReaderMode != ReaderMode.Unknown
                     ? status.Reading
                     : null));
         }
@@ -389,10 +389,10 @@ public sealed partial class MainForm : Form
             DateTimeOffset.UtcNow - seen <= StaleHeartbeatAfter;
 
         return new ReadingState(
-            key: $"box:{slotNumber}:{box.DeviceMac}",
-            name: NameFor(slotNumber, box.DeviceMac) + ", box " +
+            Key: $"box:{slotNumber}:{box.DeviceMac}",
+            Name: NameFor(slotNumber, box.DeviceMac) + ", box " +
                 string.Join(" ", box.DeviceMac.ToCharArray()) + ",",
-            reading: fresh && box.ReaderMode != ReaderMode.Unknown ? box.Reading : null);
+            Reading: fresh && box.ReaderMode != ReaderMode.Unknown ? box.Reading : null);
     }
 
     // ----- Remote reading ---------------------------------------------------------------

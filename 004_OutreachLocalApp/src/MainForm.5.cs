@@ -6,6 +6,7 @@ using Outreach.Local.Core.Export;
 using Outreach.Local.Core.Fleet;
 using Outreach.Local.Core.Push;
 using Outreach.Local.Core.Transport;
+using Outreach.Local.Core.Ui;
 using Outreach.Local.Core.Update;
 using Outreach.Local.Core.Web;
 using Outreach.Protocol.Local;

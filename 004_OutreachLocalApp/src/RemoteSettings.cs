@@ -85,8 +85,8 @@ internal sealed class RemoteSettings
                         // Pinned entries add to any already present; duplicates in the file are
                         // kept.
                         settings.PinnedDeviceMacs.AddRange(value
-                            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                            .Select(m => m.ToUpperInvariant()));
+                            .Split(',', StringSplitOptions.RemoveEmptyEntries)
+                            .Select(m => m.Trim().ToUpperInvariant()));
                         break;
                 }
             }
