@@ -29,6 +29,9 @@ public sealed partial class MainForm : Form
         });
     }
 
+    /// <summary>What the link column shows for no known link, rather than the missing-image cross.</summary>
+    private static readonly Bitmap NoLink = new(1, 1);
+
     private static void AddIconColumn(DataGridView grid, string name, string header, int width)
     {
         grid.Columns.Add(new DataGridViewImageColumn
@@ -38,8 +41,6 @@ public sealed partial class MainForm : Form
             Width = width,
             ReadOnly = true,
             ImageLayout = DataGridViewImageCellLayout.Normal,
-            // A row with no known link shows nothing rather than the red cross.
-            DefaultCellStyle = { NullValue = null },
         });
     }
 
@@ -109,6 +110,7 @@ public sealed partial class MainForm : Form
         {
             var row = gridSlots.Rows[gridSlots.Rows.Add()];
             row.Tag = tag;
+            row.Cells[ColumnTransport].Value = NoLink;
             switch (tag)
             {
                 case int number:
@@ -183,7 +185,7 @@ public sealed partial class MainForm : Form
     /// <summary>The link icon: a relay pair for a box answering through a relay, else the kind of link.</summary>
     private void ShowTransport(DataGridViewRow row, string? address, bool relayed)
     {
-        row.Cells[ColumnTransport].Value = relayed ? TransportIcons.Relay() : TransportIcons.For(LinkKindFor(address, null));
+        row.Cells[ColumnTransport].Value = relayed ? TransportIcons.Relay() : TransportIcons.For(LinkKindFor(address, null)) ?? NoLink;
         row.Cells[ColumnTransport].ToolTipText = Transports.Describe(LinkKindFor(address, null));
     }
 
