@@ -794,7 +794,10 @@ public sealed partial class MainForm : Form
     {
         if (show && !tabs.TabPages.Contains(tabScoring))
         {
+            // Inserting before the open tab would leave the bar marking the wrong one.
+            var open = tabs.SelectedTab;
             tabs.TabPages.Insert(1, tabScoring);
+            tabs.SelectedTab = open;
         }
         else if (!show && tabs.TabPages.Contains(tabScoring))
         {
