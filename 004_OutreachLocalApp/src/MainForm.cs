@@ -141,6 +141,9 @@ public sealed partial class MainForm : Form
         _beeperOffFont = btnBeeper.Font;
         _beeperOnFont = new Font(btnBeeper.Font, FontStyle.Bold);
 
+        // Readers on a serial port open through the desktop's own transport.
+        SerialTransports.Factory = name => new SerialPortTransport(name);
+
         _dataDirectory = DefaultDataDirectory;
         var captures = Path.Combine(_dataDirectory, "captures");
         Directory.CreateDirectory(captures);
