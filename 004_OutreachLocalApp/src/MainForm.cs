@@ -143,6 +143,17 @@ public sealed partial class MainForm : Form
 
         // Readers on a serial port open through the desktop's own transport.
         SerialTransports.Factory = name => new SerialPortTransport(name);
+        // Runs and tests point the boxes' fixed port and the discovery sweep at this machine;
+        // unset, the boxes' own defaults stand.
+        if (int.TryParse(Environment.GetEnvironmentVariable("OUTREACH_READER_PORT"), out var readerPort))
+        {
+            ReaderEndpoints.DataPort = readerPort;
+        }
+
+        if (System.Net.IPAddress.TryParse(Environment.GetEnvironmentVariable("OUTREACH_DISCOVERY_ADDRESS"), out var sweepTo))
+        {
+            ReaderDiscovery.Destination = sweepTo;
+        }
 
         _dataDirectory = DefaultDataDirectory;
         var captures = Path.Combine(_dataDirectory, "captures");
