@@ -222,8 +222,7 @@ public sealed partial class MainForm : Form
         if (!Equals(cell.Value, text))
         {
             cell.Value = text;
-            cell.Style.BackColor = collecting ? CollectingColour : Color.Empty;
-            cell.Style.ForeColor = collecting ? Brand.OnInk : Color.Empty;
+            cell.Style.ForeColor = collecting ? CollectingColour : Color.Empty;
         }
     }
 
@@ -869,18 +868,23 @@ public sealed partial class MainForm : Form
             {
                 if (control is Button button)
                 {
-                    button.AutoSize = true;
-                    button.Height = this.LogicalToDeviceUnits(28);
+                    // Wide enough for the text at its boldest, so the beeper's state never pushes
+                    // into its neighbour.
+                    button.Size = new Size(
+                        TextRenderer.MeasureText(button == btnBeeper ? "♪  Beeper off" : button.Text, _beeperOnFont).Width
+                            + this.LogicalToDeviceUnits(20),
+                        this.LogicalToDeviceUnits(28));
                 }
 
                 control.Location = new Point(left, top + (control is Label ? this.LogicalToDeviceUnits(6) : 0));
-                left = control.Location.X + control.GetPreferredSize(Size.Empty).Width + this.LogicalToDeviceUnits(8);
+                left = control.Right + this.LogicalToDeviceUnits(8);
             }
         }
 
         var top = this.LogicalToDeviceUnits(8);
         Row(new Control[] { btnDiscover, btnConnectAll, btnDisconnectAll, btnSetAllClocks, btnClearGrid, btnExport, btnHelp, btnStopLive, lblLiveFile }, top);
-        lblSelected.AutoSize = true;
+        // The selected reader's name changes with the row, so its room is fixed.
+        lblSelected.Size = new Size(this.LogicalToDeviceUnits(180), this.LogicalToDeviceUnits(20));
         lblRtc.AutoSize = true;
         Row(new Control[] { lblSelected, btnStart, btnStop, btnBeeper, btnBoxSettings, btnQueryClock, btnSetClock, btnRewind, btnStopRewind, lblRtc }, top);
         Row(new Control[] { btnZeroPoints, btnAllPoints, lblPointsSince }, top + this.LogicalToDeviceUnits(34));
