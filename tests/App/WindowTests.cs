@@ -35,8 +35,10 @@ public sealed class WindowTests : IDisposable
 
     private T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_form)!;
 
-    private object? Call(string name, params object?[] args) =>
-        typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_form, args);
+    private object? Call(string name, params object?[] args) => typeof(MainForm)
+        .GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
+        .Single(m => m.Name == name && m.GetParameters().Length == args.Length)
+        .Invoke(_form, args);
 
     private void Click(string handler) => Call(handler, _form, EventArgs.Empty);
 
