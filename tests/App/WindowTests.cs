@@ -28,6 +28,8 @@ public sealed class WindowTests : IDisposable
     {
         Environment.SetEnvironmentVariable("OUTREACH_LOCAL_DATA", _data);
         Environment.SetEnvironmentVariable("OUTREACH_TIME_SERVER", "127.0.0.1");
+        // No message loop runs here, so awaits must not be sent back through WinForms.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
         _form = new MainForm();
         // The handlers post work back through BeginInvoke, which needs the window's handle.
         _ = _form.Handle;
