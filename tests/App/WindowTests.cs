@@ -202,8 +202,8 @@ public sealed class WindowTests : IDisposable
         Environment.SetEnvironmentVariable("OUTREACH_RELEASE_SERVER", cloud.Address);
         Call("CheckForUpdateAsync");
         var notice = Field<ToolStripStatusLabel>("lblUpdate");
-        await Until(() => notice.Visible);
-        Assert.StartsWith("Version 2.4.0", notice.Text);
+        // Visible reads false until the window is on screen; the text says it was shown.
+        await Until(() => notice.Text.StartsWith("Version 2.4.0", StringComparison.Ordinal));
     }
 
     public void Dispose()
