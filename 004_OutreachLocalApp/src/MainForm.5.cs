@@ -274,27 +274,18 @@ public sealed partial class MainForm : Form
             ? null
             : BoxesForSlot(slotNumber).FirstOrDefault(b => string.Equals(b.DeviceMac, deviceMac, StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>Sets the selected box's clock from the reference, once the operator confirms it.</summary>
     private async void OnSetClockClicked(object? sender, EventArgs e)
     {
-        var slotNumber = SelectedSlotNumber;
-        if (slotNumber == 0)
-        {
-            lblStatus.Text = "Select a reader row first.";
-            return;
-        }
-
-        var box = SelectedDeviceMac;
-        var target = box is null ? $"Reader {SelectedRowNumber}" : "Box " + box;
-        if (MessageBox.Show(this, $"Set the clock of {target} from {ReferenceName()}?", "Set clock",
+        // The default button is No, as for Set all clocks.
+        if (MessageBox.Show(this, $"Set the selected box's clock from {ReferenceName()}?", "Set clock",
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
         {
             return;
         }
 
-        var result = await _fleet.SetClockAsync(slotNumber, box, () => _networkTime.Now).ConfigureAwait(true);
-        lblStatus.Text = result.Sent
-            ? $"{target}: clock set from {ReferenceName()}."
-            : $"{target}: clock not set - {result.Error}.";
+        await RunCommandAsync((n, b) => _fleet.SetClockAsync(n, b, () => _networkTime.Now), "set clock from " + ReferenceName())
+            .ConfigureAwait(true);
     }
 
     private void PumpNetworkTime() => _networkTime.Pump();

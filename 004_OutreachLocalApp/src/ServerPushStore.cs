@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using Outreach.Local.Core.Push;
 
 namespace Outreach.Local.App;
@@ -31,7 +29,7 @@ public static class ServerPushStore
                 "# The password is encrypted for this Windows user and cannot be read elsewhere.",
                 $"ServerUrl={settings.ServerUrl}",
                 $"Username={settings.Username}",
-                $"Password={Protect(settings.Password ?? string.Empty)}",
+                $"Password={SqlPushStore.Protect(settings.Password ?? string.Empty, Purpose)}",
                 $"PushLive={(settings.PushLive ? "1" : "0")}",
             ]);
         }
@@ -57,7 +55,7 @@ public static class ServerPushStore
                 {
                     "ServerUrl" => settings with { ServerUrl = value },
                     "Username" => settings with { Username = value },
-                    "Password" => settings with { Password = Unprotect(value) },
+                    "Password" => settings with { Password = SqlPushStore.Unprotect(value, Purpose) },
                     "PushLive" => settings with { PushLive = value == "1" },
                     _ => settings,
                 };
@@ -66,34 +64,5 @@ public static class ServerPushStore
         }
         catch (IOException) { return new ServerPushSettings(); }
         catch (UnauthorizedAccessException) { return new ServerPushSettings(); }
-    }
-
-    private static string Protect(string value)
-    {
-        if (string.IsNullOrEmpty(value)) return string.Empty;
-        try
-        {
-            return Convert.ToBase64String(ProtectedData.Protect(
-                Encoding.UTF8.GetBytes(value), Encoding.UTF8.GetBytes(Purpose), DataProtectionScope.CurrentUser));
-        }
-        catch (CryptographicException)
-        {
-            // Never the plaintext: the password is lost instead.
-            return string.Empty;
-        }
-    }
-
-    private static string Unprotect(string value)
-    {
-        if (string.IsNullOrEmpty(value)) return string.Empty;
-        try
-        {
-            return Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                Convert.FromBase64String(value), Encoding.UTF8.GetBytes(Purpose), DataProtectionScope.CurrentUser));
-        }
-        catch (Exception exception) when (exception is CryptographicException or FormatException)
-        {
-            return string.Empty;
-        }
     }
 }

@@ -104,7 +104,7 @@ public static class SqlPushStore
         catch (UnauthorizedAccessException) { return new SqlPushSettings(); }
     }
 
-    private static string Protect(string value)
+    internal static string Protect(string value, string purpose = Purpose)
     {
         // Null and empty both save as an empty field, which Unprotect returns as empty, so a blank
         // password round-trips unchanged.
@@ -112,7 +112,7 @@ public static class SqlPushStore
         try
         {
             byte[] bytes = Encoding.UTF8.GetBytes(value);
-            byte[] entropy = Encoding.UTF8.GetBytes(Purpose);
+            byte[] entropy = Encoding.UTF8.GetBytes(purpose);
             // CurrentUser scope: only this Windows account on this machine can unprotect; a
             // service running under another account reads back an empty password.
             byte[] protectedBytes = ProtectedData.Protect(bytes, entropy, DataProtectionScope.CurrentUser);
@@ -130,7 +130,7 @@ public static class SqlPushStore
     /// Returns empty rather than throwing, so callers cannot tell a blank password from an
     /// unreadable one.
     /// </summary>
-    private static string Unprotect(string value)
+    internal static string Unprotect(string value, string purpose = Purpose)
     {
         if (string.IsNullOrEmpty(value)) return string.Empty;
         try
@@ -138,7 +138,7 @@ public static class SqlPushStore
             // Base64 keeps the ciphertext on one line; a corrupted value throws FormatException,
             // caught below.
             byte[] protectedBytes = Convert.FromBase64String(value);
-            byte[] entropy = Encoding.UTF8.GetBytes(Purpose);
+            byte[] entropy = Encoding.UTF8.GetBytes(purpose);
             byte[] bytes = ProtectedData.Unprotect(protectedBytes, entropy, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(bytes);
         }
