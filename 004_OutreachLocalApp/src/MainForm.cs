@@ -75,7 +75,7 @@ public sealed partial class MainForm : Form
     private readonly List<ReadRow> _rows = [];
     private readonly ConcurrentQueue<ReadRow> _remoteRows = new();
     private readonly Dictionary<string, ReadTally> _tallies = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Where a cleared store starts counting again, by row key.</summary>
+    /// <summary>Emptied along with the stored reads.</summary>
     private readonly Dictionary<string, DateTimeOffset> _offloadCutOffs = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, ReaderMode> _lastKnownMode = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, int> _lastKnownBattery = new(StringComparer.OrdinalIgnoreCase);
