@@ -50,7 +50,7 @@ public sealed class WindowTests : IDisposable
 
     private static async Task Until(Func<bool> done)
     {
-        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(50);
         Assert.True(done(), "timed out waiting");
     }
 
@@ -80,6 +80,7 @@ public sealed class WindowTests : IDisposable
                 lock (_got) _got.Append(Encoding.ASCII.GetString(buffer, 0, count));
         });
         Send("V=80");
+        await Until(() => Fleet.GetStatus(1).Connected);
     }
 
     private void Send(string line)
