@@ -52,11 +52,11 @@ internal sealed class TimingServerPanel : GroupBox
         _password.Location = new Point(112, 72);
         _password.Width = 180;
         _live.Location = new Point(112, 102);
-        _test.Location = new Point(112, 130);
-        _test.Width = 130;
-        _push.Location = new Point(250, 130);
-        _push.Width = 190;
-        _result.Location = new Point(8, 160);
+        _test.Location = new Point(112, 128);
+        _test.Size = new Size(130, 28);
+        _push.Location = new Point(250, 128);
+        _push.Size = new Size(190, 28);
+        _result.Location = new Point(8, 162);
         _result.Size = new Size(660, 28);
 
         _show.CheckedChanged += (_, _) =>
