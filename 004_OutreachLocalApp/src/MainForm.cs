@@ -178,6 +178,7 @@ public sealed partial class MainForm : Form
         WireTimingServer(grpCloudTiming, ServerPushStore.Role.Cloud);
         grpField.Toggled += (_, _) => LayoutSettingsBoxes();
         grpScoring.Toggled += (_, _) => LayoutSettingsBoxes();
+        WireScoring();
         gridPoints.MouseDown += OnTimingPointsMouseDown;
         LayoutToolbars();
         ShowScoringTab(_ui.Advanced);

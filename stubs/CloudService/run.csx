@@ -3,7 +3,6 @@
 //   csharp -lib:tests/bin/Debug/net48 -r:Outreach.Local.Core.dll -r:Outreach.Protocol.dll -r:Microsoft.Data.Sqlite.dll -r:System.Net.Http.dll stubs/CloudService/run.csx
 using System.Collections.Concurrent;
 using System.Net.Http;
-using Microsoft.Data.Sqlite;
 using Outreach.Local.Core;
 using Outreach.Local.Core.Field;
 using Outreach.Local.Core.Push;
@@ -32,16 +31,8 @@ var puller = new FieldPuller(settings, store);
 foreach (var e in puller.EventsAsync().Result) Console.WriteLine("event: " + e);
 Console.WriteLine("pull: " + puller.PullAsync(2).Result);
 
-// A desk entry written into the store as the desk would, a gun typed, and this box on a point.
-using (var connection = new SqliteConnection("Data Source=" + path))
-{
-    connection.Open();
-    var command = new SqliteCommand(
-        "INSERT INTO desk_entrants (race_id, race_number, name, chip_code, code_kind, gender, category, birth_ticks) " +
-        "VALUES (21, 88, 'Cara Lind', 'C0FFEE', 1, 'F', 'F40', @born)", connection);
-    command.Parameters.AddWithValue("@born", new DateTime(1980, 5, 1).Ticks);
-    command.ExecuteNonQuery();
-}
+// A desk entry added as the desk does, a gun typed, and this box on a point.
+store.AddDeskEntrant(21, new DeskEntrant(0, 88, "Cara Lind", null, "C0FFEE", 1, "F", "F40", new DateTime(1980, 5, 1)));
 store.SaveRaceSetup(new Outreach.Local.Core.Scoring.LocalRaceSetup(21, new DateTime(2026, 2, 1, 10, 2, 30), "Summit", null));
 store.BindDevice("0D0E0F", "Gate", DateTimeOffset.UtcNow);
 

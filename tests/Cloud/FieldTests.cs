@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Outreach.Local.Core.Field;
 using Outreach.Local.Core.Push;
 using Outreach.Local.Core.Scoring;
@@ -22,15 +21,6 @@ public class FieldTests(CloudStandIn cloud)
         return JsonDocument.Parse(await client.GetStringAsync(cloud.Url + "/" + path)).RootElement;
     }
 
-    private static void Execute(string path, string sql, params (string, object?)[] values)
-    {
-        using var connection = new SqliteConnection("Data Source=" + path);
-        connection.Open();
-        using var command = new SqliteCommand(sql, connection);
-        foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-        command.ExecuteNonQuery();
-    }
-
     [Fact]
     public async Task ListsTheEventsAndPullsOneIntoTheStore()
     {
@@ -49,10 +39,8 @@ public class FieldTests(CloudStandIn cloud)
         var path = CloudStandIn.NewStorePath();
         using var store = new SqliteReadStore(path);
         await new FieldPuller(Settings, store).PullAsync(2);
-        Execute(path, """
-            INSERT INTO desk_entrants (race_id, race_number, name, club, chip_code, code_kind, gender, category, birth_ticks)
-            VALUES (21, 88, 'Cara Lind', 'Fell Club', 'C0FFEE', 1, 'F', 'F40', @born), (21, 89, 'Dan Moss', NULL, NULL, 0, 'M', NULL, NULL)
-            """, ("@born", new DateTime(1980, 5, 1).Ticks));
+        store.AddDeskEntrant(21, new DeskEntrant(0, 88, "Cara Lind", "Fell Club", "C0FFEE", 1, "F", "F40", new DateTime(1980, 5, 1)));
+        store.AddDeskEntrant(21, new DeskEntrant(0, 89, "Dan Moss", null, null, 0, "M", null));
         var desk = new DeskPusher(Settings, store);
 
         var sent = await desk.PushAsync(21);

@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Outreach.Local.Core.Export;
 using Outreach.Local.Core.Field;
+using Outreach.Local.Core.Scoring;
 using Outreach.Local.Core.Storage;
 using Outreach.Protocol;
 using Outreach.Protocol.Local;
@@ -16,16 +17,6 @@ public sealed class SqliteReadStoreTests : IDisposable
     private string DatabasePath => Path.Combine(_directory, "outreach-local.db");
 
     public SqliteReadStoreTests() => _store = new SqliteReadStore(DatabasePath);
-
-    /// <summary>Rows only issue 11's members will write: put straight into the file.</summary>
-    private void Sql(string sql)
-    {
-        using var connection = new SqliteConnection("Data Source=" + DatabasePath);
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-    }
 
     public void Dispose()
     {
@@ -84,7 +75,7 @@ public sealed class SqliteReadStoreTests : IDisposable
     public void A_box_clock_offset_moves_its_reads_and_is_unsent_until_marked()
     {
         _store.InsertChipRead("0A0B0C", Read(1, 100), Arrived);
-        Sql("INSERT INTO device_offsets (device_mac, offset_ticks) VALUES ('0A0B0C', 20000000)");
+        _store.SetDeviceOffset("0A0B0C", TimeSpan.FromSeconds(2));
 
         var read = Assert.Single(_store.ExportReads(new ExportFilter()));
         Assert.Equal(OutreachTime.ToDateTime(102, 0), read.ReadTime);
@@ -96,7 +87,8 @@ public sealed class SqliteReadStoreTests : IDisposable
     [Fact]
     public void Manual_times_are_unsent_until_marked()
     {
-        Sql("INSERT INTO manual_times (race_id, race_number, timing_point, at_ticks, entered_ms) VALUES (7, 12, 'Finish', 0, 0), (8, 13, 'Finish', 0, 0)");
+        _store.AddManualTime(new ManualTime(7, 12, "Finish", default, default));
+        _store.AddManualTime(new ManualTime(8, 13, "Finish", default, default));
 
         Assert.Equal(12, Assert.Single(_store.ManualTimes(7)).RaceNumber);
         var unsent = _store.ManualTimes(null, true);
@@ -182,7 +174,7 @@ public sealed class SqliteReadStoreTests : IDisposable
     {
         _store.InsertChipRead("0A0B0C", Read(1, 100), Arrived);
         _store.InsertChipRead("0A0B0C", Read(2, 200), Arrived);
-        Sql("INSERT INTO device_offsets (device_mac, offset_ticks) VALUES ('0A0B0C', 5000)");
+        _store.SetDeviceOffset("0A0B0C", TimeSpan.FromTicks(5000));
 
         _store.MarkPushed(_store.ReadsAwaitingPush(null, 1).Single(), Arrived);
         Assert.Equal(1, _store.CountAwaitingPush());

@@ -392,6 +392,15 @@ public sealed class SqliteReadStore : IDisposable
             },
             ("@race", raceId), ("@unsent", unsentOnly));
 
+    /// <summary>Keeps a time typed by hand, unsent; returns its id.</summary>
+    public long AddManualTime(ManualTime time)
+        => Scalar("""
+            INSERT INTO manual_times (race_id, race_number, timing_point, at_ticks, entered_ms, note)
+            VALUES (@race, @number, @point, @at, @entered, @note); SELECT last_insert_rowid()
+            """,
+            ("@race", time.RaceId), ("@number", time.RaceNumber), ("@point", time.TimingPoint), ("@at", time.At.Ticks),
+            ("@entered", time.EnteredUtc.ToUnixTimeMilliseconds()), ("@note", time.Note));
+
     public void MarkManualTimesPushed(IEnumerable<long> ids, DateTimeOffset atUtc)
     {
         lock (_gate)
@@ -403,6 +412,11 @@ public sealed class SqliteReadStore : IDisposable
     public IReadOnlyDictionary<string, TimeSpan> UnsentDeviceOffsets()
         => Query("SELECT device_mac, offset_ticks FROM device_offsets WHERE pushed_ms IS NULL", r => (r.GetString(0), r.GetInt64(1)))
             .ToDictionary(p => p.Item1, p => TimeSpan.FromTicks(p.Item2));
+
+    /// <summary>Sets a box's clock correction, replacing any before it; it is unsent until pushed.</summary>
+    public void SetDeviceOffset(string deviceMac, TimeSpan offset)
+        => Execute("INSERT OR REPLACE INTO device_offsets (device_mac, offset_ticks, pushed_ms) VALUES (@mac, @offset, NULL)",
+            ("@mac", deviceMac), ("@offset", offset.Ticks));
 
     public void MarkDeviceOffsetsPushed(IEnumerable<string> deviceMacs, DateTimeOffset atUtc)
     {
@@ -480,10 +494,27 @@ public sealed class SqliteReadStore : IDisposable
         => Query("SELECT gun_ticks FROM race_setup WHERE race_id = @race AND gun_ticks IS NOT NULL",
             r => (DateTime?)new DateTime(r.GetInt64(0)), ("@race", raceId)).FirstOrDefault();
 
+    /// <summary>A race's waves, each with the start held for it.</summary>
+    public IReadOnlyList<HeldWave> HeldWaves(long raceId)
+        => Query("SELECT wave_id, name, starts_local FROM field_waves WHERE race_id = @race ORDER BY wave_id",
+            r => new HeldWave(r.GetInt64(0), Text(r, 1) ?? string.Empty,
+                DateTime.TryParse(Text(r, 2), CultureInfo.InvariantCulture, DateTimeStyles.None, out var start) ? start : null),
+            ("@race", raceId));
+
     /// <summary>Holds a wave's start as the cloud now has it.</summary>
     public void SetHeldWaveStart(long waveId, DateTime startLocal)
         => Execute("UPDATE field_waves SET starts_local = @start WHERE wave_id = @wave",
             ("@start", startLocal.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)), ("@wave", waveId));
+
+    /// <summary>Keeps somebody added at the desk for a race, until the desk entries are sent; returns their local id.</summary>
+    public long AddDeskEntrant(long raceId, DeskEntrant entrant)
+        => Scalar("""
+            INSERT INTO desk_entrants (race_id, race_number, name, club, chip_code, code_kind, gender, category, birth_ticks)
+            VALUES (@race, @number, @name, @club, @chip, @kind, @gender, @category, @born); SELECT last_insert_rowid()
+            """,
+            ("@race", raceId), ("@number", entrant.RaceNumber), ("@name", entrant.Name), ("@club", entrant.Club),
+            ("@chip", entrant.ChipCode), ("@kind", entrant.CodeKind), ("@gender", entrant.Gender),
+            ("@category", entrant.Category), ("@born", entrant.DateOfBirth?.Ticks));
 
     /// <summary>The people added at the desk for a race that the cloud does not have yet.</summary>
     public IReadOnlyList<DeskEntrant> DeskEntrantsToPush(long raceId)
