@@ -496,7 +496,7 @@ public sealed class SqliteReadStore : IDisposable
 
     /// <summary>A race's waves, each with the start held for it.</summary>
     public IReadOnlyList<HeldWave> HeldWaves(long raceId)
-        => Query("SELECT wave_id, name, starts_local FROM field_waves WHERE race_id = @race ORDER BY wave_id",
+        => Query("SELECT wave_id, name, starts_local FROM field_waves WHERE race_id = @race ORDER BY rowid",
             r => new HeldWave(r.GetInt64(0), Text(r, 1) ?? string.Empty,
                 DateTime.TryParse(Text(r, 2), CultureInfo.InvariantCulture, DateTimeStyles.None, out var start) ? start : null),
             ("@race", raceId));
