@@ -760,7 +760,11 @@ public sealed partial class MainForm : Form
 
         try
         {
-            var server = new RaceWebServer(_store, _general.ServePort);
+            // Runs and tests keep the page on this machine; unset, it listens on every interface.
+            var at = Environment.GetEnvironmentVariable("OUTREACH_SERVE_ADDRESS");
+            var server = string.IsNullOrEmpty(at)
+                ? new RaceWebServer(_store, _general.ServePort)
+                : new RaceWebServer(_store, _general.ServePort) { ListenAddress = at! };
             await server.StartAsync().ConfigureAwait(true);
             _raceServer = server;
             lblServeAddress.Text = string.Join(Environment.NewLine, server.Addresses());
@@ -811,6 +815,9 @@ public sealed partial class MainForm : Form
         grpRaceScreen.Height = lblServeAddress.Bottom + gap * 2;
         grpField.Relayout(gap);
         grpScoring.Relayout(gap);
+        // Mono works out how far the two pages scroll only when they are laid out again.
+        pnlAdvanced.PerformLayout();
+        tabScoring.PerformLayout();
     }
 
     /// <summary>Sets the SQL controls from the saved settings, without saving them back.</summary>
@@ -828,6 +835,8 @@ public sealed partial class MainForm : Form
             txtSqlProcedure.Text = _push.ProcedureName;
             chkSqlReaderAntenna.Checked = _push.IncludeReaderAndAntenna;
             chkSqlPushLive.Checked = _push.PushLive;
+            // The user and password are only for an SQL sign-in.
+            OnSqlAuthChanged(null, EventArgs.Empty);
         }
         finally
         {

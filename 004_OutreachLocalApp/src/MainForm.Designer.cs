@@ -512,7 +512,7 @@ namespace Outreach.Local.App {
             this.txtPassword.UseSystemPasswordChar = true;
             this.btnSignIn.Text = "Sign in";
             this.btnSignIn.Location = new System.Drawing.Point(304, 38);
-            this.btnSignIn.Width = 90;
+            this.btnSignIn.Size = new System.Drawing.Size(90, 28);
             this.btnSignIn.Click += this.OnSignInClicked;
             this.lblSignInState.Text = "Not signed in";
             this.lblSignInState.AutoSize = true;
@@ -526,14 +526,14 @@ namespace Outreach.Local.App {
             this.txtAddMac.Width = 180;
             this.btnAddMac.Text = "Add";
             this.btnAddMac.Location = new System.Drawing.Point(304, 70);
-            this.btnAddMac.Width = 90;
+            this.btnAddMac.Size = new System.Drawing.Size(90, 28);
             this.btnAddMac.Click += this.OnAddMacClicked;
             this.lstRemoteDevices.Location = new System.Drawing.Point(112, 104);
             this.lstRemoteDevices.Size = new System.Drawing.Size(282, 110);
             this.lstRemoteDevices.IntegralHeight = false;
             this.btnRemoveMac.Text = "Remove";
             this.btnRemoveMac.Location = new System.Drawing.Point(404, 104);
-            this.btnRemoveMac.Width = 90;
+            this.btnRemoveMac.Size = new System.Drawing.Size(90, 28);
             this.btnRemoveMac.Click += this.OnRemoveMacClicked;
             ////
             //// grpLocal
@@ -650,21 +650,21 @@ namespace Outreach.Local.App {
             // btnSqlTest
             this.btnSqlTest.Text = "Test connection";
             this.btnSqlTest.Location = new System.Drawing.Point(112, 248);
-            this.btnSqlTest.Width = 130;
+            this.btnSqlTest.Size = new System.Drawing.Size(130, 28);
             this.btnSqlTest.Click += this.OnSqlTestClicked;
             this.btnSqlScripts.Text = "Table and procedure...";
             this.btnSqlScripts.Location = new System.Drawing.Point(250, 248);
-            this.btnSqlScripts.Width = 160;
+            this.btnSqlScripts.Size = new System.Drawing.Size(160, 28);
             this.btnSqlScripts.Click += this.OnSqlScriptsClicked;
 
             // btnSqlPushNow
             this.btnSqlPushNow.Text = "Send everything outstanding";
             this.btnSqlPushNow.Location = new System.Drawing.Point(112, 282);
-            this.btnSqlPushNow.Width = 190;
+            this.btnSqlPushNow.Size = new System.Drawing.Size(190, 28);
             this.btnSqlPushNow.Click += this.OnSqlPushNowClicked;
             this.btnSqlPushSelection.Text = "Send a selection...";
             this.btnSqlPushSelection.Location = new System.Drawing.Point(310, 282);
-            this.btnSqlPushSelection.Width = 140;
+            this.btnSqlPushSelection.Size = new System.Drawing.Size(140, 28);
             this.btnSqlPushSelection.Click += this.OnSqlPushSelectionClicked;
 
             // lblSqlResult

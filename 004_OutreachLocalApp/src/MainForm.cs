@@ -171,6 +171,8 @@ public sealed partial class MainForm : Form
 
         chkRememberBoxes.Checked = _general.RememberBoxes;
         chkChipCodesInHex.Checked = _general.ChipCodesInHex;
+        // Setting the port runs OnServeRaceChanged, which saves the box as it stands, still unticked.
+        var serveRace = _general.ServeRace;
         numServePort.Value = _general.ServePort;
         chkAdvanced.Checked = _ui.Advanced;
 
@@ -196,7 +198,7 @@ public sealed partial class MainForm : Form
         {
             PurgeOldReads();
             // Served last, so the settings above are already in place when it starts.
-            chkServeRace.Checked = _general.ServeRace;
+            chkServeRace.Checked = serveRace;
             _uiTimer.Start();
             CheckForUpdateAsync();
         };

@@ -88,6 +88,11 @@ internal sealed class RemoteSettings
                             .Split(',', StringSplitOptions.RemoveEmptyEntries)
                             .Select(m => m.Trim().ToUpperInvariant()));
                         break;
+                    case "COLLECTING":
+                        settings.CollectingDeviceMacs.AddRange(value
+                            .Split(',', StringSplitOptions.RemoveEmptyEntries)
+                            .Select(m => m.Trim().ToUpperInvariant()));
+                        break;
                 }
             }
         }
@@ -111,6 +116,7 @@ internal sealed class RemoteSettings
                 $"Username={Username}",
                 $"Password={Protect(Password)}",
                 $"Pinned={string.Join(',', PinnedDeviceMacs)}",
+                $"Collecting={string.Join(',', CollectingDeviceMacs)}",
             ]);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

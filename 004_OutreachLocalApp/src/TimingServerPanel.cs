@@ -29,6 +29,8 @@ internal sealed class TimingServerPanel : GroupBox
     readonly Label _result = new() { AutoSize = false, ForeColor = Brand.Muted };
     readonly ToolTip _tip = new();
     bool _loading;
+    /// <summary>The last state shown, given back when the panel stops being withheld.</summary>
+    string _shownState = "Not configured";
 
     public TimingServerPanel(string title, string exampleUrl)
     {
@@ -109,7 +111,7 @@ internal sealed class TimingServerPanel : GroupBox
         PushLive = _live.Checked,
     };
 
-    public void ShowState(string text) => _state.Text = text;
+    public void ShowState(string text) => _state.Text = _shownState = text;
 
     public void Say(string text, bool ok)
     {
@@ -122,10 +124,7 @@ internal sealed class TimingServerPanel : GroupBox
     {
         _body.Enabled = _show.Enabled = reason is null;
         _tip.SetToolTip(this, reason ?? string.Empty);
-        if (reason is not null)
-        {
-            _state.Text = reason;
-        }
+        _state.Text = reason ?? _shownState;
     }
 
     void Changed()
