@@ -304,6 +304,9 @@ namespace Outreach.Local.App {
             this.tabSettings.UseVisualStyleBackColor = false;
             this.tabSettings.BackColor = Brand.Mist;
             this.tabSettings.Padding = new System.Windows.Forms.Padding(12);
+            // The size the page's anchored groups were placed for; without it they are anchored to an
+            // empty page and run past its edges.
+            this.tabSettings.Size = new System.Drawing.Size(760, 588);
             this.tabSettings.Controls.Add(this.pnlAdvanced);
             this.tabSettings.Controls.Add(this.lblAdvancedNote);
             this.tabSettings.Controls.Add(this.chkAdvanced);
