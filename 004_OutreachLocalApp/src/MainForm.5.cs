@@ -815,9 +815,6 @@ public sealed partial class MainForm : Form
         grpRaceScreen.Height = lblServeAddress.Bottom + gap * 2;
         grpField.Relayout(gap);
         grpScoring.Relayout(gap);
-        // Mono works out how far the two pages scroll only when they are laid out again.
-        pnlAdvanced.PerformLayout();
-        tabScoring.PerformLayout();
     }
 
     /// <summary>Sets the SQL controls from the saved settings, without saving them back.</summary>

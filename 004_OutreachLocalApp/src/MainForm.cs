@@ -182,6 +182,9 @@ public sealed partial class MainForm : Form
         grpScoring.Toggled += (_, _) => LayoutSettingsBoxes();
         WireScoring();
         gridPoints.MouseDown += OnTimingPointsMouseDown;
+        // Mono works out how far a page scrolls only when it is laid out, not when its groups grow.
+        tlpBoxes.SizeChanged += (_, _) => pnlAdvanced.PerformLayout();
+        tlpScoring.SizeChanged += (_, _) => tabScoring.PerformLayout();
         LayoutToolbars();
         ShowScoringTab(_ui.Advanced);
         LayoutSettingsBoxes();
