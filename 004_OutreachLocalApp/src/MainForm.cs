@@ -185,6 +185,7 @@ public sealed partial class MainForm : Form
         // Mono works out how far a page scrolls only when it is laid out, not when its groups grow.
         tlpBoxes.SizeChanged += (_, _) => pnlAdvanced.PerformLayout();
         tlpScoring.SizeChanged += (_, _) => tabScoring.PerformLayout();
+        tabs.SelectedIndexChanged += (_, _) => tabs.SelectedTab?.PerformLayout();
         LayoutToolbars();
         ShowScoringTab(_ui.Advanced);
         LayoutSettingsBoxes();
