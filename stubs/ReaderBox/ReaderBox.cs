@@ -123,6 +123,7 @@ public sealed class ReaderBox
     private async Task SendStatusAsync(Link link)
     {
         await link.SendAsync(StatusFrame());
+        await link.SendAsync(Tagged($"R={_options.Mode}"));
         await link.SendAsync(Tagged($"V={_battery}"));
     }
 
