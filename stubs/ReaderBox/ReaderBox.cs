@@ -311,12 +311,12 @@ public sealed class ReaderBox
 
     private byte[] Tagged(string line) => Encoding.Latin1.GetBytes($"{_options.Mac}|{line}\r\n");
 
-    /// <summary>recordNo,chip,seconds,ms,loop,rssi,rewind,wake,battery,source mac,0,log id</summary>
+    /// <summary>recordNo,chip,seconds,ms,loop,rssi,rewind,wake,battery,source mac,0,log id (the record number)</summary>
     private byte[] ReadLine(HeldRead read, bool rewind)
     {
         var chip = _hex && ulong.TryParse(read.Chip, out var number) ? number.ToString("X", CultureInfo.InvariantCulture) : read.Chip;
         return Tagged(FormattableString.Invariant(
-            $"{read.RecordNo},{chip},{read.Seconds},{read.Milliseconds},1,-60,{(rewind ? 1 : 0)},0,{_battery},0000000000{Key},0,1"));
+            $"{read.RecordNo},{chip},{read.Seconds},{read.Milliseconds},1,-60,{(rewind ? 1 : 0)},0,{_battery},0000000000{Key},0,{read.RecordNo}"));
     }
 
     /// <summary>The 66-byte device status frame: ETX, 66, the fields, ETX CR LF.</summary>
