@@ -149,7 +149,9 @@ public sealed class SettingsTabTests : IDisposable
 
         Call("SignInAsync", true);
 
-        await Until(() => Control<Label>("lblSignInState").Text.StartsWith("Signed in as timer — relay"));
+        // The label is set before the credentials are saved, so both are waited for.
+        await Until(() => Control<Label>("lblSignInState").Text.StartsWith("Signed in as timer — relay")
+            && File.Exists(Path.Combine(_data, "remote-settings.txt")));
         Assert.True(Field<bool>("_cloudWithheld"));
         Assert.False(Field<GroupBox>("grpCloudTiming").Controls[0].Enabled);
         var tabs = Field<TabControl>("tabs");
