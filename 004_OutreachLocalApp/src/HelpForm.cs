@@ -17,6 +17,7 @@ public sealed class HelpForm : BrandForm
     private readonly ListBox _topics = new() { IntegralHeight = false };
     private readonly TextBox _answer = new() { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
     private readonly LinkLabel _ask = new() { Text = "Ask AI about this", AutoSize = true };
+    private readonly Button _close = new() { Text = "Close", DialogResult = DialogResult.Cancel };
 
     private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
 
@@ -55,8 +56,13 @@ public sealed class HelpForm : BrandForm
         _ask.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
         _ask.LinkClicked += (_, _) => AskAi();
 
+        _close.Size = new Size(Px(84), Px(26));
+        _close.Location = new Point(ClientSize.Width - Px(12) - _close.Width, Px(426));
+        _close.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+
         AcceptButton = _find;
-        Controls.AddRange(new Control[] { _question, _find, _topics, _answer, _ask });
+        CancelButton = _close;
+        Controls.AddRange(new Control[] { _question, _find, _topics, _answer, _ask, _close });
     }
 
     /// <summary>Shows the topic the question is about, or says nothing matched.</summary>
