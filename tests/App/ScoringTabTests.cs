@@ -41,11 +41,7 @@ public sealed class ScoringTabTests : IDisposable
 
     private string Said => Control<Label>("grpScoring", "_result").Text;
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(50);
-        Assert.True(done(), "timed out waiting");
-    }
+    private static Task Until(Func<bool> done) => Readers.ReaderBoxRig.Until(done, 15);
 
     private async Task<JsonElement> CloudHolds(string path)
     {

@@ -50,11 +50,7 @@ public sealed class SettingsTabTests : IDisposable
 
     private SqliteReadStore Store => Field<SqliteReadStore>("_store");
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(50);
-        Assert.True(done(), "timed out waiting");
-    }
+    private static Task Until(Func<bool> done) => Readers.ReaderBoxRig.Until(done, 15);
 
     private void StoreRead(uint record, DateTimeOffset arrived) => Store.InsertChipRead("0A0B0C",
         new LocalChipRead { RecordNo = record, LogId = record, Seconds = 1_000 + record, ChipCode = "ABC123" }, arrived, ChipCodeBase.Decimal);
@@ -176,10 +172,7 @@ public sealed class SettingsTabTests : IDisposable
     public async Task TheRacePageAnswersOnTheChosenPort()
     {
         Environment.SetEnvironmentVariable("OUTREACH_SERVE_ADDRESS", "127.0.0.1");
-        var free = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = Readers.ReaderBoxRig.FreePort();
         Control<NumericUpDown>("numServePort").Value = port;
         Control<CheckBox>("chkServeRace").Checked = true;
         await Until(() => Field<object?>("_raceServer") is not null);

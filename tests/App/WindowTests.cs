@@ -22,7 +22,6 @@ public sealed class WindowTests : IDisposable
     private readonly MainForm _form;
     private TcpListener? _box;
     private TcpClient? _link;
-    private readonly StringBuilder _got = new();
 
     public WindowTests()
     {
@@ -48,11 +47,7 @@ public sealed class WindowTests : IDisposable
     private ReaderFleet Fleet => Field<ReaderFleet>("_fleet");
     private string Status => Field<ToolStripStatusLabel>("lblStatus").Text;
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++) await Task.Delay(50);
-        Assert.True(done(), "timed out waiting");
-    }
+    private static Task Until(Func<bool> done) => Readers.ReaderBoxRig.Until(done, 15);
 
     /// <summary>Types an address and a timing point into the grid's first row, as a user does.</summary>
     private void TypeSlot(string address, string point)
@@ -72,13 +67,6 @@ public sealed class WindowTests : IDisposable
         TypeSlot(address, "Start");
         Call("OnSlotActionClicked", Grid, new DataGridViewCellEventArgs(Grid.Columns["action"].Index, 0));
         _link = await _box.AcceptTcpClientAsync();
-        _ = Task.Run(async () =>
-        {
-            var buffer = new byte[4096];
-            int count;
-            while ((count = await _link.GetStream().ReadAsync(buffer, 0, buffer.Length)) > 0)
-                lock (_got) _got.Append(Encoding.ASCII.GetString(buffer, 0, count));
-        });
         Send("V=80");
         await Until(() => Fleet.GetStatus(1).Connected);
     }
@@ -87,11 +75,6 @@ public sealed class WindowTests : IDisposable
     {
         var bytes = Encoding.ASCII.GetBytes("0004A3003D01|" + line + "\r\n");
         _link!.GetStream().Write(bytes, 0, bytes.Length);
-    }
-
-    private string Got
-    {
-        get { lock (_got) return _got.ToString(); }
     }
 
     [Fact]

@@ -35,6 +35,7 @@ internal sealed class StandIn : IDisposable
 
                 using var build = Process.Start(start)!;
                 build.WaitForExit();
+                if (build.ExitCode != 0) throw new InvalidOperationException(name + " did not build.");
             }
         }
 

@@ -36,11 +36,7 @@ public sealed class RaceWebServerTests : IAsyncLifetime
         _store.BindDevice(Mac, "Finish", DateTimeOffset.UtcNow.AddHours(-3));
         Read(1, "AB12", _gun.AddHours(-1));
         Read(2, "AB12", _gun.AddMinutes(40));
-        int port;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Readers.ReaderBoxRig.FreePort();
         _server = new RaceWebServer(_store, port) { ListenAddress = "127.0.0.1" };
         await _server.StartAsync();
         _http.BaseAddress = new Uri("http://127.0.0.1:" + port);
