@@ -28,7 +28,7 @@ var data = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
 var gate = new object();
 var sessions = new Dictionary<string, string>();
 var tiers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-var questions = new JsonArray();
+var questions = 0;
 long nextId = 1 + MaxId(data);
 
 JsonArray List(JsonNode? owner, string name) =>
@@ -333,14 +333,13 @@ app.MapPost("/api/help", async (HttpContext http) =>
     if (state?["gunSet"] is JsonValue gun && !gun.GetValue<bool>()) problems.Add($"no gun is set for {Text(state, "raceName")}");
     lock (gate)
     {
-        questions.Add(body!.DeepClone());
+        questions++;
         var problem = problems.Count == 0 ? null : string.Join("; ", problems) + ".";
-        var answer = $"Question {questions.Count} taken: \"{Text(body, "question")}\". "
+        var answer = $"Question {questions} taken: \"{Text(body, "question")}\". "
             + (problem is null ? "Every box you sent is connected and reading." : "Look first at this: " + problem);
         return Results.Json(new { answer, problem });
     }
 });
-app.MapGet("/api/help", () => { lock (gate) return Results.Json(questions); });
 
 app.MapGet("/api/{product}/latest", (string product) =>
 {
