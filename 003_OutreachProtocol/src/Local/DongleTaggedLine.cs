@@ -86,7 +86,7 @@ public static class DongleTaggedLine
     /// colons and dashes ignored. The device key is the last 6 hex digits,
     /// uppercased.
     /// </summary>
-    private static bool TryParseMacTag(ReadOnlySpan<byte> tag, out string deviceKey)
+    internal static bool TryParseMacTag(ReadOnlySpan<byte> tag, out string deviceKey)
     {
         deviceKey = string.Empty;
         Span<char> hex = stackalloc char[MacHexDigits];

@@ -96,19 +96,8 @@ public static class LocalStatusParser
     {
         deviceMac = string.Empty;
         line = LocalChipReadParser.TrimTerminator(line);
-        if (!IsDeviceMacLine(line) || line.Length != 2 + MacHexDigits)
-        {
-            return false;
-        }
-
-        string hex = Encoding.ASCII.GetString(line[2..]);
-        if (!hex.All(Uri.IsHexDigit))
-        {
-            return false;
-        }
-
-        deviceMac = hex.Substring(MacHexDigits - 6).ToUpperInvariant();
-        return true;
+        return IsDeviceMacLine(line) && line.Length == 2 + MacHexDigits
+            && DongleTaggedLine.TryParseMacTag(line[2..], out deviceMac);
     }
 
     /// <summary><c>L=...</c> - a relay status line, see
