@@ -227,7 +227,7 @@ public sealed class FieldPuller
         }
     }
 
-    private async Task<JsonDocument> GetAsync(string path, CancellationToken cancellationToken)
+    internal async Task<JsonDocument> GetAsync(string path, CancellationToken cancellationToken)
     {
         using var response = await _client.GetAsync(Address(path), cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
@@ -235,7 +235,7 @@ public sealed class FieldPuller
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
     }
 
-    private async Task SignInAsync(CancellationToken cancellationToken)
+    internal async Task SignInAsync(CancellationToken cancellationToken)
     {
         using var response = await _client.PostAsJsonAsync(Address("api/login"), new { username = _settings.Username, password = _settings.Password }, cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
@@ -252,7 +252,7 @@ public sealed class FieldPuller
     /// </summary>
     private Uri Address(string path) => new(_settings.ServerUrl.TrimEnd('/') + "/" + path);
 
-    private static string? Text(JsonElement element, string name)
+    internal static string? Text(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
     private static string? Code(JsonElement chip)
@@ -270,6 +270,6 @@ public sealed class FieldPuller
         };
     }
 
-    private static long? Long(JsonElement element, string name)
+    internal static long? Long(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetInt64() : null;
 }

@@ -1,8 +1,8 @@
 using System.Globalization;
-using System.Net.Http.Json;
 using System.Text.Json;
 using Outreach.Local.Core.Chips;
 using Outreach.Local.Core.Export;
+using Outreach.Local.Core.Field;
 using Outreach.Local.Core.Push;
 using Outreach.Local.Core.Remote;
 using Outreach.Local.Core.Storage;
@@ -19,6 +19,7 @@ public sealed class Reconciler
     private readonly ServerPushSettings _settings;
     private readonly SqliteReadStore _store;
     private readonly HttpClient _client;
+    private readonly FieldPuller _cloud;
 
     public Reconciler(ServerPushSettings settings, SqliteReadStore store, HttpClient? client = null)
     {
@@ -27,6 +28,7 @@ public sealed class Reconciler
         _settings = settings;
         _store = store;
         _client = client ?? new HttpClient();
+        _cloud = new FieldPuller(settings, store, _client);
     }
 
     public async Task<ReconcileReport> CheckAsync(long raceId, CancellationToken cancellationToken = default)
@@ -41,12 +43,12 @@ public sealed class Reconciler
         var here = LocalScorer.Score(_store.ScoringFieldFor(raceId), _store.ExportReads(new ExportFilter()), setup, _store.ManualTimes(raceId));
         if (here.Problem is not null) return Stop(here.Problem);
 
-        var outstanding = new ServerReadPusher(_settings, _store).Outstanding();
+        var outstanding = new ServerReadPusher(_settings, _store, _client).Outstanding();
         var unknown = _store.DeskEntrantsToPush(raceId).Count;
 
         try
         {
-            await SignInAsync(cancellationToken).ConfigureAwait(false);
+            await _cloud.SignInAsync(cancellationToken).ConfigureAwait(false);
             var field = await CloudFieldAsync(eventId, raceId, cancellationToken).ConfigureAwait(false);
             var gun = await CloudGunAsync(eventId, raceId, cancellationToken).ConfigureAwait(false);
 
@@ -91,18 +93,19 @@ public sealed class Reconciler
     /// <summary>The cloud's entrants in this race, with their chips packed as the store packs them.</summary>
     private async Task<List<ScoringEntrant>> CloudFieldAsync(long eventId, long raceId, CancellationToken cancellationToken)
     {
-        using var entrants = await GetAsync($"api/events/{eventId}/entrants?limit=20000", cancellationToken).ConfigureAwait(false);
+        using var entrants = await _cloud.GetAsync($"api/events/{eventId}/entrants?limit=20000", cancellationToken).ConfigureAwait(false);
         var field = new List<ScoringEntrant>();
         foreach (var entrant in entrants.RootElement.EnumerateArray())
         {
-            var entry = Items(entrant, "entries").FirstOrDefault(e => Long(e, "race_id") == raceId);
+            var entry = Items(entrant, "entries").FirstOrDefault(e => FieldPuller.Long(e, "race_id") == raceId);
             if (entry.ValueKind == JsonValueKind.Undefined) continue;
             var chips = Items(entrant, "chips")
-                .Select(c => ChipCode.TryPack(Text(c, "chip_code"), Long(c, "code_kind") == 1, ChipCodeBase.Decimal, out var packed) ? (ulong?)packed : null)
+                .Select(c => ChipCode.TryPack(FieldPuller.Text(c, "chip_code"), FieldPuller.Long(c, "code_kind") == 1, ChipCodeBase.Decimal, out var packed) ? (ulong?)packed : null)
                 .Where(packed => packed is not null).Select(packed => packed!.Value).ToList();
-            field.Add(new ScoringEntrant(Long(entrant, "id") ?? 0, (int?)Long(entrant, "race_number"),
-                string.Join(" ", new[] { Text(entrant, "given_name"), Text(entrant, "family_name") }.Where(p => !string.IsNullOrWhiteSpace(p))),
-                Text(entrant, "club") ?? string.Empty, Text(entry, "category_name") ?? string.Empty, chips, Text(entrant, "gender")));
+            field.Add(new ScoringEntrant(FieldPuller.Long(entrant, "id") ?? 0, (int?)FieldPuller.Long(entrant, "race_number"),
+                string.Join(" ", new[] { FieldPuller.Text(entrant, "given_name"), FieldPuller.Text(entrant, "family_name") }.Where(p => !string.IsNullOrWhiteSpace(p))),
+                FieldPuller.Text(entrant, "club") ?? string.Empty, FieldPuller.Text(entry, "category_name") ?? string.Empty,
+                chips, FieldPuller.Text(entrant, "gender")));
         }
         return field;
     }
@@ -110,19 +113,19 @@ public sealed class Reconciler
     /// <summary>The earliest start the cloud holds for the race's waves, or null.</summary>
     private async Task<DateTime?> CloudGunAsync(long eventId, long raceId, CancellationToken cancellationToken)
     {
-        using var races = await GetAsync($"api/events/{eventId}/races", cancellationToken).ConfigureAwait(false);
-        return races.RootElement.EnumerateArray().Where(r => Long(r, "id") == raceId).SelectMany(r => Items(r, "waves"))
-            .Select(w => DateTime.TryParse(Text(w, "starts_local"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var at) ? at : (DateTime?)null)
+        using var races = await _cloud.GetAsync($"api/events/{eventId}/races", cancellationToken).ConfigureAwait(false);
+        return races.RootElement.EnumerateArray().Where(r => FieldPuller.Long(r, "id") == raceId).SelectMany(r => Items(r, "waves"))
+            .Select(w => DateTime.TryParse(FieldPuller.Text(w, "starts_local"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var at) ? at : (DateTime?)null)
             .Min();
     }
 
     /// <summary>Every read the cloud holds, each at the timing point its box has in the event.</summary>
     private async Task<List<ExportRead>> CloudReadsAsync(long eventId, CancellationToken cancellationToken)
     {
-        using var points = await GetAsync($"api/events/{eventId}/timing-points", cancellationToken).ConfigureAwait(false);
+        using var points = await _cloud.GetAsync($"api/events/{eventId}/timing-points", cancellationToken).ConfigureAwait(false);
         var pointOf = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var point in points.RootElement.EnumerateArray())
-            if (Text(point, "device_mac_hex") is { } mac && Text(point, "name") is { } name)
+            if (FieldPuller.Text(point, "device_mac_hex") is { } mac && FieldPuller.Text(point, "name") is { } name)
                 pointOf[mac] = name;
 
         using var feed = new PodiumChipFeed(_settings.ServerUrl, _settings.Username, _settings.Password);
@@ -138,29 +141,6 @@ public sealed class Reconciler
         }
     }
 
-    private async Task<JsonDocument> GetAsync(string path, CancellationToken cancellationToken)
-    {
-        using var response = await _client.GetAsync(Address(path), cancellationToken).ConfigureAwait(false);
-        response.EnsureSuccessStatusCode();
-        return JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
-    }
-
-    private async Task SignInAsync(CancellationToken cancellationToken)
-    {
-        using var response = await _client.PostAsJsonAsync(Address("api/login"),
-            new { username = _settings.Username, password = _settings.Password }, cancellationToken).ConfigureAwait(false);
-        if (!response.IsSuccessStatusCode)
-            throw new InvalidOperationException($"The server refused the sign-in for '{_settings.Username}' ({(int)response.StatusCode}).");
-    }
-
-    private Uri Address(string path) => new(_settings.ServerUrl.TrimEnd('/') + "/" + path);
-
     private static IEnumerable<JsonElement> Items(JsonElement element, string name)
         => element.TryGetProperty(name, out var list) && list.ValueKind == JsonValueKind.Array ? list.EnumerateArray() : [];
-
-    private static string? Text(JsonElement element, string name)
-        => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-
-    private static long? Long(JsonElement element, string name)
-        => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetInt64() : null;
 }

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Net.Http.Headers;
+using Outreach.Local.Core.Push;
 using Outreach.Local.Core.Storage;
 
 namespace Outreach.Local.Core.Web;
@@ -10,8 +11,6 @@ namespace Outreach.Local.Core.Web;
 /// <summary>The answers RaceWebServer's routes give, written on ASP.NET Core 2.3's HTTP response.</summary>
 internal static class Results
 {
-    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
-
     /// <summary>Text with its content type.</summary>
     public static RequestDelegate Content(string text, string contentType) => context =>
     {
@@ -20,7 +19,7 @@ internal static class Results
     };
 
     /// <summary>A value as JSON, with camel-case names.</summary>
-    public static RequestDelegate Json(object value) => Content(JsonSerializer.Serialize(value, Web), "application/json; charset=utf-8");
+    public static RequestDelegate Json(object value) => Content(JsonSerializer.Serialize(value, AppJson.Default), "application/json; charset=utf-8");
 
     /// <summary>Bytes as a download with a file name.</summary>
     public static RequestDelegate File(byte[] bytes, string contentType, string fileName) => context =>
