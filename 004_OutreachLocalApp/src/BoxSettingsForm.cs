@@ -28,8 +28,6 @@ public sealed class BoxSettingsForm : BrandForm
     private readonly Label _note = new();
     private readonly Dictionary<byte, string> _edited = [];
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     public BoxSettingsForm(ReaderFleet fleet, int slotNumber, string? deviceMac)
     {
         ArgumentNullException.ThrowIfNull(fleet);

@@ -22,8 +22,6 @@ public sealed class ByHandForm : BrandForm
     private readonly Button _ok = new() { Text = "Keep" };
     private readonly Button _cancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel };
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     public ByHandForm(IEnumerable<string> timingPoints, IEnumerable<string> boxes)
     {
         AutoScaleMode = AutoScaleMode.None;

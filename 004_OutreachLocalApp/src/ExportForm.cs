@@ -29,8 +29,6 @@ public sealed class ExportForm : BrandForm
     private readonly Button _live = new() { Text = "Keep writing live..." };
     private readonly Button _cancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel };
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     public ExportForm(SqliteReadStore store, string dataDirectory)
     {
         _store = store;
@@ -111,7 +109,7 @@ public sealed class ExportForm : BrandForm
     /// <summary>The first few matching reads as they would be written.</summary>
     private void ShowSample()
     {
-        var reads = _store.ExportReads(Filter).Take(8).ToList();
+        var reads = _store.ExportReads(Filter, max: 8);
         _sample.Text = reads.Count == 0
             ? "No reads match."
             : string.Join(Environment.NewLine, reads.Select(read => Preset is { } preset

@@ -19,8 +19,6 @@ public sealed class HelpForm : BrandForm
     private readonly LinkLabel _ask = new() { Text = "Ask AI about this", AutoSize = true };
     private readonly Button _close = new() { Text = "Close", DialogResult = DialogResult.Cancel };
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     public HelpForm()
     {
         AutoScaleMode = AutoScaleMode.None;

@@ -10,8 +10,6 @@ public sealed class LostReaderForm : BrandForm
     private readonly Label _names = new() { AutoSize = true };
     private readonly Button _silence = new() { Text = "Silence" };
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     /// <summary>Raised when Silence is pressed.</summary>
     public event EventHandler? SilenceRequested;
 

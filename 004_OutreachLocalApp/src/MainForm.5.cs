@@ -185,8 +185,9 @@ public sealed partial class MainForm : Form
     /// <summary>The link icon: a relay pair for a box answering through a relay, else the kind of link.</summary>
     private void ShowTransport(DataGridViewRow row, string? address, bool relayed)
     {
-        row.Cells[ColumnTransport].Value = relayed ? TransportIcons.Relay() : TransportIcons.For(LinkKindFor(address, null)) ?? NoLink;
-        row.Cells[ColumnTransport].ToolTipText = Transports.Describe(LinkKindFor(address, null));
+        var kind = LinkKindFor(address, null);
+        row.Cells[ColumnTransport].Value = relayed ? TransportIcons.Relay() : TransportIcons.For(kind) ?? NoLink;
+        row.Cells[ColumnTransport].ToolTipText = Transports.Describe(kind);
     }
 
     /// <summary>The kind of link an address is, with a serial port told apart by what the system says it is.</summary>
@@ -388,10 +389,10 @@ public sealed partial class MainForm : Form
             return;
         }
 
+        var known = _knownPorts;
         var present = SerialPortCatalog.List().Where(static p => p.WorthProbing).Select(static p => p.PortName).ToList();
-        var fresh = present.Where(p => !_knownPorts.Contains(p)).ToList();
         _knownPorts = new HashSet<string>(present, StringComparer.OrdinalIgnoreCase);
-        if (fresh.Count == 0)
+        if (present.All(known.Contains))
         {
             return;
         }
@@ -400,14 +401,11 @@ public sealed partial class MainForm : Form
         try
         {
             RefreshPortKinds();
-            var answered = new List<DiscoveredDongle>();
-            foreach (var port in fresh)
+            // Only the ports that have just appeared are probed.
+            var answered = await SerialDongleDiscovery.DiscoverAsync(null, known).ConfigureAwait(true);
+            foreach (var dongle in answered)
             {
-                if (await SerialDongleDiscovery.ProbeAsync(port).ConfigureAwait(true) is { } dongle)
-                {
-                    _discoveredBoxes[dongle.PortName] = dongle.Boxes;
-                    answered.Add(dongle);
-                }
+                _discoveredBoxes[dongle.PortName] = dongle.Boxes;
             }
 
             if (FillEmptySlots(answered) > 0)
@@ -447,7 +445,7 @@ public sealed partial class MainForm : Form
     private string NameFor(int slotNumber, string? deviceMac)
     {
         var slot = _fleet.Slots[slotNumber - 1];
-        var box = deviceMac is null ? null : SelectedBox(slotNumber, deviceMac);
+        var box = SelectedBox(slotNumber, deviceMac);
         return box?.TimingPoint ?? slot.TimingPoint ?? (deviceMac is null ? "Reader " + slotNumber : "Box " + deviceMac);
     }
 

@@ -18,8 +18,6 @@ public sealed class PushSelectionForm : BrandForm
     private readonly Button _ok = new() { Text = "Send", DialogResult = DialogResult.OK };
     private readonly Button _cancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel };
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     public PushSelectionForm(SqliteReadStore store)
     {
         AutoScaleMode = AutoScaleMode.None;

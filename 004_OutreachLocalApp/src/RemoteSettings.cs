@@ -86,12 +86,14 @@ internal sealed class RemoteSettings
                         // kept.
                         settings.PinnedDeviceMacs.AddRange(value
                             .Split(',', StringSplitOptions.RemoveEmptyEntries)
-                            .Select(m => m.Trim().ToUpperInvariant()));
+                            .Select(m => m.Trim().ToUpperInvariant())
+                            .Where(m => m.Length > 0));
                         break;
                     case "COLLECTING":
                         settings.CollectingDeviceMacs.AddRange(value
                             .Split(',', StringSplitOptions.RemoveEmptyEntries)
-                            .Select(m => m.Trim().ToUpperInvariant()));
+                            .Select(m => m.Trim().ToUpperInvariant())
+                            .Where(m => m.Length > 0));
                         break;
                 }
             }

@@ -14,8 +14,6 @@ public sealed class RewindForm : BrandForm
     private readonly Button _ok = new() { Text = "Rewind", DialogResult = DialogResult.OK };
     private readonly Button _cancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel };
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     public RewindForm(string target)
     {
         AutoScaleMode = AutoScaleMode.None;

@@ -11,8 +11,6 @@ public sealed class ScriptForm : BrandForm
     private readonly Button _copy = new() { Text = "Copy" };
     private readonly Button _close = new() { Text = "Close", DialogResult = DialogResult.Cancel };
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     public ScriptForm(string script)
     {
         AutoScaleMode = AutoScaleMode.None;

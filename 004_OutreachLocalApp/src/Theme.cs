@@ -31,6 +31,9 @@ internal static class Brand
 /// <summary>Base form that adopts the brand palette in OnLoad.</summary>
 public class BrandForm : Form
 {
+    /// <summary>A size given at 96 dpi, scaled to this window's dpi.</summary>
+    protected int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
+
     /// <summary>
     /// The theme is applied after base OnLoad, so controls added in a subclass constructor already
     /// exist.

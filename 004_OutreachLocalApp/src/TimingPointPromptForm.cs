@@ -11,8 +11,6 @@ public sealed class TimingPointPromptForm : BrandForm
     private readonly Button _ok = new() { Text = "Connect", DialogResult = DialogResult.OK };
     private readonly Button _cancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel };
 
-    private int Px(int at96Dpi) => this.LogicalToDeviceUnits(at96Dpi);
-
     public TimingPointPromptForm(string readerDescription, IEnumerable<string> knownTimingPoints)
     {
         AutoScaleMode = AutoScaleMode.None;

@@ -1,13 +1,10 @@
 // Stand-in for TextBox.PlaceholderText, which Mono's WinForms lacks. Mono's text box draws no cue
 // text, so the hint is shown as the box's tooltip instead.
-using System.Runtime.CompilerServices;
-
 namespace System.Windows.Forms;
 
 /// <summary>TextBox.PlaceholderText for Mono, as an extension property.</summary>
 public static class TextBoxPlaceholder
 {
-    private static readonly ConditionalWeakTable<TextBox, string> Hints = new();
     private static readonly ToolTip Tip = new();
 
     extension(TextBox box)
@@ -15,13 +12,8 @@ public static class TextBoxPlaceholder
         /// <summary>The hint for what to type; shown when the pointer rests on the box.</summary>
         public string PlaceholderText
         {
-            get => Hints.TryGetValue(box, out var hint) ? hint : string.Empty;
-            set
-            {
-                Hints.Remove(box);
-                Hints.Add(box, value ?? string.Empty);
-                Tip.SetToolTip(box, value);
-            }
+            get => Tip.GetToolTip(box);
+            set => Tip.SetToolTip(box, value);
         }
     }
 }

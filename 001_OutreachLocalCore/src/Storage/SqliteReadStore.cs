@@ -192,11 +192,11 @@ public sealed class SqliteReadStore : IDisposable
     /// <summary>
     /// The reads a filter takes, in arrival order. Rewinds are left out when either the filter or
     /// <paramref name="includeRewinds"/> says so; <paramref name="fromArrivalMs"/> keeps only reads
-    /// that arrived at or after that epoch millisecond.
+    /// that arrived at or after that epoch millisecond; <paramref name="max"/> keeps only the first ones.
     /// </summary>
-    public IReadOnlyList<ExportRead> ExportReads(ExportFilter filter, bool includeRewinds = true, long? fromArrivalMs = null)
-        => Query(ExportColumns + Filtered + " AND (@arrival IS NULL OR r.received_ms >= @arrival) ORDER BY r.received_ms, r.rowid",
-            ToExportRead, [.. FilterParameters(filter with { IncludeRewinds = filter.IncludeRewinds && includeRewinds }), ("@arrival", fromArrivalMs)]);
+    public IReadOnlyList<ExportRead> ExportReads(ExportFilter filter, bool includeRewinds = true, long? fromArrivalMs = null, int? max = null)
+        => Query(ExportColumns + Filtered + " AND (@arrival IS NULL OR r.received_ms >= @arrival) ORDER BY r.received_ms, r.rowid LIMIT @max",
+            ToExportRead, [.. FilterParameters(filter with { IncludeRewinds = filter.IncludeRewinds && includeRewinds }), ("@arrival", fromArrivalMs), ("@max", max ?? -1)]);
 
     /// <summary>
     /// Each timing point boxes have been bound to, in the order first bound, with what it read since
