@@ -175,7 +175,8 @@ public sealed class ReaderSession : IAsyncDisposable
             Seconds = chip.Seconds,
             Milliseconds = chip.Milliseconds,
             Loop = chip.AntennaNo,
-            LogId = chip.ReaderNo,
+            LogId = chip.RecordNo,
+            WakeCountOrFlag = chip.CodeKind == ChipCodeKind.Uhf ? 1 : 0,
             SourceMac = chip.FormatDeviceMac(),
         };
         Publish(new ChipReadEvent { Read = read, DeviceMac = read.SourceMac, ReceivedUtc = receivedUtc });

@@ -66,7 +66,7 @@ public sealed class ReaderMonitor : IAsyncDisposable
             new ReaderSessionOptions { KnownDeviceMac = knownDeviceMac },
             capture);
 
-        var monitor = new ReaderMonitor(session, store, capture) { CapturePath = captureFile, DatabasePath = databasePath };
+        var monitor = new ReaderMonitor(session, store, capture) { CapturePath = capture.Path, DatabasePath = databasePath };
         // The session is started before the drain so its event channel already exists when the
         // drain begins.
         session.Start();

@@ -3,11 +3,12 @@
 // the box's side of the protocol as Outreach.Protocol's decoders read it and ReaderCommands writes it.
 //
 //   dotnet run --project stubs/ReaderBox -- --address 127.0.0.2 [--port 23] [--mac 0004A3000002]
-//       [--reads 1001,1002,...] [--every 2 --chips 2001,2002] [--heartbeat 5]
+//       [--reads 1001,1002,...] [--every 2 --chips 2001,2002] [--heartbeat 5] [--frames]
 //
+// With --frames it sends its reads as binary UHF chip-read frames instead of text lines.
 // Every command it takes is printed on its own line, e.g. "127.0.0.2:23 start reading".
 // It also answers discovery and status questions on UDP port 2000 of its address (Discovery.cs):
-//       [--model Ultra] [--mode A|U] [--broadcast 127.255.255.255]
+//       [--model Ultra] [--mode U|A] [--broadcast 127.255.255.255]
 
 var options = BoxOptions.Parse(args);
 using var stop = new CancellationTokenSource();

@@ -8,7 +8,7 @@ using System.Text;
 /// <summary>What the box is started with.</summary>
 public sealed record BoxOptions(
     IPAddress Address, int Port, string Mac, IReadOnlyList<string> Reads, TimeSpan? Every,
-    IReadOnlyList<string> Chips, TimeSpan Heartbeat, string Model, char Mode, IPAddress Broadcast)
+    IReadOnlyList<string> Chips, TimeSpan Heartbeat, string Model, char Mode, IPAddress Broadcast, bool Frames)
 {
     public static BoxOptions Parse(string[] args)
     {
@@ -32,7 +32,9 @@ public sealed record BoxOptions(
             every.Length > 0 ? TimeSpan.FromSeconds(double.Parse(every, CultureInfo.InvariantCulture)) : null,
             List(Value("--chips", "2001")),
             TimeSpan.FromSeconds(double.Parse(Value("--heartbeat", "5"), CultureInfo.InvariantCulture)),
-            Value("--model", "Ultra"), Value("--mode", "A")[0], IPAddress.Parse(Value("--broadcast", "127.255.255.255")));
+            // An Ultra box reads UHF chips, so it reports mode U.
+            Value("--model", "Ultra"), Value("--mode", "U")[0], IPAddress.Parse(Value("--broadcast", "127.255.255.255")),
+            args.Contains("--frames"));
     }
 }
 
@@ -311,12 +313,34 @@ public sealed class ReaderBox
 
     private byte[] Tagged(string line) => Encoding.Latin1.GetBytes($"{_options.Mac}|{line}\r\n");
 
-    /// <summary>recordNo,chip,seconds,ms,loop,rssi,rewind,wake,battery,source mac,0,log id (the record number)</summary>
+    /// <summary>recordNo,chip,seconds,ms,loop,rssi,rewind,wake,battery,source mac,0,log id (the record number);
+    /// with --frames, a chip-read frame instead.</summary>
     private byte[] ReadLine(HeldRead read, bool rewind)
     {
+        if (_options.Frames) return ChipFrame(read);
         var chip = _hex && ulong.TryParse(read.Chip, out var number) ? number.ToString("X", CultureInfo.InvariantCulture) : read.Chip;
         return Tagged(FormattableString.Invariant(
             $"{read.RecordNo},{chip},{read.Seconds},{read.Milliseconds},1,-60,{(rewind ? 1 : 0)},0,{_battery},0000000000{Key},0,{read.RecordNo}"));
+    }
+
+    /// <summary>The 31-byte UHF chip-read frame: STX, 28, reader, record, code, seconds, ms, mac, channel,
+    /// reader time, antenna, ETX.</summary>
+    private byte[] ChipFrame(HeldRead read)
+    {
+        var frame = new byte[31];
+        frame[0] = 2;
+        frame[1] = 28;
+        frame[2] = 1;
+        BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(3), read.RecordNo);
+        BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(7), uint.Parse(read.Chip, CultureInfo.InvariantCulture));
+        BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(11), read.Seconds);
+        BinaryPrimitives.WriteUInt16LittleEndian(frame.AsSpan(15), read.Milliseconds);
+        Convert.FromHexString(Key).CopyTo(frame, 17);
+        frame[20] = 1;
+        BinaryPrimitives.WriteUInt64BigEndian(frame.AsSpan(21), read.Seconds);
+        frame[29] = 1;
+        frame[30] = 3;
+        return frame;
     }
 
     /// <summary>The 66-byte device status frame: ETX, 66, the fields, ETX CR LF.</summary>

@@ -1,8 +1,11 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Text.Json;
 using Outreach.Local.Core;
 using Outreach.Local.Core.Fleet;
+using Outreach.Local.Core.Push;
 using Outreach.Local.Core.Storage;
+using Outreach.Tests.Push;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -21,19 +24,10 @@ public class StandInRunTests(ITestOutputHelper output)
         var run = Path.Combine(Path.GetTempPath(), "readers-run-" + Guid.NewGuid().ToString("N"));
         var port = ReaderBoxRig.Port;
         ReaderEndpoints.DataPort = port;
-        // Built from a copy, so a build of the stand-in elsewhere in the run cannot share its obj folder.
-        var source = Directory.CreateDirectory(Path.Combine(run, "source")).FullName;
-        foreach (var file in Directory.GetFiles(Path.Combine(RepositoryRoot(), "stubs", "ReaderBox"), "*.cs*"))
-            File.Copy(file, Path.Combine(source, Path.GetFileName(file)));
-        using (var build = Dotnet($"build \"{source}\" -o \"{Path.Combine(run, "box")}\""))
-        {
-            var log = build.StandardOutput.ReadToEnd();
-            build.WaitForExit();
-            Assert.True(build.ExitCode == 0, log);
-        }
+        BuildBox(run);
         var said = new ConcurrentQueue<string>();
-        using var first = Box("127.0.0.2", "1001,1002");
-        using var second = Box("127.0.0.3", "2001,2002,2003");
+        using var first = Box(run, "127.0.0.2", "--reads 1001,1002", said);
+        using var second = Box(run, "127.0.0.3", "--reads 2001,2002,2003", said);
         try
         {
             await ReaderBoxRig.Until(() => said.Count(l => l.Contains("listening")) == 2, seconds: 10);
@@ -74,14 +68,66 @@ public class StandInRunTests(ITestOutputHelper output)
             foreach (var line in said) output.WriteLine(line);
             Directory.Delete(run, recursive: true);
         }
+    }
 
-        Process Box(string address, string reads)
+    /// <summary>A box that sends its reads as chip-read frames: each read reaches the timing server
+    /// under its own record number, as a UHF read.</summary>
+    [Fact]
+    public async Task ChipReadFramesReachTheTimingServerEachUnderItsOwnRecord()
+    {
+        var run = Path.Combine(Path.GetTempPath(), "readers-run-" + Guid.NewGuid().ToString("N"));
+        ReaderEndpoints.DataPort = ReaderBoxRig.Port;
+        BuildBox(run);
+        var said = new ConcurrentQueue<string>();
+        // Read live, after the fleet has told the connection the chip code format, as the window does.
+        using var box = Box(run, "127.0.0.4", "--frames --every 1.5 --chips 1001,1002,1003", said);
+        using var server = new StandIn("TimingServer");
+        try
         {
-            var box = Dotnet($"\"{Path.Combine(run, "box", "ReaderBox.dll")}\" --address {address} --port {port} --reads {reads}");
-            box.OutputDataReceived += (_, e) => { if (e.Data is { } line) said.Enqueue(line); };
-            box.BeginOutputReadLine();
-            return box;
+            await ReaderBoxRig.Until(() => said.Any(l => l.Contains("listening")), seconds: 10);
+            using var store = new SqliteReadStore(Path.Combine(run, "reads.db"));
+            await using (var fleet = new ReaderFleet(store, Path.Combine(run, "captures"), 1, restoreSlots: false))
+            {
+                fleet.ConfigureSlot(new ReaderSlot { Number = 1, Address = "127.0.0.4", TimingPoint = "Finish" });
+                fleet.ConnectAll();
+                await ReaderBoxRig.Until(() => fleet.GetStatus(1).Connected);
+                await fleet.ApplyChipCodeFormatAsync(1, hex: false);
+                await ReaderBoxRig.Until(() => store.SummariseStoredReads() is { Reads: 3 }, seconds: 10);
+            }
+
+            var pushed = await new ServerReadPusher(new ServerPushSettings { ServerUrl = server.Address, Username = "timer", Password = "secret" }, store).PushAsync();
+
+            Assert.Equal(new ServerPushResult(3, 0, null), pushed);
+            using var client = new HttpClient();
+            var held = JsonDocument.Parse(await client.GetStringAsync(server.Address + "/api/held")).RootElement.GetProperty("reads");
+            Assert.Equal([(1u, 0), (2u, 0), (3u, 0)], held.EnumerateArray().Select(r => (r.GetProperty("recordNo").GetUInt32(), r.GetProperty("codeKind").GetInt32())));
         }
+        finally
+        {
+            box.Kill();
+            Directory.Delete(run, recursive: true);
+        }
+    }
+
+    /// <summary>Builds the stand-in into the run's "box" folder, from a copy, so a build of it
+    /// elsewhere in the run cannot share its obj folder.</summary>
+    private static void BuildBox(string run)
+    {
+        var source = Directory.CreateDirectory(Path.Combine(run, "source")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(RepositoryRoot(), "stubs", "ReaderBox"), "*.cs*"))
+            File.Copy(file, Path.Combine(source, Path.GetFileName(file)));
+        using var build = Dotnet($"build \"{source}\" -o \"{Path.Combine(run, "box")}\"");
+        var log = build.StandardOutput.ReadToEnd();
+        build.WaitForExit();
+        Assert.True(build.ExitCode == 0, log);
+    }
+
+    private static Process Box(string run, string address, string options, ConcurrentQueue<string> said)
+    {
+        var box = Dotnet($"\"{Path.Combine(run, "box", "ReaderBox.dll")}\" --address {address} --port {ReaderBoxRig.Port} {options}");
+        box.OutputDataReceived += (_, e) => { if (e.Data is { } line) said.Enqueue(line); };
+        box.BeginOutputReadLine();
+        return box;
     }
 
     private static Process Dotnet(string arguments)
