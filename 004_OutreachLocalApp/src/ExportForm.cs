@@ -5,7 +5,7 @@ namespace Outreach.Local.App;
 
 /// <summary>
 /// Export: a format with its sample lines, a time window and a timing point, then a file written
-/// once or kept writing live. The chosen format and code base are remembered.
+/// once or kept writing live, or the reads sent to the database. The choices are remembered.
 /// </summary>
 public sealed class ExportForm : BrandForm
 {
@@ -27,6 +27,7 @@ public sealed class ExportForm : BrandForm
     };
     private readonly Button _write = new() { Text = "Write a file..." };
     private readonly Button _live = new() { Text = "Keep writing live..." };
+    private readonly Button _database = new() { Text = "Send to the database" };
     private readonly Button _cancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel };
 
     public ExportForm(SqliteReadStore store, string dataDirectory)
@@ -67,14 +68,16 @@ public sealed class ExportForm : BrandForm
         _sample.Size = new Size(Px(616), Px(380) - top - Px(4));
         _sample.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 
-        _write.Size = _live.Size = new Size(Px(140), Px(28));
+        _write.Size = _live.Size = _database.Size = new Size(Px(140), Px(28));
         _cancel.Size = new Size(Px(90), Px(28));
         _cancel.Location = new Point(ClientSize.Width - Px(12) - _cancel.Width, Px(392));
         _live.Location = new Point(_cancel.Left - Px(8) - _live.Width, Px(392));
         _write.Location = new Point(_live.Left - Px(8) - _write.Width, Px(392));
-        _cancel.Anchor = _live.Anchor = _write.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+        _database.Location = new Point(_write.Left - Px(8) - _database.Width, Px(392));
+        _cancel.Anchor = _live.Anchor = _write.Anchor = _database.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
         _write.Click += (_, _) => Choose(live: false);
         _live.Click += (_, _) => Choose(live: true);
+        _database.Click += (_, _) => Remember(toDatabase: true);
 
         _from.ValueChanged += (_, _) => ShowSample();
         _to.ValueChanged += (_, _) => ShowSample();
@@ -83,7 +86,7 @@ public sealed class ExportForm : BrandForm
         _point.SelectedIndexChanged += (_, _) => ShowSample();
 
         CancelButton = _cancel;
-        Controls.AddRange(new Control[] { _sample, _write, _live, _cancel });
+        Controls.AddRange(new Control[] { _sample, _database, _write, _live, _cancel });
         ShowSample();
     }
 
@@ -92,6 +95,9 @@ public sealed class ExportForm : BrandForm
 
     /// <summary>True to keep writing the file as reads arrive.</summary>
     public bool Live { get; private set; }
+
+    /// <summary>True to send the reads to the database instead of writing a file.</summary>
+    public bool SendToDatabase => _formats.SendToDatabase;
 
     public ExportFilter Filter => new(
         _from.Checked ? _from.Value : null,
@@ -132,14 +138,20 @@ public sealed class ExportForm : BrandForm
             return;
         }
 
+        FilePath = dialog.FileName;
+        Live = live;
+        Remember(toDatabase: false);
+    }
+
+    /// <summary>Remembers the format, code base and whether the reads went to the database, and closes.</summary>
+    private void Remember(bool toDatabase)
+    {
         _formats.UsePreset = Preset is not null;
         _formats.PresetName = Preset?.Name;
         _formats.DefaultName = Preset is null ? Template.Name : _formats.DefaultName;
         _formats.CodeBase = CodeBase;
+        _formats.SendToDatabase = toDatabase;
         _formats.Save(_dataDirectory);
-
-        FilePath = dialog.FileName;
-        Live = live;
         DialogResult = DialogResult.OK;
     }
 }

@@ -598,10 +598,21 @@ public sealed partial class MainForm : Form
 
     // ----- Export -------------------------------------------------------------------------
 
-    private void OnExportClicked(object? sender, EventArgs e)
+    private async void OnExportClicked(object? sender, EventArgs e)
     {
         using var dialog = new ExportForm(_store, _dataDirectory);
-        if (dialog.ShowDialog(this) != DialogResult.OK || dialog.FilePath is null)
+        if (dialog.ShowDialog(this) != DialogResult.OK)
+        {
+            return;
+        }
+
+        if (dialog.SendToDatabase)
+        {
+            await PushSelectedAsync(dialog.Filter);
+            return;
+        }
+
+        if (dialog.FilePath is null)
         {
             return;
         }
@@ -808,8 +819,9 @@ public sealed partial class MainForm : Form
     private void LayoutSettingsBoxes()
     {
         var gap = this.LogicalToDeviceUnits(8);
-        grpRemote.Height = (pnlRemoteBody.Visible ? pnlRemoteBody.Bottom : chkRemoteSettings.Bottom) + gap;
-        grpLocal.Height = (pnlLocalBody.Visible ? pnlLocalBody.Bottom : chkLocalSettings.Bottom) + gap;
+        // The boxes, not the panels: a panel on a tab page that is not shown reports Visible as false.
+        grpRemote.Height = (chkRemoteSettings.Checked ? pnlRemoteBody.Bottom : chkRemoteSettings.Bottom) + gap;
+        grpLocal.Height = (chkLocalSettings.Checked ? pnlLocalBody.Bottom : chkLocalSettings.Bottom) + gap;
         grpRaceScreen.Height = lblServeAddress.Bottom + gap * 2;
         grpField.Relayout(gap);
         grpScoring.Relayout(gap);

@@ -135,6 +135,33 @@ public sealed class SettingsTabTests : IDisposable
     }
 
     [Fact]
+    public async Task ExportSendsOnlyTheChosenTimingPointToTheDatabase()
+    {
+        using var server = new StandIn("SqlServer", "--user sa --password secret");
+        Store.BindDevice("0A0B0C", "Start", DateTimeOffset.UtcNow.AddMinutes(-1));
+        Store.BindDevice("0D0E0F", "Finish", DateTimeOffset.UtcNow.AddMinutes(-1));
+        StoreRead(1, DateTimeOffset.UtcNow);
+        Store.InsertChipRead("0D0E0F", new LocalChipRead { RecordNo = 2, LogId = 2, Seconds = 1_002, ChipCode = "DEF456" }, DateTimeOffset.UtcNow);
+        FillSql(server.Address.Replace(':', ','));
+        // The dialog is modal: once it is up, Finish is chosen and its database button clicked.
+        EventHandler choose = null!;
+        choose = (_, _) =>
+        {
+            if (Application.OpenForms.OfType<ExportForm>().FirstOrDefault() is not { } dialog) return;
+            Application.Idle -= choose;
+            T Of<T>(string name) => (T)typeof(ExportForm).GetField(name, Own)!.GetValue(dialog)!;
+            Of<ComboBox>("_point").SelectedItem = "Finish";
+            Of<Button>("_database").PerformClick();
+        };
+        Application.Idle += choose;
+
+        Call("OnExportClicked", null, EventArgs.Empty);
+
+        await Until(() => Control<Label>("lblSqlResult").Text == "Sent 1 read(s).");
+        Assert.Equal([["Finish", "DEF456"]], SqlPushTests.Held(server, "select Location, ChipCode from ChipTime"));
+    }
+
+    [Fact]
     public async Task ARelayAccountSignsInWithTheCloudPanelAndScoringWithheld()
     {
         using var cloud = new StandIn("CloudService");

@@ -15,7 +15,7 @@ public sealed class SqlPushTests
     private static SqlPushSettings Settings(StandIn sql) =>
         new() { Server = sql.Address.Replace(':', ','), Database = "RTS", WindowsAuth = false, User = "sa", Password = "secret" };
 
-    private static List<object[]> Held(StandIn sql, string select)
+    internal static List<object[]> Held(StandIn sql, string select)
     {
         using var connection = new SqlConnection(Settings(sql).ConnectionString());
         connection.Open();
