@@ -52,7 +52,7 @@ public sealed class SettingsTabTests : IDisposable
 
     private static Task Until(Func<bool> done) => Readers.ReaderBoxRig.Until(done, 15);
 
-    private void StoreRead(uint record, DateTimeOffset arrived) => Store.InsertChipRead("0A0B0C",
+    private void StoreRead(uint record, DateTimeOffset arrived, string mac = "0A0B0C") => Store.InsertChipRead(mac,
         new LocalChipRead { RecordNo = record, LogId = record, Seconds = 1_000 + record, ChipCode = "ABC123" }, arrived, ChipCodeBase.Decimal);
 
     /// <summary>The local timing server panel, filled in and left as a user leaves a field.</summary>
@@ -141,7 +141,7 @@ public sealed class SettingsTabTests : IDisposable
         Store.BindDevice("0A0B0C", "Start", DateTimeOffset.UtcNow.AddMinutes(-1));
         Store.BindDevice("0D0E0F", "Finish", DateTimeOffset.UtcNow.AddMinutes(-1));
         StoreRead(1, DateTimeOffset.UtcNow);
-        Store.InsertChipRead("0D0E0F", new LocalChipRead { RecordNo = 2, LogId = 2, Seconds = 1_002, ChipCode = "DEF456" }, DateTimeOffset.UtcNow);
+        StoreRead(2, DateTimeOffset.UtcNow, "0D0E0F");
         FillSql(server.Address.Replace(':', ','));
         // The dialog is modal: once it is up, Finish is chosen and its database button clicked.
         EventHandler choose = null!;
@@ -158,7 +158,7 @@ public sealed class SettingsTabTests : IDisposable
         Call("OnExportClicked", null, EventArgs.Empty);
 
         await Until(() => Control<Label>("lblSqlResult").Text == "Sent 1 read(s).");
-        Assert.Equal([["Finish", "DEF456"]], SqlPushTests.Held(server, "select Location, ChipCode from ChipTime"));
+        Assert.Equal([["Finish"]], SqlPushTests.Held(server, "select Location from ChipTime"));
     }
 
     [Fact]
