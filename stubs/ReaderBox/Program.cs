@@ -3,9 +3,10 @@
 // the box's side of the protocol as Outreach.Protocol's decoders read it and ReaderCommands writes it.
 //
 //   dotnet run --project stubs/ReaderBox -- --address 127.0.0.2 [--port 23] [--mac 0004A3000002]
-//       [--reads 1001,1002,...] [--every 2 --chips 2001,2002] [--heartbeat 5] [--frames]
+//       [--reads 1001,1002,...] [--every 2 --chips 2001,2002] [--heartbeat 5] [--frames] [--idle]
 //
-// With --frames it sends its reads as binary UHF chip-read frames instead of text lines.
+// With --frames it sends its reads as binary UHF chip-read frames instead of text lines; with --idle
+// it starts with reading off, until a start command.
 // Every command it takes is printed on its own line, e.g. "127.0.0.2:23 start reading".
 // It also answers discovery and status questions on UDP port 2000 of its address (Discovery.cs):
 //       [--model Ultra] [--mode U|A] [--broadcast 127.255.255.255]

@@ -8,7 +8,7 @@ using System.Text;
 /// <summary>What the box is started with.</summary>
 public sealed record BoxOptions(
     IPAddress Address, int Port, string Mac, IReadOnlyList<string> Reads, TimeSpan? Every,
-    IReadOnlyList<string> Chips, TimeSpan Heartbeat, string Model, char Mode, IPAddress Broadcast, bool Frames)
+    IReadOnlyList<string> Chips, TimeSpan Heartbeat, string Model, char Mode, IPAddress Broadcast, bool Frames, bool Idle)
 {
     public static BoxOptions Parse(string[] args)
     {
@@ -34,7 +34,7 @@ public sealed record BoxOptions(
             TimeSpan.FromSeconds(double.Parse(Value("--heartbeat", "5"), CultureInfo.InvariantCulture)),
             // An Ultra box reads UHF chips, so it reports mode U.
             Value("--model", "Ultra"), Value("--mode", "U")[0], IPAddress.Parse(Value("--broadcast", "127.255.255.255")),
-            args.Contains("--frames"));
+            args.Contains("--frames"), args.Contains("--idle"));
     }
 }
 
@@ -52,7 +52,7 @@ public sealed class ReaderBox
     private readonly SortedDictionary<byte, string> _settings = new() { [33] = "1", [46] = "0", [31] = "5", [35] = "0", [37] = "1" };
     private readonly Dictionary<byte, string> _pending = [];
     private TimeSpan _clockOffset;
-    private bool _reading = true;
+    private bool _reading;
     private bool _hex;
     private int _battery = 87;
 
@@ -61,6 +61,7 @@ public sealed class ReaderBox
     public ReaderBox(BoxOptions options)
     {
         _options = options;
+        _reading = !options.Idle;
         foreach (var chip in options.Reads) Log(chip);
     }
 

@@ -79,8 +79,9 @@ public class StandInRunTests(ITestOutputHelper output)
         ReaderEndpoints.DataPort = ReaderBoxRig.Port;
         BuildBox(run);
         var said = new ConcurrentQueue<string>();
-        // Read live, after the fleet has told the connection the chip code format, as the window does.
-        using var box = Box(run, "127.0.0.4", "--frames --every 1.5 --chips 1001,1002,1003", said);
+        // The box reads only once started, after the fleet has told the connection the chip code
+        // format, so no read is stored without it, however slow the machine is.
+        using var box = Box(run, "127.0.0.4", "--frames --idle --every 1 --chips 1001,1002,1003", said);
         using var server = new StandIn("TimingServer");
         try
         {
@@ -92,15 +93,18 @@ public class StandInRunTests(ITestOutputHelper output)
                 fleet.ConnectAll();
                 await ReaderBoxRig.Until(() => fleet.GetStatus(1).Connected);
                 await fleet.ApplyChipCodeFormatAsync(1, hex: false);
-                await ReaderBoxRig.Until(() => store.SummariseStoredReads() is { Reads: 3 }, seconds: 10);
+                Assert.True((await fleet.StartReadingAsync(1)).Sent);
+                await ReaderBoxRig.Until(() => store.SummariseStoredReads() is { Reads: >= 3 }, seconds: 10);
             }
+            // The box may have read once more before the fleet closed.
+            var reads = (int)store.SummariseStoredReads().Reads;
 
             var pushed = await new ServerReadPusher(new ServerPushSettings { ServerUrl = server.Address, Username = "timer", Password = "secret" }, store).PushAsync();
 
-            Assert.Equal(new ServerPushResult(3, 0, null), pushed);
+            Assert.Equal(new ServerPushResult(reads, 0, null), pushed);
             using var client = new HttpClient();
             var held = JsonDocument.Parse(await client.GetStringAsync(server.Address + "/api/held")).RootElement.GetProperty("reads");
-            Assert.Equal([(1u, 0), (2u, 0), (3u, 0)], held.EnumerateArray().Select(r => (r.GetProperty("recordNo").GetUInt32(), r.GetProperty("codeKind").GetInt32())));
+            Assert.Equal(Enumerable.Range(1, reads).Select(r => ((uint)r, 0)), held.EnumerateArray().Select(r => (r.GetProperty("recordNo").GetUInt32(), r.GetProperty("codeKind").GetInt32())));
         }
         finally
         {
