@@ -41,15 +41,20 @@ public class FieldTests(CloudStandIn cloud)
         await new FieldPuller(Settings, store).PullAsync(2);
         store.AddDeskEntrant(21, new DeskEntrant(0, 88, "Cara Lind", "Fell Club", "C0FFEE", 1, "F", "F40", new DateTime(1980, 5, 1)));
         store.AddDeskEntrant(21, new DeskEntrant(0, 89, "Dan Moss", null, null, 0, "M", null));
+        // The cloud adds Eve but refuses her number, so she is added once and not again.
+        store.AddDeskEntrant(21, new DeskEntrant(0, -90, "Eve Holt", null, null, 0, "F", null, new DateTime(1990, 1, 2)));
         var desk = new DeskPusher(Settings, store);
 
         var sent = await desk.PushAsync(21);
-        Assert.Equal((1, null), (sent.Added, sent.Error));
+        Assert.Equal(1, sent.Added);
+        Assert.Contains("could not give them number -90", sent.Error);
         Assert.Equal(["Dan Moss"], sent.NoBirthDate);
         var again = await desk.PushAsync(21);
         Assert.Equal((0, null), (again.Added, again.Error));
 
-        var cara = Assert.Single((await CloudHolds("api/events/2/entrants")).EnumerateArray());
+        var held = (await CloudHolds("api/events/2/entrants")).EnumerateArray().ToList();
+        Assert.Single(held, e => e.GetProperty("family_name").GetString() == "Holt");
+        var cara = Assert.Single(held, e => e.GetProperty("family_name").GetString() == "Lind");
         Assert.Equal(88, cara.GetProperty("race_number").GetInt32());
         Assert.Equal((211, "F40"), (cara.GetProperty("entries")[0].GetProperty("wave_id").GetInt32(), cara.GetProperty("entries")[0].GetProperty("category_name").GetString()));
         Assert.Equal("C0FFEE", cara.GetProperty("chips")[0].GetProperty("chip_code").GetString());

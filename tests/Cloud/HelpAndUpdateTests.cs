@@ -18,6 +18,16 @@ public class HelpAndUpdateTests(CloudStandIn cloud)
 
         Assert.Equal("Box 3 (Finish) is not connected.", answer.Problem);
         Assert.Contains("Why no reads?", answer.Answer);
+
+        // A page that answers success with no JSON, such as a Wi-Fi sign-in page, gives the fallback.
+        var portal = new HelpDeskClient(new ServerPushSettings { ServerUrl = cloud.Url }, new HttpClient(new PlainPage()));
+        Assert.StartsWith("The timing server could not be reached", (await portal.AskAsync("Why no reads?", state)).Problem);
+    }
+
+    private sealed class PlainPage : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("<html>Sign in</html>") });
     }
 
     [Fact]

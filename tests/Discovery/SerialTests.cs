@@ -40,6 +40,9 @@ public class SerialTests
     {
         using var box = new Socat();
         SerialTransports.Factory = name => new SerialPortTransport(name);
+        Assert.Equal(TransportKind.Usb, Transports.Of("COM3"));
+        // A host name that begins with com is a network host, not a port.
+        Assert.Equal(TransportKind.Network, Transports.Of("Company-finish"));
 
         await using var transport = SerialTransports.Open(box.Port);
         await transport.ConnectAsync(CancellationToken.None);

@@ -30,8 +30,8 @@ public sealed class ServerPushTests : IDisposable
         Directory.Delete(_directory, true);
     }
 
-    private void Store(uint record) =>
-        _store.InsertChipRead("0A0B0C", new LocalChipRead { RecordNo = record, LogId = record, Seconds = 1_000 + record, ChipCode = "ABC123" }, Arrived.AddSeconds(record));
+    private void Store(uint record, string mac = "0A0B0C") =>
+        _store.InsertChipRead(mac, new LocalChipRead { RecordNo = record, LogId = record, Seconds = 1_000 + record, ChipCode = "ABC123" }, Arrived.AddSeconds(record));
 
     private ServerReadPusher Pusher(string password = "secret") =>
         new(new ServerPushSettings { ServerUrl = _server.Address, Username = "timer", Password = password }, _store);
@@ -51,13 +51,16 @@ public sealed class ServerPushTests : IDisposable
         Assert.Null((await pusher.PushHeartbeatAsync([new SeenBox("0A0B0C", Arrived.ToUnixTimeMilliseconds(), 80, 1, "127.0.0.1", null, 1_000)])).Error);
         Assert.Equal(1, (await pusher.PushManualTimesAsync([new ManualTime(7, 101, "Finish", Arrived.LocalDateTime, Arrived)])).Pushed);
         var clocks = await pusher.PushClockOffsetsAsync(new Dictionary<string, TimeSpan> { ["0A0B0C"] = TimeSpan.FromSeconds(1.5), ["0F0F0F"] = TimeSpan.FromSeconds(2) });
+        // A box address written with dashes is acknowledged too once the server holds its read.
+        Store(3, "0A-0B-0D");
         var reads = await pusher.PushAsync();
 
         Assert.Equal((1, 1), (clocks.Pushed, clocks.Skipped));
-        Assert.Equal(new ServerPushResult(2, 0, null), reads);
+        Assert.Equal(new ServerPushResult(3, 0, null), reads);
         Assert.Equal(0, pusher.Outstanding());
+        Assert.Empty(_store.UnacknowledgedReads(10));
         var held = Held();
-        Assert.Equal([1u, 2u], held.GetProperty("reads").EnumerateArray().Select(r => r.GetProperty("recordNo").GetUInt32()));
+        Assert.Equal([1u, 2u, 3u], held.GetProperty("reads").EnumerateArray().Select(r => r.GetProperty("recordNo").GetUInt32()));
         Assert.Equal(101, held.GetProperty("manual")[0].GetProperty("raceNumber").GetInt32());
         Assert.Equal(80, held.GetProperty("heartbeats")[0].GetProperty("batteryLevel").GetInt32());
         Assert.Equal(1.5, held.GetProperty("clocks")[0].GetProperty("clock").GetProperty("offsetSeconds").GetDouble());

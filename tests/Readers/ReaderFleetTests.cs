@@ -193,6 +193,11 @@ public class ReaderFleetTests
         Assert.Equal([WatchdogAction.SwitchOff, WatchdogAction.Alarm], Examine(start, lost));
         Assert.Equal([WatchdogAction.Alarm, WatchdogAction.Reconnect], Examine(start, lost + HeartbeatWatchdog.AlarmEvery));
         Assert.Equal([WatchdogAction.Recover], Examine(lost + TimeSpan.FromSeconds(6), lost + TimeSpan.FromSeconds(6)));
+
+        // Switched off, then on again long after its last heartbeat: watched afresh, not lost.
+        var later = lost + TimeSpan.FromMinutes(5);
+        Assert.Empty(watchdog.Examine([Finish(lost) with { SwitchedOn = false }], later));
+        Assert.Empty(Examine(lost, later + TimeSpan.FromSeconds(1)));
     }
 
     [Fact]

@@ -36,10 +36,12 @@ public sealed class SqliteReadStoreTests : IDisposable
         _store.InsertChipRead("0A0B0C", Read(1, 1_000), Arrived);
         var path = Path.Combine(_directory, "live.txt");
 
-        using var export = LiveExport.Start(_store, path, new ExportFilter(), new ExportTemplate("t", "{device},{chip}"), null, null, ChipCodeBase.Hex);
+        using var export = LiveExport.Start(_store, path, new ExportFilter(), new ExportTemplate("t", "{device},{chip},{time:Q}"), null, null, ChipCodeBase.Hex);
 
         Assert.Equal(1, export.Written);
         Assert.Equal(Arrived.ToUnixTimeMilliseconds(), export.Mark);
+        // A time format the formatter refuses is left in the line, as an unknown token is.
+        Assert.Contains("0A0B0C,ABC123,{time:Q}", File.ReadAllText(path));
     }
 
     [Fact]

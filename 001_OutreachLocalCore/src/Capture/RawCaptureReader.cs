@@ -59,11 +59,13 @@ public static class RawCaptureReader
             return stream;
         }
 
-        return new GZipStream(stream, CompressionMode.Decompress);
+        // The caller's stream stays open; the gzip stream itself is disposed by ReadBlocks.
+        return new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
     }
 
     private static IEnumerable<CapturedBlock> ReadBlocks(Stream stream)
     {
+        using var unwrapped = stream as GZipStream;
         var magic = new byte[RawCaptureWriter.Magic.Length];
         // A compressed capture has already been unwrapped by now, so this compares the magic
         // inside the gzip data.

@@ -151,10 +151,12 @@ public static class ExportFormatter
             (string name, string? argument) = Split(template[(i + 1)..end]);
             // Only the first colon separates name from specification. {time:HH:mm:ss} gives the
             // name time and the specification HH:mm:ss.
-            string? value = Render(name, argument, read, start, codeBase);
+            string? value;
+            try { value = Render(name, argument, read, start, codeBase); }
+            catch (FormatException) { value = null; }
 
-            // An unknown token is left in place so the mistake is visible in
-            // the output rather than quietly swallowed.
+            // An unknown token, or a time format the formatter refuses, is left in place so the
+            // mistake is visible in the output rather than quietly swallowed.
             result.Append(value ?? template.Substring(i, end + 1 - i));
             i = end + 1;
         }

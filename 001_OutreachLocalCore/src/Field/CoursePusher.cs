@@ -51,6 +51,8 @@ public sealed class CoursePusher
                 "No box on this machine has a timing point yet, so there is no course to send.");
         }
 
+        var added = new List<string>();
+        var untouched = 0;
         try
         {
             // A refused sign-in throws InvalidOperationException, which the catch below turns into
@@ -59,8 +61,6 @@ public sealed class CoursePusher
             HashSet<string> already = await BoxesWithPointsAsync(eventId, cancellationToken)
                 .ConfigureAwait(false);
 
-            var added = new List<string>();
-            var untouched = 0;
             // New points are numbered after the cloud's existing count, so with 3 already there
             // the next two get orders 4 and 5.
             var order = already.Count;
@@ -96,7 +96,8 @@ public sealed class CoursePusher
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
                                      or InvalidOperationException or JsonException)
         {
-            return new CoursePushResult(0, 0, Array.Empty<string>(), ex.Message);
+            // Points posted before the failure are on the cloud, so they are reported.
+            return new CoursePushResult(added.Count, untouched, added, ex.Message);
         }
     }
 

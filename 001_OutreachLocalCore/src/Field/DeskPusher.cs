@@ -304,6 +304,8 @@ public sealed class DeskPusher
 
         var entrantId = idElement.GetInt64();
         var who = entrantId.ToString(CultureInfo.InvariantCulture);
+        // Marked the moment the cloud has them, so a later step that fails never adds them twice.
+        _store.MarkDeskEntrantPushed(person.LocalId, entrantId);
 
         // The number is part of adding them - handing one out at the desk is the point of the
         // reader being there.
@@ -349,10 +351,6 @@ public sealed class DeskPusher
             }
         }
 
-        // The row is marked only here, after creation, number, entry and chip have all succeeded.
-        // A failure at any of those steps returns before this line, so that person is not marked
-        // even though the cloud may already hold them.
-        _store.MarkDeskEntrantPushed(person.LocalId, entrantId);
         return null;
     }
 

@@ -1,5 +1,6 @@
 namespace Outreach.Local.Core.Field;
 
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Outreach.Local.Core.Push;
@@ -151,7 +152,7 @@ public sealed class FieldPuller
                     var code = Code(chip);
                     if (!string.IsNullOrWhiteSpace(code))
                     {
-                        chips.Add(new FieldChip(entrantId, code, (int)(Long(chip, "code_kind") ?? 0), Text(chip, "valid_from_local"), Text(chip, "valid_to_local")));
+                        chips.Add(new FieldChip(entrantId, code, (int)(Long(chip, "code_kind") ?? 0), Utc(Text(chip, "valid_from_local")), Utc(Text(chip, "valid_to_local"))));
                     }
                 }
             }
@@ -254,6 +255,11 @@ public sealed class FieldPuller
 
     internal static string? Text(JsonElement element, string name)
         => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+
+    /// <summary>A local time from the cloud as the UTC instant a chip's validity is held in; text that is no time stays as it is.</summary>
+    private static string? Utc(string? local)
+        => DateTime.TryParse(local, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out var at)
+            ? at.ToString("o", CultureInfo.InvariantCulture) : local;
 
     private static string? Code(JsonElement chip)
     {

@@ -113,12 +113,12 @@ public sealed class GunPusher
         if (eventId is null)
             return new(Array.Empty<WaveStart>(), "No event is held for this race. Pull the field first.");
 
+        var done = new List<WaveStart>();
         try
         {
             await SignInAsync(cancellationToken).ConfigureAwait(false);
             var waves = await WavesAsync(eventId.Value, raceId, cancellationToken).ConfigureAwait(false);
 
-            var done = new List<WaveStart>();
             // Waves are set in the dictionary's enumeration order, and a stop leaves the later
             // ones unsent.
             foreach (var (waveId, start) in starts)
@@ -151,7 +151,8 @@ public sealed class GunPusher
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
         {
-            return new(Array.Empty<WaveStart>(), ex.Message);
+            // Waves set before the failure are set in the cloud and held here, so they are reported.
+            return new(done, ex.Message);
         }
     }
 

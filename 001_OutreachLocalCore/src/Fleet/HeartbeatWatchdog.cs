@@ -145,8 +145,9 @@ public sealed class HeartbeatWatchdog
             _watchingSince[reader.Key] = since;
         }
 
-        // Without any heartbeat yet, silence is counted from when watching began.
-        var last = reader.LastHeartbeat ?? since;
+        // Silence is counted from the later of the last heartbeat and when watching began, so a
+        // reader switched back on after a long time off starts a fresh watch.
+        var last = reader.LastHeartbeat is { } beat && beat > since ? beat : since;
 
         // Silence of exactly LostAfter is tolerated. A heartbeat 10.0s old passes; one 10.1s old
         // makes the reader lost.

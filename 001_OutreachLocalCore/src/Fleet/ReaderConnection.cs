@@ -677,7 +677,7 @@ public sealed class ReaderConnection : IAsyncDisposable
     /// The boxes already told what their link carries on this connection. Each box is
     /// told once; a disconnection clears the set so every box is told again.
     /// </summary>
-    private readonly HashSet<string> _toldFrameSize = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, bool> _toldFrameSize = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Over a dongle where no box has reported a tag, nothing is acknowledged and no frame size is
@@ -701,7 +701,7 @@ public sealed class ReaderConnection : IAsyncDisposable
         {
             // The box is marked before sending, so a second tick cannot send it twice. A failed
             // send unmarks it below.
-            if (!_toldFrameSize.Add(box.DeviceMac))
+            if (!_toldFrameSize.TryAdd(box.DeviceMac, true))
             {
                 continue;
             }
@@ -716,7 +716,7 @@ public sealed class ReaderConnection : IAsyncDisposable
             catch (Exception ex) when (ex is InvalidOperationException or IOException)
             {
                 // Not connected right now - some later heartbeat will do.
-                _toldFrameSize.Remove(box.DeviceMac);
+                _toldFrameSize.TryRemove(box.DeviceMac, out _);
             }
         }
     }
@@ -781,9 +781,9 @@ public sealed class ReaderConnection : IAsyncDisposable
                 var now = DateTimeOffset.UtcNow;
                 foreach (var (mac, acks) in _acks)
                 {
-                    var gone = acks.SteppedOver;
-                    // The message is posted only when the count rises above the last value
-                    // reported, not on every tick.
+                    var gone = _acks.Values.Sum(a => a.SteppedOver);
+                    // Counted over every box on this connection. The message is posted only when
+                    // the count rises above the last value reported, not on every tick.
                     if (gone > _steppedOver)
                     {
                         _steppedOver = gone;
@@ -821,8 +821,13 @@ public sealed class ReaderConnection : IAsyncDisposable
         }
     }
 
-    private void Update(Func<ConnectionStatus, ConnectionStatus> change) =>
-        Volatile.Write(ref _status, change(_status));
+    /// <summary>The drain and acknowledge loops both update the status, so each change is made under a lock.</summary>
+    private void Update(Func<ConnectionStatus, ConnectionStatus> change)
+    {
+        lock (_statusGate) Volatile.Write(ref _status, change(_status));
+    }
+
+    private readonly object _statusGate = new();
 
     public async ValueTask DisposeAsync()
     {

@@ -880,7 +880,7 @@ public sealed class ReaderFleet : IAsyncDisposable
     /// Set the chip code format the connection decodes, and tell a network reader to send it,
     /// unless it was already told the same.
     /// </summary>
-    /// <returns>Whether anything had to be sent.</returns>
+    /// <returns>Whether the format was sent.</returns>
     public async Task<bool> ApplyChipCodeFormatAsync(int slotNumber, bool hex)
     {
         // Not connected: the last format sent is forgotten, so it is sent again after
@@ -902,8 +902,10 @@ public sealed class ReaderFleet : IAsyncDisposable
         // The same format as last sent is not sent again.
         if (_chipFormatDone.TryGetValue(slotNumber, out var done) && done == hex) return false;
         _chipFormatDone[slotNumber] = hex;
-        await TrySendAsync(slotNumber, ReaderCommands.SetOutputType(hex)).ConfigureAwait(false);
-        return true;
+        if ((await TrySendAsync(slotNumber, ReaderCommands.SetOutputType(hex)).ConfigureAwait(false)).Sent) return true;
+        // Not sent: forgotten, so the next call tries again.
+        _chipFormatDone.TryRemove(slotNumber, out _);
+        return false;
     }
 
     private async Task<CommandResult> TrySendAsync(int slotNumber, ReadOnlyMemory<byte> command, string? deviceMac = null)

@@ -31,14 +31,14 @@ public sealed class HelpDeskClient
                 AppJson.Default,
                 cancellationToken).ConfigureAwait(false);
 
-            // A non-success status or a null body also gives the fallback, so callers never
-            // receive null.
+            // A non-success status, a null body or one that is not JSON also gives the fallback,
+            // so callers never receive null.
             return response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<HelpAnswerPayload>(AppJson.Default, cancellationToken).ConfigureAwait(false)
                     ?? Unreachable()
                 : Unreachable();
         }
-        catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException)
+        catch (Exception ex) when (ex is OperationCanceledException or HttpRequestException or System.Text.Json.JsonException)
         {
             // A timeout surfaces as cancellation, so a slow server and a caller's cancellation
             // both return the fallback rather than throwing.

@@ -144,7 +144,7 @@ public sealed class ServerReadPusher
                 held.Select(h => (h.DeviceMac, h.RecordNo)));
             foreach (var candidate in batch)
             {
-                if (uint.TryParse(candidate.DeviceMac, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var mac)
+                if (TryDeviceMac(candidate.DeviceMac, out var mac)
                     && refusedMacs.Contains((mac, candidate.LogId)))
                 {
                     _store.MarkAcknowledged(candidate.DeviceMac, candidate.Seconds, candidate.Milliseconds, candidate.ChipCode, now);

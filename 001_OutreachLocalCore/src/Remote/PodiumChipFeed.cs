@@ -91,10 +91,10 @@ public sealed class PodiumChipFeed : IRemoteChipFeed, IDisposable
     };
 
     /// <summary>
-    /// The comparison is exact, with no lowercasing, unlike in Mode.
+    /// Compared without regard to case, as in Mode.
     /// </summary>
     private static bool Reported(BoxRow box) =>
-        box.TransponderMode is "active" or "uhf";
+        box.TransponderMode?.ToLowerInvariant() is "active" or "uhf";
 
     private static RemoteReaderState ReaderState(int? programState) => programState switch
     {

@@ -148,14 +148,14 @@ public static class Course
     }
 
     /// <summary>
-    /// Whether a box hears a read.  The device must match; a box counts only
-    /// when its reader and antenna are unstated or 1.
+    /// Whether a box hears a read.  The device must match, and a stated antenna
+    /// must be the read's own (its Loop).  A read carries no reader number, so
+    /// the box's reader is not compared.
     /// </summary>
     static bool Hears(CourseBox box, ExportRead read)
     {
         bool sameDevice = string.Equals(box.DeviceMac.Trim(), read.DeviceMac.Trim(), StringComparison.OrdinalIgnoreCase);
-        bool sameReader  = sameDevice && (box.ReaderNo  is null or 1);
-        return sameReader && (box.AntennaNo is null or 1);
+        return sameDevice && (box.AntennaNo is null || box.AntennaNo == read.Loop);
     }
 
     /// <summary>

@@ -13,7 +13,8 @@ public static class SerialTransports
     /// </remarks>
     public static bool LooksLikePortName(string? value) =>
         !string.IsNullOrWhiteSpace(value)
-        && (value.StartsWith("COM", StringComparison.OrdinalIgnoreCase) || value.StartsWith("/dev/", StringComparison.Ordinal));
+        && (value.Length > 3 && value.StartsWith("COM", StringComparison.OrdinalIgnoreCase) && value.Skip(3).All(char.IsDigit)
+            || value.StartsWith("/dev/", StringComparison.Ordinal));
 
     /// <summary>The serial port names this machine has right now.</summary>
     public static string[] AvailablePorts() => SerialPort.GetPortNames();

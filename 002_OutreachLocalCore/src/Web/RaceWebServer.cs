@@ -152,9 +152,10 @@ public sealed class RaceWebServer : IAsyncDisposable
         });
         }));
         var host = builder.Build();
-        // The field is set only after the host has started, so a failed start leaves Running false
-        // and a later StartAsync builds a fresh app.
-        await host.StartAsync(cancellationToken).ConfigureAwait(false);
+        // The field is set only after the host has started, so a failed start leaves Running false,
+        // disposes the app it built, and a later StartAsync builds a fresh one.
+        try { await host.StartAsync(cancellationToken).ConfigureAwait(false); }
+        catch { host.Dispose(); throw; }
         _app = host;
     }
 
