@@ -44,6 +44,7 @@ public sealed class BoxAlarm : IDisposable
         catch (Exception ex) when (ex is InvalidOperationException or PlatformNotSupportedException) {
             // From here on Speak always returns early. The alarm keeps only its sound layer.
             _speechFailed = true;
+            _voice?.Dispose();
             _voice = null;
         }
     }

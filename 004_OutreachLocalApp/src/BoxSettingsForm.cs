@@ -27,11 +27,14 @@ public sealed class BoxSettingsForm : BrandForm
     private readonly Button _close = new();
     private readonly Label _note = new();
     private readonly Dictionary<byte, string> _edited = [];
+    // One bold font for every edited row, disposed with the form.
+    private Font? _bold;
 
     public BoxSettingsForm(ReaderFleet fleet, int slotNumber, string? deviceMac)
     {
         ArgumentNullException.ThrowIfNull(fleet);
         _fleet = fleet;
+        Disposed += (_, _) => _bold?.Dispose();
         _slot = slotNumber;
         _box = deviceMac;
 
@@ -145,6 +148,8 @@ public sealed class BoxSettingsForm : BrandForm
                 $"Ultra or Joey, {settings.Count} settings. Discover it on the network to be told which. Changes are checked against the box after writing.",
             _ => $"{settings.Count} settings, firmware unrecognised.",
         };
+        // Cleared again here, so a second read that overlapped this one does not list every row twice.
+        _list.Items.Clear();
         Show(settings);
     }
 
@@ -172,7 +177,7 @@ public sealed class BoxSettingsForm : BrandForm
             item.Tag = code;
             if (_edited.ContainsKey(code))
             {
-                item.Font = new Font(_list.Font, FontStyle.Bold);
+                item.Font = _bold ??= new Font(_list.Font, FontStyle.Bold);
             }
             _list.Items.Add(item);
         }
@@ -234,8 +239,11 @@ public sealed class BoxSettingsForm : BrandForm
         var sent = new List<byte>();
         var wroteDirect = false;
         var changedNetwork = false;
+        // A copy, so a double-click or a re-read while a write is awaited does not change what is
+        // being written.
+        var edits = new Dictionary<byte, string>(_edited);
 
-        foreach (var (code, text) in _edited)
+        foreach (var (code, text) in edits)
         {
             // The route is looked up again at write time because it depends on the firmware and
             // family found by the last read.
@@ -273,8 +281,8 @@ public sealed class BoxSettingsForm : BrandForm
             await _fleet.CommitSettingsAsync(_slot, _box).ConfigureAwait(true);
         }
 
-        // Captured before ReadAsync, because ReadAsync clears _edited.
-        var wanted = sent.ToDictionary(c => c, c => _edited[c]);
+        // Taken from the copy, because ReadAsync clears _edited.
+        var wanted = sent.ToDictionary(c => c, c => edits[c]);
         _edited.Clear();
         _apply.Enabled = false;
         await ReadAsync().ConfigureAwait(true);

@@ -44,7 +44,8 @@ internal sealed class BrandHeader : Panel
     {
         try
         {
-            using var stream = typeof(BrandHeader).Assembly.GetManifestResourceStream("Outreach.Local.App.podium-logo.png");
+            // Not disposed: GDI+ reads the image from its stream for as long as the image lives.
+            var stream = typeof(BrandHeader).Assembly.GetManifestResourceStream("Outreach.Local.App.podium-logo.png");
             // A missing or unreadable resource gives null, and the paint falls back to text.
             return stream is null ? null : Image.FromStream(stream);
         }
@@ -85,8 +86,8 @@ internal sealed class BrandHeader : Panel
         }
         else
         {
-            // This Font is never disposed; each paint without a logo creates one.
-            TextRenderer.DrawText(graphics, "RFID", new Font(Font, FontStyle.Bold), logoPanel, Brand.Ink,
+            using var bold = new Font(Font, FontStyle.Bold);
+            TextRenderer.DrawText(graphics, "RFID", bold, logoPanel, Brand.Ink,
                 TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
         }
 

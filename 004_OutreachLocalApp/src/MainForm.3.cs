@@ -235,7 +235,8 @@ public sealed partial class MainForm : Form
 
         // The text is written only when it differs from what the cell holds, so an unchanged relay
         // does not rewrite the cell on every tick.
-        if (!string.Equals(cell.Value as string ?? string.Empty, text, StringComparison.Ordinal))
+        var changed = !string.Equals(cell.Value as string ?? string.Empty, text, StringComparison.Ordinal);
+        if (changed)
         {
             cell.Value = text;
             cell.ToolTipText = text;
@@ -253,9 +254,9 @@ public sealed partial class MainForm : Form
             RelaySignal.NearLimit => RelayNearLimitBack,
             _ => Color.Empty,
         };
-        // The tooltip is replaced only when the colour changes, so the signal wording survives
-        // refreshes that leave the colour as it was.
-        if (cell.Style.BackColor != colour)
+        // The tooltip is replaced only when the colour or the text changes, so the signal wording
+        // survives refreshes that leave both as they were; with no signal it is the relay text.
+        if (changed || cell.Style.BackColor != colour)
         {
             cell.Style.BackColor = colour;
             cell.ToolTipText = signal switch
@@ -263,7 +264,7 @@ public sealed partial class MainForm : Form
                 RelaySignal.Good => "Good signal",
                 RelaySignal.Marginal => "Marginal signal",
                 RelaySignal.NearLimit => "Close to the limit: this link may drop",
-                _ => string.Empty,
+                _ => text,
             };
         }
     }
@@ -434,9 +435,10 @@ public sealed partial class MainForm : Form
         {
             elapsed = TimeSpan.Zero;
         }
-        // For example, 125 seconds shows as "02:05" and 3725 seconds as "1:02:05".
+        // For example, 125 seconds shows as "02:05", 3725 seconds as "1:02:05" and 25 hours as
+        // "25:00:00".
         return elapsed.TotalHours >= 1
-            ? elapsed.ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture)
+            ? FormattableString.Invariant($"{(int)elapsed.TotalHours}:{elapsed.Minutes:00}:{elapsed.Seconds:00}")
             : elapsed.ToString(@"mm\:ss", CultureInfo.InvariantCulture);
     }
 
@@ -657,17 +659,20 @@ public sealed partial class MainForm : Form
         return value?.ToString()?.Trim() is { Length: > 0 } text ? text : null;
     }
 
-    protected override async void OnFormClosing(FormClosingEventArgs e)
+    protected override void OnFormClosing(FormClosingEventArgs e)
     {
+        // The closing event is raised first, so a cancel keeps everything running.
+        base.OnFormClosing(e);
+        if (e.Cancel) return;
         // The timer stops first so no refresh tick runs against a fleet or store that is being
         // disposed.
         _uiTimer.Stop();
         _alarm?.Dispose();
         _lostForm?.Dispose();
-        // Workers are stopped first so none is writing when the store closes.
-        await _fleet.DisposeAsync().ConfigureAwait(true);
+        // Workers are stopped first so none is writing when the store closes. Waited for here, so
+        // the program cannot end before they have.
+        _fleet.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _store.Dispose();
-        base.OnFormClosing(e);
     }
 
     protected override void Dispose(bool disposing)

@@ -79,7 +79,14 @@ public sealed partial class MainForm : Form
     /// </remarks>
     private async void OnClearReadsClicked(object? sender, EventArgs e)
     {
-        SqliteReadStore.StoredReads held = _store.SummariseStoredReads();
+        SqliteReadStore.StoredReads held;
+        // Caught here, as in ShowStoredReads, since nothing above an async void handler would.
+        try { held = _store.SummariseStoredReads(); }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException)
+        {
+            lblStoredReads.Text = ex.Message;
+            return;
+        }
 
         if (held.Reads == 0)
         {
@@ -585,7 +592,10 @@ public sealed partial class MainForm : Form
             return false;
         }
 
-        PodiumAccount? account = await podium.WhoAsync().ConfigureAwait(true);
+        PodiumAccount? account;
+        // Disposed on a failure here too, since it is not yet stored in _feed.
+        try { account = await podium.WhoAsync().ConfigureAwait(true); }
+        catch { podium.Dispose(); throw; }
 
         _feed = podium;
         _account = null;
@@ -841,6 +851,7 @@ public sealed partial class MainForm : Form
         {
             _remoteDevices.Remove(mac);
         }
+        if (device is not null) device.Pinned = false;
 
         RefreshPinnedList();
         BuildSlotRows();

@@ -342,6 +342,8 @@ public sealed partial class MainForm : Form
 
         btnSqlPushNow.Enabled = false;
         btnSqlPushSelection.Enabled = false;
+        // The live push waits while this one runs, so the two never send the same reads.
+        _pushing = true;
 
         try
         {
@@ -388,6 +390,7 @@ public sealed partial class MainForm : Form
         }
         finally
         {
+            _pushing = false;
             btnSqlPushNow.Enabled = true;
             btnSqlPushSelection.Enabled = true;
             // Runs on failure too, so the waiting count reflects whatever was marked before the
@@ -515,6 +518,9 @@ public sealed partial class MainForm : Form
         }
 
         panel.ButtonsEnabled = false;
+        // The live push to the timing servers waits while this one runs, so the two never send the
+        // same reads.
+        _timingPushing = true;
 
         try
         {
@@ -567,6 +573,7 @@ public sealed partial class MainForm : Form
         }
         finally
         {
+            _timingPushing = false;
             panel.ButtonsEnabled = true;
             ShowTimingState(panel, role);
         }

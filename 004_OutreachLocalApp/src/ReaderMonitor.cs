@@ -173,14 +173,20 @@ public sealed class ReaderMonitor : IAsyncDisposable
         await _cancellation.CancelAsync().ConfigureAwait(false);
         // Disposing the session stops new events before the drain is awaited.
         await _session.DisposeAsync().ConfigureAwait(false);
-        if (_drain is not null)
+        try
         {
-            try { await _drain.ConfigureAwait(false); } catch (OperationCanceledException) { }
+            if (_drain is not null)
+            {
+                try { await _drain.ConfigureAwait(false); } catch (OperationCanceledException) { }
+            }
         }
-        // The store and capture are closed last because the drain may still be writing to them
-        // until it finishes.
-        _cancellation.Dispose();
-        _store.Dispose();
-        _capture.Dispose();
+        finally
+        {
+            // The store and capture are closed last because the drain may still be writing to them
+            // until it finishes; a drain that failed still lets them close.
+            _cancellation.Dispose();
+            _store.Dispose();
+            _capture.Dispose();
+        }
     }
 }

@@ -135,8 +135,12 @@ internal sealed class RemoteSettings
             return false;
         }
 
-        // Accept the display form ("120-12-50") or a full MAC, of either kind.
-        var hex = new string([..value.Where(Uri.IsHexDigit)]);
+        // Accept the display form ("120-12-50", three decimal bytes: 780C32) or a full MAC, of
+        // either kind.
+        var groups = value.Trim().Split('-');
+        var hex = groups.Length == 3 && groups.All(g => byte.TryParse(g, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out _))
+            ? string.Concat(groups.Select(g => byte.Parse(g, System.Globalization.CultureInfo.InvariantCulture).ToString("X2", System.Globalization.CultureInfo.InvariantCulture)))
+            : new string([..value.Where(Uri.IsHexDigit)]);
         if (hex.Length is not (6 or 12)) // the 6-digit short form also accepted
         {
             return false;

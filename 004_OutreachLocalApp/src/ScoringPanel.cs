@@ -46,6 +46,8 @@ internal sealed class ScoringPanel : GroupBox
     private readonly Panel _body = new();
     private readonly ComboBox _races = new();
     private readonly DateTimePicker _gun = new();
+    // Whether the picker holds a gun: one saved, or one set here since.
+    private bool _gunSet;
     private readonly Button _now = new();
     private readonly ComboBox _finish = new();
     private readonly ComboBox _split = new();
@@ -125,6 +127,7 @@ internal sealed class ScoringPanel : GroupBox
         // The time part edits with the up and down keys rather than a
         // dropdown, so the gun can be set to the second.
         _gun.ShowUpDown = true;
+        _gun.ValueChanged += (_, _) => _gunSet |= !_loading;
         _now.Text = "Now";
         _now.Click += (_, _) => _gun.Value = DateTime.Now;
 
@@ -224,7 +227,7 @@ internal sealed class ScoringPanel : GroupBox
         var split = _split.SelectedItem as string;
         return new LocalRaceSetup(
             race.RaceId,
-            _gun.Value,
+            _gunSet ? _gun.Value : null,
             _finish.SelectedItem as string,
             string.IsNullOrEmpty(split) ? null : split);
     }
@@ -293,8 +296,9 @@ internal sealed class ScoringPanel : GroupBox
         try
         {
             // With no gun saved, the picker shows the present time. A save made without touching
-            // it stores that time as the gun.
+            // it saves no gun.
             _gun.Value = setup.Gun ?? DateTime.Now;
+            _gunSet = setup.Gun is not null;
             // A finish the course no longer has is shown as nothing chosen, rather than keeping a
             // stale point.
             _finish.SelectedItem = setup.FinishPoint is { } f && _finish.Items.Contains(f) ? f : null;

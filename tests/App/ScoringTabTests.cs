@@ -103,7 +103,12 @@ public sealed class ScoringTabTests : IDisposable
         var file = Path.Combine(_data, "club-night.csv");
         File.WriteAllLines(file, ["Race,No,First name,Last name", "3K,5,Gil,Hart"]);
         Click("ImportField", file);
-        Assert.Equal("3K", Assert.IsType<Outreach.Local.Core.Field.FieldRace>(Control<ComboBox>("grpScoring", "_races").SelectedItem).Name);
+        var race = Assert.IsType<Outreach.Local.Core.Field.FieldRace>(Control<ComboBox>("grpScoring", "_races").SelectedItem);
+        Assert.Equal("3K", race.Name);
+        // Saved before the start with the gun left alone: no gun is saved.
+        Control<ComboBox>("grpScoring", "_finish").SelectedItem = "Finish";
+        Click("OnScoringSaveRequested");
+        Assert.Equal((null, "Finish"), (Store.RaceSetup(race.RaceId).Gun, Store.RaceSetup(race.RaceId).FinishPoint));
 
         Click("KeepByHand", -1L, (5, "Finish", new DateTime(2026, 3, 1, 10, 30, 0), (string?)null), ("0A1B2C", TimeSpan.FromSeconds(2)));
         Assert.Equal(5, Assert.Single(Store.ManualTimes(-1)).RaceNumber);

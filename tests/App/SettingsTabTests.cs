@@ -126,12 +126,17 @@ public sealed class SettingsTabTests : IDisposable
         using var server = new StandIn("SqlServer", "--user sa --password secret");
         StoreRead(1, DateTimeOffset.UtcNow);
         StoreRead(2, DateTimeOffset.UtcNow);
+        Control<CheckBox>("chkSqlPushLive").Checked = true;
         FillSql(server.Address.Replace(':', ','));
 
-        await (Task)Call("PushSelectedAsync", new ExportFilter(null, null, null, null, true))!;
+        // The live push comes round while the manual one is sending, and leaves it to send alone.
+        var manual = (Task)Call("PushSelectedAsync", new ExportFilter(null, null, null, null, true))!;
+        await (Task)Call("PushLiveAsync")!;
+        await manual;
 
         Assert.Equal("Sent 2 read(s).", Control<Label>("lblSqlResult").Text);
         Assert.Equal(0, Store.CountAwaitingPush());
+        Assert.Equal(2, SqlPushTests.Held(server, "select ChipCode from ChipTime").Count);
     }
 
     [Fact]
@@ -193,6 +198,11 @@ public sealed class SettingsTabTests : IDisposable
         Control<ListBox>("lstRemoteDevices").SelectedIndex = 0;
         Call("OnRemoveMacClicked", null, EventArgs.Empty);
         Assert.DoesNotContain("0A1B2C", Field<DataGridView>("gridSlots").Rows.Cast<DataGridViewRow>().Select(r => r.Tag));
+
+        // The number a box displays: three decimal bytes.
+        Control<TextBox>("txtAddMac").Text = "120-12-50";
+        Call("OnAddMacClicked", null, EventArgs.Empty);
+        Assert.Contains("780C32", Field<DataGridView>("gridSlots").Rows.Cast<DataGridViewRow>().Select(r => r.Tag));
     }
 
     [Fact]
