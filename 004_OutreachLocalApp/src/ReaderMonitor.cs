@@ -58,8 +58,9 @@ public sealed class ReaderMonitor : IAsyncDisposable
         var captureFile = Path.Combine(capturesDirectory, $"{label}-{DateTime.Now:yyyyMMdd-HHmmss}.outrcap");
         var databasePath = Path.Combine(dataDirectory, "outreach-local.db");
 
-        var capture = new RawCaptureWriter(captureFile, compress: true);
+        // The store is opened first, so a store that cannot be opened leaves no capture file open.
         var store = new SqliteReadStore(databasePath);
+        var capture = new RawCaptureWriter(captureFile, compress: true);
 
         var session = new ReaderSession(
             () => new TcpReaderTransport(host, ReaderEndpoints.DataPort),
