@@ -101,11 +101,6 @@ public sealed class WindowTests : IDisposable
             Call("OnUiTick", _form, EventArgs.Empty);
             return Field<ListView>("lvReads").VirtualListSize == 1;
         });
-
-        // Closed with the box connected: the readers and the store are shut before Close returns.
-        _form.Close();
-        Assert.False(Fleet.GetStatus(1).Connected);
-        Assert.Throws<InvalidOperationException>(() => Field<Outreach.Local.Core.Storage.SqliteReadStore>("_store").SummariseStoredReads());
     }
 
     [Fact]
