@@ -779,24 +779,24 @@ public sealed class ReaderConnection : IAsyncDisposable
                 await TellTheBoxesWhatThisLinkCarriesAsync(cancellationToken).ConfigureAwait(false);
 
                 var now = DateTimeOffset.UtcNow;
+                var gone = _acks.Values.Sum(a => a.SteppedOver);
+                // Counted over every box on this connection. The message is posted only when
+                // the count rises above the last value reported, not on every tick.
+                if (gone > _steppedOver)
+                {
+                    _steppedOver = gone;
+                    // Loudly, because this is the one sign that the event's record
+                    // of read times now has a hole in it somewhere.
+                    Update(s => s with
+                    {
+                        LastMessage =
+                            $"{gone} read(s) the box would not send were stepped over. " +
+                            "The link is moving again; those reads are lost.",
+                    });
+                }
+
                 foreach (var (mac, acks) in _acks)
                 {
-                    var gone = _acks.Values.Sum(a => a.SteppedOver);
-                    // Counted over every box on this connection. The message is posted only when
-                    // the count rises above the last value reported, not on every tick.
-                    if (gone > _steppedOver)
-                    {
-                        _steppedOver = gone;
-                        // Loudly, because this is the one sign that the event's record
-                        // of read times now has a hole in it somewhere.
-                        Update(s => s with
-                        {
-                            LastMessage =
-                                $"{gone} read(s) the box would not send were stepped over. " +
-                                "The link is moving again; those reads are lost.",
-                        });
-                    }
-
                     // A null result means nothing is due for this box on this tick.
                     if (acks.Due(now) is { } up_to)
                     {
