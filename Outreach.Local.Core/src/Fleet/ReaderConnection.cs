@@ -642,11 +642,11 @@ public sealed class ReaderConnection : IAsyncDisposable
                 if (!connection.Connected)
                 {
                     // Whatever was held is no longer held by anybody, so stop saying so.
-                    foreach (var acks in _acks.Values)
+                    foreach (var acknowledger in _acks.Values)
                     {
                         // Reset acknowledgers stay in the dictionary, so a box that reconnects
                         // keeps the same one.
-                        acks.Reset();
+                        acknowledger.Reset();
                     }
                     // Each box has to be told about its own link, so a box that turns up
                     // on the next connection gets one even though the others were told.
@@ -795,17 +795,17 @@ public sealed class ReaderConnection : IAsyncDisposable
                     });
                 }
 
-                foreach (var (mac, acks) in _acks)
+                foreach (var (mac, acknowledger) in _acks)
                 {
                     // A null result means nothing is due for this box on this tick.
-                    if (acks.Due(now) is { } up_to)
+                    if (acknowledger.Due(now) is { } upTo)
                     {
                         try
                         {
                             // This goes through the same routing as any per-box command. If the
                             // routing refuses, the resulting InvalidOperationException is absorbed
                             // below just like a dropped link.
-                            await SendToBoxAsync(mac, ReaderCommands.Acknowledge(up_to), cancellationToken)
+                            await SendToBoxAsync(mac, ReaderCommands.Acknowledge(upTo), cancellationToken)
                                 .ConfigureAwait(false);
                         }
                         catch (Exception ex) when (ex is InvalidOperationException or IOException)

@@ -647,22 +647,22 @@ public sealed class ReaderFleet : IAsyncDisposable
     /// </remarks>
     private static byte[] SettingsBlockFor(byte code, ReadOnlySpan<byte> payload)
     {
-        var upload = new SettingsBlockBuilder();
+        var block = new SettingsBlockBuilder();
         // Two or more bytes make a big-endian word: [0x01, 0x2C] gives 300. Fewer than two give a
         // word of 0, and an empty payload also gives a bit of 0.
         var word = payload.Length >= 2 ? (ushort)((payload[0] << 8) | payload[1]) : (ushort)0;
         var bit = payload.Length >= 1 ? payload[0] : (byte)0;
         return code switch
         {
-            33 => upload.SetBeeper(bit).Build(),
-            46 => upload.SetSendDataToRemote(bit != 0).Build(),
-            31 => upload.SetChannel(bit).Build(),
-            29 => upload.SetGatingMode(bit).Build(),
-            30 => upload.SetGatingInterval(word).Build(),
-            24 => upload.SetReaderPower(ReaderNumber.Reader1, word).Build(),
-            25 => upload.SetReaderPower(ReaderNumber.Reader2, word).Build(),
-            38 => upload.SetAntenna4IsBackup(ReaderNumber.Reader1, bit != 0).Build(),
-            39 => upload.SetAntenna4IsBackup(ReaderNumber.Reader2, bit != 0).Build(),
+            33 => block.SetBeeper(bit).Build(),
+            46 => block.SetSendDataToRemote(bit != 0).Build(),
+            31 => block.SetChannel(bit).Build(),
+            29 => block.SetGatingMode(bit).Build(),
+            30 => block.SetGatingInterval(word).Build(),
+            24 => block.SetReaderPower(ReaderNumber.Reader1, word).Build(),
+            25 => block.SetReaderPower(ReaderNumber.Reader2, word).Build(),
+            38 => block.SetAntenna4IsBackup(ReaderNumber.Reader1, bit != 0).Build(),
+            39 => block.SetAntenna4IsBackup(ReaderNumber.Reader2, bit != 0).Build(),
             _ => throw new ArgumentOutOfRangeException(nameof(code), code, "No settings block carries this setting."),
         };
     }

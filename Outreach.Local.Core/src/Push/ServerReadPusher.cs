@@ -140,12 +140,12 @@ public sealed class ServerReadPusher
         {
             // Readings are matched by box and record number, so another record from a held box is
             // not marked.
-            var refusedMacs = new HashSet<(uint Mac, uint Record)>(
+            var heldRecords = new HashSet<(uint Mac, uint Record)>(
                 held.Select(h => (h.DeviceMac, h.RecordNo)));
             foreach (var candidate in batch)
             {
                 if (TryDeviceMac(candidate.DeviceMac, out var mac)
-                    && refusedMacs.Contains((mac, candidate.LogId)))
+                    && heldRecords.Contains((mac, candidate.LogId)))
                 {
                     _store.MarkAcknowledged(candidate.DeviceMac, candidate.Seconds, candidate.Milliseconds, candidate.ChipCode, now);
                 }

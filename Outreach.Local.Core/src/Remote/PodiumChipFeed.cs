@@ -26,7 +26,7 @@ public sealed class PodiumChipFeed : IRemoteChipFeed, IDisposable
     private readonly HttpClient _client;
     private readonly bool _ownsClient;
     private bool _signedIn;
-    private readonly SemaphoreSlim _signIn = new(1, 1);
+    private readonly SemaphoreSlim _signInLock = new(1, 1);
 
     public PodiumChipFeed(string serverUrl, string username, string password, HttpClient? client = null)
     {
@@ -219,7 +219,7 @@ public sealed class PodiumChipFeed : IRemoteChipFeed, IDisposable
 
     private async Task SignInAsync(CancellationToken cancellationToken)
     {
-        await _signIn.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _signInLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             // Callers that queued behind a sign-in return here once the first one succeeds, so
@@ -236,12 +236,12 @@ public sealed class PodiumChipFeed : IRemoteChipFeed, IDisposable
             // request tries again.
             _signedIn = true;
         }
-        finally { _signIn.Release(); }
+        finally { _signInLock.Release(); }
     }
 
     public void Dispose()
     {
-        _signIn.Dispose();
+        _signInLock.Dispose();
         if (_ownsClient) _client.Dispose();
     }
 }

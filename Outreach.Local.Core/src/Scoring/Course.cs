@@ -107,8 +107,8 @@ public static class Course
                     // IsUhf is part of the key, so the same code read on both kinds of chip makes
                     // two readings.
                     var key = (point.PointId, read.ChipCode, read.IsUhf);
-                    if (!seen.TryGetValue(key, out var reading)) { reading = new(); seen[key] = reading; }
-                    reading.Add(read);
+                    if (!seen.TryGetValue(key, out var pointReads)) { pointReads = new(); seen[key] = pointReads; }
+                    pointReads.Add(read);
                 }
         }
 
@@ -117,16 +117,16 @@ public static class Course
         // dropped.
         var result = new List<ExportRead>();
         // The result is grouped by point and chip, not ordered by time across groups.
-        foreach (var ((pointId, _, _), reading) in seen)
+        foreach (var ((pointId, _, _), pointReads) in seen)
         {
-            var (id, next) = visits[pointId];
+            var (first, next) = visits[pointId];
             var point = counting.First(p => p.PointId == pointId);
             // With a 30 s gap, reads at 0, 20 and 55 s give entries 1, 1 and 2. A read exactly 30
             // s after the previous one stays in the same entry.
             var gap   = TimeSpan.FromSeconds(point.MinGapSeconds);
             int entry = 0;
             DateTime? lastCrossing = null;
-            foreach (var read in reading.OrderBy(r => r.ReadTime))
+            foreach (var read in pointReads.OrderBy(r => r.ReadTime))
             {
                 // Entries, not reads: a read within the gap of the previous
                 // one belongs to the same entry.
@@ -137,7 +137,7 @@ public static class Course
                 lastCrossing = read.ReadTime;
                 // With visit range (2, 4), entries 2 and 3 are kept, and entry 1 and entries 4
                 // onward are dropped.
-                if (entry < id) continue;
+                if (entry < first) continue;
                 if (next is { } after && entry >= after) continue;
                 var counted = read with { TimingPoint = point.Name };
                 result.Add(counted);
@@ -167,7 +167,7 @@ public static class Course
     /// group; its span ends before the next point's first visit, and the last
     /// point's span is open.
     /// </summary>
-    static Dictionary<long, (int Id, int? Next)> VisitRanges(IReadOnlyList<CoursePoint> counting)
+    static Dictionary<long, (int First, int? Next)> VisitRanges(IReadOnlyList<CoursePoint> counting)
     {
         var ranges = new Dictionary<long, (int, int?)>();
 

@@ -236,7 +236,7 @@ public static class LocalScorer
                 continue;
             }
             var key = label.Trim();
-            counts[key] = counts.TryGetValue(key, out var so) ? so + 1 : 1;
+            counts[key] = counts.TryGetValue(key, out var count) ? count + 1 : 1;
             ranked.Add(place(row, counts[key]));
         }
         return ranked;

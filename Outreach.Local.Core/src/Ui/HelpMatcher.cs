@@ -13,7 +13,7 @@ public static partial class HelpMatcher
 {
     // Words that mean the same thing for finding a topic. Each one folds to the word on the right,
     // so a question and a topic that name the same thing differently still meet.
-    static readonly Dictionary<string, string> Same = new(StringComparer.Ordinal)
+    static readonly Dictionary<string, string> Synonyms = new(StringComparer.Ordinal)
     {
         ["tag"] = "chip", // the screens say chip; operators often say tag
         ["transponder"] = "chip",
@@ -68,7 +68,7 @@ public static partial class HelpMatcher
     /// Filler words dropped before matching, so "how do I" adds nothing to any topic. Words are
     /// compared after lowercasing, so every entry here must be lowercase.
     /// </summary>
-    static readonly HashSet<string> Small = new(
+    static readonly HashSet<string> FillerWords = new(
         "how do does i a an the to my of for in on is it can what where be with we you me our your this that there get want need please help up out at from by so if or and not im their they them its someone somebody anyone anybody are as was were am has have had been will would should could".Split(' '),
         StringComparer.Ordinal);
 
@@ -104,14 +104,14 @@ public static partial class HelpMatcher
         {
             var topic = topics[i];
             var title = Sequence(topic.Title);
-            var mine = Sequence(topic.Ask);
+            var askWords = Sequence(topic.Ask);
 
             var score = 0;
             foreach (var w in asked)
             {
                 // A word in both the title and the Ask text scores 3, not 4.
                 if (title.Contains(w)) { score += 3; continue; }
-                if (mine.Contains(w)) { score += 1; continue; }
+                if (askWords.Contains(w)) { score += 1; continue; }
             }
 
             // A whole phrase in the question outweighs the same words scattered, so "how do I give
@@ -175,25 +175,25 @@ public static partial class HelpMatcher
         var work = (text ?? string.Empty).ToLowerInvariant();
         var spaced = NotAWord.Replace(work, " ");
 
-        var sound = new List<string>();
+        var words = new List<string>();
         foreach (var w in spaced.Split(' '))
         {
-            if (w.Length <= 1 || Small.Contains(w))
+            if (w.Length <= 1 || FillerWords.Contains(w))
                 continue;
-            sound.Add(Fold(w));
+            words.Add(Fold(w));
         }
-        return sound;
+        return words;
     }
 
     /// <summary>
-    /// The one spelling a word is matched by: its entry in <see cref="Same"/> if it has one,
+    /// The one spelling a word is matched by: its entry in <see cref="Synonyms"/> if it has one,
     /// otherwise its singular, folded again if that has an entry.
     /// </summary>
     static string Fold(string word)
     {
         // Exact entries win first. "boxe" and "entrie" exist because stripping the s turns "boxes"
         // and "entries" into them, which then fold to "box" and "entrant".
-        if (Same.TryGetValue(word, out var direct))
+        if (Synonyms.TryGetValue(word, out var direct))
             return direct;
 
         // A long word ending in s is almost always the plural of the one before it, and that
@@ -201,8 +201,8 @@ public static partial class HelpMatcher
         if (word.Length > 3 && word[^1] == 's')
             word = word[..^1];
 
-        // Only one lookup: a word reached through Same is not folded again.
-        return Same.TryGetValue(word, out var folded) ? folded : word;
+        // Only one lookup: a word reached through Synonyms is not folded again.
+        return Synonyms.TryGetValue(word, out var folded) ? folded : word;
     }
 
     /// <summary>
