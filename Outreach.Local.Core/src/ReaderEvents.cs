@@ -28,7 +28,7 @@ public sealed record BatteryEvent : ReaderEvent { public required int Percent { 
 
 /// <summary>Reading-status events.</summary>
 public sealed record ReadingStatusEvent : ReaderEvent
-{ public required Outreach.Protocol.Local.ReadingStatus Status { get; init; } }
+{ public required ReadingStatus Status { get; init; } }
 
 /// <summary>The reader mode a box reported.</summary>
 public sealed record ReaderModeEvent : ReaderEvent { public required ReaderMode Mode { get; init; } }

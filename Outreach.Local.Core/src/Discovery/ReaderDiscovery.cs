@@ -97,7 +97,7 @@ public static class ReaderDiscovery
         var downloaderProbe = new byte[DownloaderHeaderSize];
         downloaderProbe[0] = DownloaderQuery;
 
-        var destination = new IPEndPoint(Destination, 2000);
+        var destination = new IPEndPoint(Destination, ReaderEndpoints.DiscoveryPort);
         var sent = 0;
         while (sent < probeCount)
         {

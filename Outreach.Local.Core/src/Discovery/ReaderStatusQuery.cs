@@ -31,7 +31,7 @@ public static class ReaderStatusQuery
         window.CancelAfter(waitFor);
 
         foreach (var address in targets)
-            await udp.SendAsync(Question, new IPEndPoint(address, 2000), window.Token)
+            await udp.SendAsync(Question, new IPEndPoint(address, ReaderEndpoints.DiscoveryPort), window.Token)
                 .ConfigureAwait(false);
 
         try
@@ -79,7 +79,7 @@ public static class ReaderStatusQuery
             {
                 mode = parsed;
             }
-            else if (LocalStatusParser.TryParseBattery(line, out var percent) && percent <= 100)
+            else if (LocalStatusParser.TryParseBattery(line, out var percent) && percent <= DongleFingerprint.MaxBattery)
             {
                 battery = percent;
             }

@@ -53,7 +53,7 @@ public static class PresetFormats
         {
             if (!preset.CanWrite(read)) { skipped++; continue; }
             // Every line, the last included, ends in CRLF.
-            body.Append(preset.Write(read, codeBase)).Append("\r\n");
+            body.Append(preset.Write(read, codeBase)).Append(ExportFormatter.LineEnding);
         }
 
         return body.ToString();

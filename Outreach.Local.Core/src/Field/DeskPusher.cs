@@ -67,8 +67,7 @@ public sealed class DeskPusher
                 "This race came from a file, so there is no race in the cloud to enter anybody in.", null);
         }
 
-        var eventIdValue = _store.EventForRace(raceId);
-        if (eventIdValue is not { } eventId)
+        if (_store.EventForRace(raceId) is not { } eventId)
         {
             return new DeskPushResult(0, Array.Empty<string>(), 0, 0, Array.Empty<string>(),
                 "No event is held for this race. Pull the field first.", null);

@@ -63,12 +63,12 @@ public sealed class FieldPuller
             await SignInAsync(cancellationToken).ConfigureAwait(false);
             // Ids are formatted with the invariant culture so the path never depends on the
             // machine's settings.
-            using var eventJson = await GetAsync($"api/events/{eventId.ToString(System.Globalization.CultureInfo.InvariantCulture)}", cancellationToken).ConfigureAwait(false);
-            using var races = await GetAsync($"api/events/{eventId.ToString(System.Globalization.CultureInfo.InvariantCulture)}/races", cancellationToken).ConfigureAwait(false);
-            using var entrants = await GetAsync($"api/events/{eventId.ToString(System.Globalization.CultureInfo.InvariantCulture)}/entrants?limit=20000", cancellationToken).ConfigureAwait(false);
+            using var eventJson = await GetAsync($"api/events/{eventId.ToString(CultureInfo.InvariantCulture)}", cancellationToken).ConfigureAwait(false);
+            using var races = await GetAsync($"api/events/{eventId.ToString(CultureInfo.InvariantCulture)}/races", cancellationToken).ConfigureAwait(false);
+            using var entrants = await GetAsync($"api/events/{eventId.ToString(CultureInfo.InvariantCulture)}/entrants?limit=20000", cancellationToken).ConfigureAwait(false);
             // The checkpoints are one request further on — and if they cannot be read the rest
             // of the pull still lands, without them.
-            using var points = await MaybeGetAsync($"api/events/{eventId.ToString(System.Globalization.CultureInfo.InvariantCulture)}/timing-points", cancellationToken).ConfigureAwait(false);
+            using var points = await MaybeGetAsync($"api/events/{eventId.ToString(CultureInfo.InvariantCulture)}/timing-points", cancellationToken).ConfigureAwait(false);
 
             // The whole snapshot is built before the store is touched, so a reply that fails to
             // parse throws here and the held field stays as it was.
@@ -211,7 +211,7 @@ public sealed class FieldPuller
         }
         // X6 pads to at least six hex digits: 2748 gives "000ABC", while larger values keep every
         // digit. It is upper case to match the hex branch.
-        return Long(element, "device_mac") is { } number ? number.ToString("X6", System.Globalization.CultureInfo.InvariantCulture) : null;
+        return Long(element, "device_mac") is { } number ? number.ToString("X6", CultureInfo.InvariantCulture) : null;
     }
 
     /// <summary>A read that may fail — a server that cannot answer it gives null instead.</summary>
@@ -270,7 +270,7 @@ public sealed class FieldPuller
 
         return code.ValueKind switch
         {
-            JsonValueKind.Number => code.GetUInt64().ToString(System.Globalization.CultureInfo.InvariantCulture),
+            JsonValueKind.Number => code.GetUInt64().ToString(CultureInfo.InvariantCulture),
             JsonValueKind.String => code.GetString(),
             _ => null,
         };

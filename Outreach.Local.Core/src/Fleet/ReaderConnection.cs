@@ -4,6 +4,7 @@ using Outreach.Local.Core.Capture;
 using Outreach.Local.Core.Export;
 using Outreach.Local.Core.Storage;
 using Outreach.Local.Core.Transport;
+using Outreach.Protocol.Local;
 
 namespace Outreach.Local.Core.Fleet;
 
@@ -150,7 +151,7 @@ public sealed class ReaderConnection : IAsyncDisposable
         // exact question a mixed-reader investigation asks.
         var keySafe = slot.DeviceKey ?? slot.Address.Replace('.', '-').Replace('/', '-');
         var capturePath = Path.Combine(
-            captureDirectory, $"{keySafe}-{DateTime.Now:yyyyMMdd-HHmmss}.outrcap");
+            captureDirectory, $"{keySafe}-{DateTime.Now:yyyyMMdd-HHmmss}{RawCaptureWriter.PlainExtension}");
         var capture = new RawCaptureWriter(capturePath);
         // What the writer actually settled on, not what was asked for.
         capturePath = capture.Path;
@@ -601,7 +602,7 @@ public sealed class ReaderConnection : IAsyncDisposable
                             // box switched off through the cabin would keep showing on until
                             // something with a link of its own heard it.
                             BatteryPercent = peer.BatteryPercent ?? b.BatteryPercent,
-                            ReaderMode = peer.Mode != Outreach.Protocol.Local.ReaderMode.Unknown
+                            ReaderMode = peer.Mode != ReaderMode.Unknown
                                 ? peer.Mode
                                 : b.ReaderMode,
                             Reading = peer.Reading ?? b.Reading,
@@ -734,7 +735,7 @@ public sealed class ReaderConnection : IAsyncDisposable
     /// and a timing box stops acknowledging when its buffer is full for that reason.
     /// A record already held is never held against a re-delivery.
     /// </summary>
-    private void Acknowledge(string deviceMac, Outreach.Protocol.Local.LocalChipRead read, bool alreadyHeld)
+    private void Acknowledge(string deviceMac, LocalChipRead read, bool alreadyHeld)
     {
         // Rewind reads never reach an acknowledger, so replaying old records cannot move a box's
         // checkpoint.

@@ -602,8 +602,8 @@ public sealed class ReaderFleet : IAsyncDisposable
     /// Which firmware the box answered with, worked out from the setting codes in its own
     /// settings reply.
     /// </summary>
-    public Outreach.Protocol.Local.ReaderFirmware FirmwareOf(int slotNumber, string? deviceMac = null) =>
-        Outreach.Protocol.Local.LocalSettingsParser.IdentifyFirmware([.. SettingsFor(slotNumber, deviceMac).Keys]);
+    public ReaderFirmware FirmwareOf(int slotNumber, string? deviceMac = null) =>
+        LocalSettingsParser.IdentifyFirmware([.. SettingsFor(slotNumber, deviceMac).Keys]);
 
     /// <summary>
     /// Write one box setting.
@@ -654,15 +654,15 @@ public sealed class ReaderFleet : IAsyncDisposable
         var bit = payload.Length >= 1 ? payload[0] : (byte)0;
         return code switch
         {
-            33 => block.SetBeeper(bit).Build(),
-            46 => block.SetSendDataToRemote(bit != 0).Build(),
-            31 => block.SetChannel(bit).Build(),
-            29 => block.SetGatingMode(bit).Build(),
-            30 => block.SetGatingInterval(word).Build(),
-            24 => block.SetReaderPower(ReaderNumber.Reader1, word).Build(),
-            25 => block.SetReaderPower(ReaderNumber.Reader2, word).Build(),
-            38 => block.SetAntenna4IsBackup(ReaderNumber.Reader1, bit != 0).Build(),
-            39 => block.SetAntenna4IsBackup(ReaderNumber.Reader2, bit != 0).Build(),
+            SettingsCommand.Beeper => block.SetBeeper(bit).Build(),
+            SettingsCommand.SendDataToRemote => block.SetSendDataToRemote(bit != 0).Build(),
+            SettingsCommand.Channel => block.SetChannel(bit).Build(),
+            SettingsCommand.GatingMode => block.SetGatingMode(bit).Build(),
+            SettingsCommand.GatingInterval => block.SetGatingInterval(word).Build(),
+            SettingsCommand.Reader1Power => block.SetReaderPower(ReaderNumber.Reader1, word).Build(),
+            SettingsCommand.Reader2Power => block.SetReaderPower(ReaderNumber.Reader2, word).Build(),
+            SettingsCommand.Reader1Antenna4Backup => block.SetAntenna4IsBackup(ReaderNumber.Reader1, bit != 0).Build(),
+            SettingsCommand.Reader2Antenna4Backup => block.SetAntenna4IsBackup(ReaderNumber.Reader2, bit != 0).Build(),
             _ => throw new ArgumentOutOfRangeException(nameof(code), code, "No settings block carries this setting."),
         };
     }

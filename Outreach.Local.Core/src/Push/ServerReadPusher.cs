@@ -69,9 +69,7 @@ public sealed class ServerReadPusher
             return new ServerPushResult(0, 0, "No server is configured.");
         }
 
-        var cursor = Cursor();
-
-        var batch = _store.ReadsForSync(cursor, _settings.BatchSize);
+        var batch = _store.ReadsForSync(Cursor(), _settings.BatchSize);
         // An empty batch beyond the cursor switches to a sweep of older, unacknowledged readings,
         // and a sweep never moves the cursor.
         var sweeping = batch.Count == 0;
@@ -282,7 +280,7 @@ public sealed class ServerReadPusher
                     cancellationToken).ConfigureAwait(false);
                 // A 404 means the server doesn't know the box: counted as
                 // skipped and stamped, not a failure for the run.
-                if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+                if (response.StatusCode == HttpStatusCode.NotFound)
                 {
                     skipped++;
                     sent.Add(device);

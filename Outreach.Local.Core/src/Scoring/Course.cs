@@ -139,8 +139,7 @@ public static class Course
                 // onward are dropped.
                 if (entry < first) continue;
                 if (next is { } after && entry >= after) continue;
-                var counted = read with { TimingPoint = point.Name };
-                result.Add(counted);
+                result.Add(read with { TimingPoint = point.Name });
             }
         }
 

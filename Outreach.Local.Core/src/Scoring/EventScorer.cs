@@ -71,7 +71,7 @@ public static class EventScorer
             // not applied.
             var crossings = course.Count > 0
                 ? Course.Resolve(course, reads, race.Opens, race.Closes)
-                : (IReadOnlyList<ExportRead>)reads;
+                : reads;
 
             scored.Add(new ScoredRace(race.RaceId, race.Name,
                 LocalScorer.Score(race.Field, crossings, setup, race.Manual)));

@@ -172,8 +172,7 @@ public static partial class HelpMatcher
     /// </summary>
     public static List<string> Sequence(string? text)
     {
-        var work = (text ?? string.Empty).ToLowerInvariant();
-        var spaced = NotAWord.Replace(work, " ");
+        var spaced = NotAWord.Replace((text ?? string.Empty).ToLowerInvariant(), " ");
 
         var words = new List<string>();
         foreach (var w in spaced.Split(' '))

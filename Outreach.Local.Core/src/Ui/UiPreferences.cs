@@ -18,7 +18,7 @@ public sealed class UiPreferences
 
     /// <summary>Where the file is, in <paramref name="dataDirectory"/>.</summary>
     public static string PathIn(string dataDirectory) =>
-        System.IO.Path.Combine(dataDirectory, FileName);
+        Path.Combine(dataDirectory, FileName);
 
     /// <summary>Everything off, which is also what a missing or unreadable file means.</summary>
     /// <remarks>
@@ -38,9 +38,9 @@ public sealed class UiPreferences
         try
         {
             var path = PathIn(dataDirectory);
-            if (!System.IO.File.Exists(path)) { return result; }
+            if (!File.Exists(path)) { return result; }
 
-            foreach (var line in System.IO.File.ReadAllLines(path))
+            foreach (var line in File.ReadAllLines(path))
             {
                 // Save writes its explanations as '#' lines; only a '#' in the first column marks
                 // one.
@@ -65,7 +65,7 @@ public sealed class UiPreferences
                 }
             }
         }
-        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             // Default it is (see <see cref="Load"/>).
             return new UiPreferences();
@@ -85,9 +85,9 @@ public sealed class UiPreferences
 
         try
         {
-            System.IO.Directory.CreateDirectory(dataDirectory);
+            Directory.CreateDirectory(dataDirectory);
             // Booleans are written as True/False, which Load's bool.TryParse reads back.
-            System.IO.File.WriteAllLines(
+            File.WriteAllLines(
                 PathIn(dataDirectory),
                 [
                     "# How much of the Outreach windows is on screen.",
@@ -98,6 +98,6 @@ public sealed class UiPreferences
                     $"{nameof(HoverHelp)}={HoverHelp}",
                 ]);
         }
-        catch (Exception error) when (error is System.IO.IOException or UnauthorizedAccessException) { }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
     }
 }
