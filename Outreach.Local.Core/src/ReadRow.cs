@@ -1,21 +1,20 @@
 namespace Outreach.Local.Core;
 
 /// <summary>
-/// A queued row for the single flush target <c>reader_reads</c>
-/// (reader plan §7.9) — one decoded captured read, exactly the column set of
-/// post-migration <c>013_reader_slots.sql</c>.
+/// A queued row for the single flush target <c>reader_reads</c> — one
+/// decoded captured read.
 /// </summary>
 /// <param name="SlotNumber">Foreign key to <c>reader_slots.number</c>. No
-/// <c>device_key</c>/timing-point snapshot columns exist (deleted, Q5): the
+/// <c>device_key</c>/timing-point snapshot columns exist: the
 /// reader UI joins the current slot config at display time.</param>
-/// <param name="DeviceMac">P3 MAC attribution from the known-device line (Q2),
+/// <param name="DeviceMac">MAC attribution from the known-device line,
 /// or null.</param>
 /// <param name="LogId">Timer-assigned UInt32 per record; echoed per session
-/// when logging is OFF (protocol doc Item 7).</param>
+/// when logging is OFF.</param>
 /// <param name="ChipCode">22-char Q.NETLive chip code; the compact hex string
 /// is derived at display time, not stored.</param>
 /// <param name="IsRewind">Flowing backward for the gate — a real partial-
-/// crossing flag (protocol doc §3.6), finer than the LAN's per-reader-kind
+/// crossing flag, finer than the LAN's per-reader-kind
 /// blanket, so it is persisted, not derived.</param>
 public sealed record ReadRow(
     int SlotNumber,

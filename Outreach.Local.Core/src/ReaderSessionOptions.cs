@@ -4,13 +4,12 @@ namespace Outreach.Local.Core;
 public sealed record ReaderSessionOptions
 {
     /// <summary>How long the reconnect loop waits between dial attempts after a
-    /// connect failure or a dropped established session (hardware plan step 3
-    /// default: 5 s fixed; backoff is deferred until a test requires it).</summary>
+    /// connect failure or a dropped established session (5 s fixed, no
+    /// backoff).</summary>
     public TimeSpan ReconnectDelay { get; init; } = TimeSpan.FromSeconds(5);
 
     /// <summary>How long an established session tolerates silence before being
-    /// declared dead (3x the 5 s device heartbeat per architecture §5; the
-    /// reader plan §7.3 defers the exact value). Checked on a timer, not only
+    /// declared dead (3x the 5 s device heartbeat). Checked on a timer, not only
     /// between reads, so a silent socket is noticed while the next recv would
     /// otherwise block forever.</summary>
     public TimeSpan HeartbeatTimeout { get; init; } = TimeSpan.FromSeconds(15);
@@ -20,24 +19,22 @@ public sealed record ReaderSessionOptions
     /// (<c>TM6_CFG_DMA_MAX_RX</c>) so a full read fits.</summary>
     public int ReadBufferSize { get; init; } = 8 * 1024;
 
-    /// <summary>The configured P3 (<c>"MAC"</c> line) for session-level log
-    /// attribution (reader plan §8 Q2). READ frames themselves carry no MAC —
+    /// <summary>The configured device MAC (<c>"MAC"</c> line) for session-level log
+    /// attribution. READ frames themselves carry no MAC —
     /// only the slot is known at the transport layer — so this is attached to
     /// every attributed read row; <c>null</c> inserts SQL NULL.</summary>
     public string? KnownDeviceMac { get; init; }
 
-    /// <summary>Bound on the read-before-slot value buffer (reader plan §6.4):
+    /// <summary>Bound on the read-before-slot value buffer:
     /// the single socket is shared across all slots, so a READ frame that
     /// arrives before its slot is configured cannot be attributed; it is held
     /// until the slot is configured (or evicted by the resulting draining
-    /// retirement) or dropped when the bound is exceeded. The time limit that
-    /// bounds this for real in ledger mode is Q4.</summary>
+    /// retirement) or dropped when the bound is exceeded.</summary>
     public int MaxPendingUnattributedReads { get; init; } = 2000;
 
     /// <summary>Whether to frame-switch to NET-NORM and register as an Outreach
-    /// client after each (re)connect, per the protocol doc §5 startup
-    /// sequence. <c>false</c> leaves the session passive (protocol doc §6
-    /// strategy 1, reader plan §8 Q3) — READ frames arrive encrypted and are
+    /// client after each (re)connect, as the box's startup sequence has it.
+    /// <c>false</c> leaves the session passive — READ frames arrive encrypted and are
     /// counted but not decoded.</summary>
     public bool RegisterAsOutreachClient { get; init; } = true;
 }

@@ -1,14 +1,14 @@
 namespace Outreach.Local.Core.Field;
 
 /// <summary>
-/// 무선번호표 한 줄 — 주자의 번호표에 붙은 칩과 사람을 잇는다.
-/// ValidFrom/ValidTo 는 칩을 그 사람에 묶은 시각 범위.
+/// One chip line — joins the chip on a runner's bib to the person.
+/// ValidFrom/ValidTo are the span of time the chip is bound to that person.
 /// </summary>
-/// <param name="EntrantId">칩을 가진 참가자.</param>
-/// <param name="ChipCode">칩 코드.</param>
+/// <param name="EntrantId">The entrant who holds the chip.</param>
+/// <param name="ChipCode">The chip code.</param>
 /// <param name="CodeKind">0 = NFC, 1 = UHF EPC.</param>
-/// <param name="ValidFrom">이때부터 유효, UTC ISO-8601.</param>
-/// <param name="ValidTo">이때부터 무효, UTC ISO-8601. NULL = 무한대.</param>
+/// <param name="ValidFrom">Valid from this time, UTC ISO-8601.</param>
+/// <param name="ValidTo">No longer valid from this time, UTC ISO-8601. NULL = no end.</param>
 public sealed record FieldChip(
     long EntrantId,
     string ChipCode,
@@ -17,16 +17,16 @@ public sealed record FieldChip(
     string? ValidTo);
 
 /// <summary>
-/// 대회에 참가한 사람 한 명 — 한 사람이 여러 종목에 나갈 수 있으므로 FieldEntry(출전)와 갈라져 있다.
+/// One person entered in the event — kept apart from FieldEntry (an entry in a race), since one person can enter several races.
 /// </summary>
-/// <param name="EntrantId">참가자 식별자.</param>
-/// <param name="EventId">대회 식별자.</param>
-/// <param name="RaceNumber">번호표 번호.</param>
-/// <param name="GivenName">이름.</param>
-/// <param name="FamilyName">성.</param>
-/// <param name="Club">소속.</param>
-/// <param name="Active">활성 여부.</param>
-/// <param name="Gender">'M' 또는 'F'. 모르면 NULL.</param>
+/// <param name="EntrantId">The entrant's id.</param>
+/// <param name="EventId">The event's id.</param>
+/// <param name="RaceNumber">The bib number.</param>
+/// <param name="GivenName">Given name.</param>
+/// <param name="FamilyName">Family name.</param>
+/// <param name="Club">The club.</param>
+/// <param name="Active">Whether the entrant is active.</param>
+/// <param name="Gender">'M' or 'F'; NULL when unknown.</param>
 public sealed record FieldEntrant(
     long EntrantId,
     long EventId,
@@ -38,14 +38,14 @@ public sealed record FieldEntrant(
     string? Gender = null);
 
 /// <summary>
-/// 누가 무슨 종목에 나가는지 — 행 하나가 출전 하나. 같은 사람(EntrantId)이
-/// RaceId 만 다른 FieldEntry 여러 줄을 가질 수 있다. WaveId 는 출발 그룹.
+/// Who runs in which race — one row is one entry. The same person (EntrantId)
+/// can have several FieldEntry rows that differ only in RaceId. WaveId is the start group.
 /// </summary>
-/// <param name="EntryId">출전 식별자.</param>
-/// <param name="EntrantId">참가자 식별자.</param>
-/// <param name="RaceId">종목 식별자.</param>
-/// <param name="WaveId">출발 그룹, 없으면 NULL.</param>
-/// <param name="Category">연령대 등 급수 — 없으면 NULL.</param>
+/// <param name="EntryId">The entry's id.</param>
+/// <param name="EntrantId">The entrant's id.</param>
+/// <param name="RaceId">The race's id.</param>
+/// <param name="WaveId">The start group; NULL when none.</param>
+/// <param name="Category">The class, such as an age group; NULL when none.</param>
 public sealed record FieldEntry(
     long EntryId,
     long EntrantId,
@@ -53,14 +53,14 @@ public sealed record FieldEntry(
     long? WaveId,
     string? Category);
 
-/// <summary>종목이 밟는 경로 위 지점 하나.</summary>
-/// <param name="PointId">지점 식별자.</param>
-/// <param name="EventId">대회 식별자.</param>
-/// <param name="Name">지점 이름.</param>
-/// <param name="Kind">지점 종류.</param>
-/// <param name="MinGapSeconds">최소 간격(초).</param>
-/// <param name="SortOrder">정렬 순서.</param>
-/// <param name="VisitNo">중복 방문 몇 번째 — 없으면 NULL.</param>
+/// <summary>One point on the route a race runs over.</summary>
+/// <param name="PointId">The point's id.</param>
+/// <param name="EventId">The event's id.</param>
+/// <param name="Name">The point's name.</param>
+/// <param name="Kind">The point's kind.</param>
+/// <param name="MinGapSeconds">The least gap between reads, in seconds.</param>
+/// <param name="SortOrder">The sort order.</param>
+/// <param name="VisitNo">Which visit this is, for a point passed more than once; NULL when none.</param>
 public sealed record FieldPoint(
     long PointId,
     long EventId,
@@ -70,12 +70,12 @@ public sealed record FieldPoint(
     int SortOrder,
     int? VisitNo);
 
-/// <summary>지점 &lt;-&gt; 판독기 안테나(박스) 배관.</summary>
-/// <param name="PointId">지점 식별자.</param>
-/// <param name="DeviceMac">장치 MAC.</param>
-/// <param name="ReaderNo">리더 번호.</param>
-/// <param name="AntennaNo">리더 안테나 번호.</param>
-/// <param name="Role">역할.</param>
+/// <summary>Point &lt;-&gt; reader antenna (box) wiring.</summary>
+/// <param name="PointId">The point's id.</param>
+/// <param name="DeviceMac">The device's MAC.</param>
+/// <param name="ReaderNo">The reader number.</param>
+/// <param name="AntennaNo">The reader's antenna number.</param>
+/// <param name="Role">The role.</param>
 public sealed record FieldPointBox(
     long PointId,
     string DeviceMac,

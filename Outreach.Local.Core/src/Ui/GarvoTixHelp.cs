@@ -286,7 +286,7 @@ public static class GarvoTixHelp
             ["add box by mac", "by mac"],
             ["legacy-4g"]),
 
-        // --- RB-696 ------------------------------------------------------------
+        // --- Your own SQL Server, box settings, live export and updates ----------
 
         new("sql-server", "Send reads into your own SQL Server database",
             "Settings > Advanced settings > 3rd Party Server",
