@@ -75,10 +75,10 @@ public sealed class RaceWebServer : IAsyncDisposable
                 .Select(r => new { point = r.TimingPoint, device = r.DeviceMac, chip = r.ChipCode, read = r.ReadTime, r.Rssi, rewind = r.IsRewind }));
         });
         app.MapGet("/api/races", (SqliteReadStore store, IQueryCollection query) =>
-            Results.Json(store.HeldFields().SelectMany(eventId => store.HeldRaces(eventId.EventId)
+            Results.Json(store.HeldFields().SelectMany(fieldEvent => store.HeldRaces(fieldEvent.EventId)
                 .Select(race => { var setup = store.RaceSetup(race.RaceId); return new {
                     race = race.RaceId,
-                    eventName = eventId.Name,
+                    eventName = fieldEvent.Name,
                     raceName = race.Name,
                     entrants = store.ScoringFieldFor(race.RaceId).Count,
                     setup.Gun,
@@ -94,15 +94,15 @@ public sealed class RaceWebServer : IAsyncDisposable
             // Reads before the gun are left out of scoring; with no gun set, every stored read is
             // scored.
             var filter = setup.Gun is { } gun ? new ExportFilter { From = gun } : new ExportFilter();
-            var by = Scoring.LocalScorer.Score(store.ScoringFieldFor(race), store.ExportReads(filter, includeRewinds: false), setup,
+            var result = LocalScorer.Score(store.ScoringFieldFor(race), store.ExportReads(filter, includeRewinds: false), setup,
                 store.ManualTimes(race));
             return Results.Json(new
             {
-                by.Problem,
-                by.Finishers,
-                by.Unmatched,
+                result.Problem,
+                result.Finishers,
+                result.Unmatched,
                 gun = setup.Gun,
-                rows = by.Rows.Select(r => new
+                rows = result.Rows.Select(r => new
                 {
                     pos = r.Position,
                     number = r.Entrant.RaceNumber,
@@ -127,12 +127,12 @@ public sealed class RaceWebServer : IAsyncDisposable
             var setup = store.RaceSetup(race);
             // Scores the same way as /api/results, so the download matches what the page shows.
             var filter = setup.Gun is { } gun ? new ExportFilter { From = gun } : new ExportFilter();
-            var by = Scoring.LocalScorer.Score(store.ScoringFieldFor(race), store.ExportReads(filter, includeRewinds: false), setup,
+            var result = LocalScorer.Score(store.ScoringFieldFor(race), store.ExportReads(filter, includeRewinds: false), setup,
                 store.ManualTimes(race));
             var csv = new System.Text.StringBuilder();
             // The header's column order must match the values appended per row below.
             csv.AppendLine("position,number,name,club,category,category_position,gender,gender_position,split,time,status");
-            foreach (var r in by.Rows)
+            foreach (var r in result.Rows)
             {
                 csv.Append(r.Position?.ToString(CultureInfo.InvariantCulture)).Append(',')
                     .Append(r.Entrant.RaceNumber?.ToString(CultureInfo.InvariantCulture)).Append(',')
