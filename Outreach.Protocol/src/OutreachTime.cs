@@ -14,7 +14,7 @@ public static class OutreachTime
     /// Milliseconds are added as given, so a value of 1000 or more carries into the next second.
     /// </summary>
     public static DateTime ToDateTime(uint seconds, ushort milliseconds)
-        => Epoch.AddTicks((long)seconds * TimeSpan.TicksPerSecond + milliseconds * TimeSpan.TicksPerMillisecond);
+        => Epoch.AddTicks(seconds * TimeSpan.TicksPerSecond + milliseconds * TimeSpan.TicksPerMillisecond);
 
     /// <summary>
     /// Whether the instant fits the reader's millisecond field. Being before 1980, or more
@@ -31,15 +31,15 @@ public static class OutreachTime
 
         // Rounds to the nearest millisecond, half away from zero, so 0.5 ms becomes 1 ms and all
         // 1000 ms carry into seconds below.
-        var total = (long)Math.Round((value - Epoch).Ticks / (double)TimeSpan.TicksPerMillisecond, MidpointRounding.AwayFromZero);
-        var ticks = total / 1000;
+        var totalMilliseconds = (long)Math.Round((value - Epoch).Ticks / (double)TimeSpan.TicksPerMillisecond, MidpointRounding.AwayFromZero);
+        var wholeSeconds = totalMilliseconds / 1000;
 
         // Seconds past uint.MaxValue (about 136 years after 1980) don't fit the field.
-        if (ticks > uint.MaxValue)
+        if (wholeSeconds > uint.MaxValue)
             return false;
 
-        seconds = (uint)ticks;
-        milliseconds = (ushort)(total % 1000);
+        seconds = (uint)wholeSeconds;
+        milliseconds = (ushort)(totalMilliseconds % 1000);
 
         return true;
     }

@@ -174,8 +174,7 @@ public static class OutreachFramer
         // make no progress.
         for (int i = 1; i < buffer.Length; i++)
         {
-            byte value = buffer[i];
-            if (value is Stx or Etx)
+            if (buffer[i] is Stx or Etx)
             {
                 return i;
             }

@@ -18,10 +18,9 @@ public static class LocalMessageScanner
     {
         if (buffer.IsEmpty) return LocalScan.Incomplete;
 
-        byte first = buffer[0];
         // STX and ETX start a binary frame, which the framer sizes. Text scanning never starts on
         // those bytes.
-        if (first is 0x02 or 0x03)
+        if (buffer[0] is OutreachFramer.Stx or OutreachFramer.Etx)
         {
             FrameScan scan = OutreachFramer.Scan(buffer);
             LocalMessageKind kind = scan.Kind == OutreachFrameKind.ChipRead
@@ -42,7 +41,7 @@ public static class LocalMessageScanner
 
         // A frame start byte inside text ends the line early. The text before it is discarded so
         // the frame can be scanned next.
-        int end = buffer.IndexOfAny((byte)'\n', (byte)0x03, (byte)0x02);
+        int end = buffer.IndexOfAny((byte)'\n', OutreachFramer.Etx, OutreachFramer.Stx);
         if (end < 0)
             return buffer.Length < MaxTextLineLength ? LocalScan.Incomplete : LocalScan.Junk(buffer.Length);
         if (buffer[end] != (byte)'\n') return LocalScan.Junk(end);

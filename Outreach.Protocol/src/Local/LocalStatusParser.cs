@@ -152,9 +152,9 @@ public static class LocalStatusParser
         var slaves = new List<RelayPeer>();
         // A trailing comma or a doubled comma yields an empty report, which has one field and
         // fails the count check.
-        foreach (string match in report[1..].Split(','))
+        foreach (string slaveReport in report[1..].Split(','))
         {
-            string[] fields = match.Split(':');
+            string[] fields = slaveReport.Split(':');
             // The accepted field counts are 3, 5, 6 and 7. Four fields fail, because mode never
             // arrives without reading.
             if (fields.Length != 3 &&

@@ -51,12 +51,12 @@ public static class ChipCodes
 
         // Largest value each kind holds: 0xFFFFFFFF for Uhf, 0xFFFFFFFFFFFF (48 bits) for Echo
         // ACTIVE.
-        var width = kind == ChipCodeKind.Uhf ? uint.MaxValue : (1UL << (ChipCodes.EchoActiveLength * 8)) - 1;
+        var largest = kind == ChipCodeKind.Uhf ? uint.MaxValue : (1UL << (ChipCodes.EchoActiveLength * 8)) - 1;
 
         if (value.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
         {
             // Exact: registering 2^32+5 as chip 5 would be a mistake.
-            return ulong.TryParse(value[2..], NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var n) && n <= width
+            return ulong.TryParse(value[2..], NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var n) && n <= largest
                 ? n
                 : null;
         }
@@ -64,7 +64,7 @@ public static class ChipCodes
         // NumberStyles.None rejects signs, separators and inner spaces; an Echo ACTIVE code must
         // be its six characters.
         return kind == ChipCodeKind.Uhf
-            ? ulong.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var number) && number <= width
+            ? ulong.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var number) && number <= largest
                 ? number
                 : null
             : ChipCodes.PackEchoActive(value);

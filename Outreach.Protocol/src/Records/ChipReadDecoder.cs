@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using Outreach.Protocol.Framing;
 
 namespace Outreach.Protocol.Records;
 
@@ -24,14 +25,14 @@ public static class ChipReadDecoder
         if (frame.Length < 2)
             return ChipReadStatus.FrameTooShort;
 
-        if (frame[0] != 0x02)
+        if (frame[0] != OutreachFramer.Stx)
             return ChipReadStatus.NotAChipReadFrame;
 
         // The length byte alone picks the layout: 28 means a 4-byte code, 30 a 6-byte code.
         var (kind, codeLength) = frame[1] switch
         {
             UhfDataLength => (ChipCodeKind.Uhf, 4),
-            EchoActiveDataLength => (ChipCodeKind.EchoActive, 6),
+            EchoActiveDataLength => (ChipCodeKind.EchoActive, ChipCodes.EchoActiveLength),
             _ => (default(ChipCodeKind), 0),
         };
 

@@ -164,10 +164,10 @@ public enum DeviceStatusDecodeStatus
 /// </summary>
 public static class DeviceStatusDecoder
 {
-    /// <summary>PDF: "Used when <b>Empty string</b> sent in for Ultra ID".</summary>
+    /// <summary>Used when an empty string is sent in for Ultra ID.</summary>
     public const byte LegacyLength = 66;
 
-    /// <summary>PDF: "Used when a <b>Non Empty string</b> sent in for Ultra ID".</summary>
+    /// <summary>Used when a non-empty string is sent in for Ultra ID.</summary>
     public const byte CurrentLength = 101;
 
     /// <summary>
