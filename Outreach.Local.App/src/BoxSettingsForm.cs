@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text;
 using Outreach.Local.Core;
 using Outreach.Local.Core.Fleet;
 using Outreach.Protocol.Local;
@@ -363,12 +365,12 @@ public sealed class BoxSettingsForm : BrandForm
         {
             // Only an unsigned whole number is taken, written out as its invariant-culture digits,
             // for example 12 becomes "12".
-            if (!uint.TryParse(value, System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out var number))
+            if (!uint.TryParse(value, NumberStyles.Integer,
+                    CultureInfo.InvariantCulture, out var number))
             {
                 return null;
             }
-            return System.Text.Encoding.ASCII.GetBytes(number.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            return Encoding.ASCII.GetBytes(number.ToString(CultureInfo.InvariantCulture));
         }
 
         // Text is 1 to 28 printable ASCII characters followed by a 0xff terminator. Number16 is
@@ -377,12 +379,12 @@ public sealed class BoxSettingsForm : BrandForm
         {
             BoxSettingKind.Address => LocalSettingsParser.AsAddress(value),
             BoxSettingKind.Text when value.Length > 0 && value.Length <= 28 && value.All(c => c is >= ' ' and <= '~') =>
-                [.. System.Text.Encoding.ASCII.GetBytes(value), 0xff],
+                [.. Encoding.ASCII.GetBytes(value), 0xff],
             BoxSettingKind.Word when ushort.TryParse(value,
-                    System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var n) =>
+                    NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) =>
                 [(byte)(n >> 8), (byte)(n & 0xff)],
             BoxSettingKind.Byte or BoxSettingKind.Switch when byte.TryParse(value,
-                    System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture,
+                    NumberStyles.Integer, CultureInfo.InvariantCulture,
                     out var n) => code is 0x01 or 0x22 ? [(byte)(n + 48)] : [n],
             _ => null,
         };

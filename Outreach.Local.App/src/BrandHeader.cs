@@ -62,18 +62,18 @@ internal sealed class BrandHeader : Panel
         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
         graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
 
-        int text4 = this.LogicalToDeviceUnits(4);
-        int text10 = this.LogicalToDeviceUnits(10);
-        int text6 = this.LogicalToDeviceUnits(6);
+        int pad = this.LogicalToDeviceUnits(4);
+        int titleGap = this.LogicalToDeviceUnits(10);
+        int inset = this.LogicalToDeviceUnits(6);
         int margin = this.LogicalToDeviceUnits(2);
         // The white panel spans the bar height less a 2px margin top and bottom. The logo is inset
         // 6px inside it.
         int logoHeight = Height - (margin * 2);
-        int contentHeight = logoHeight - (text6 * 2);
+        int contentHeight = logoHeight - (inset * 2);
         int logoWidth = contentHeight * LogoAspectNumerator / LogoAspectDenominator;
         // The panel is 3 insets wider than the logo: 1.5 on each side.
-        int panelWidth = logoWidth + (text6 * 3);
-        var logoPanel = new Rectangle(text6 * 2, margin, panelWidth, logoHeight);
+        int panelWidth = logoWidth + (inset * 3);
+        var logoPanel = new Rectangle(inset * 2, margin, panelWidth, logoHeight);
 
         using (var white = new SolidBrush(Brand.Paper))
         {
@@ -82,7 +82,7 @@ internal sealed class BrandHeader : Panel
         if (Logo is not null)
         {
             graphics.DrawImage(Logo, new Rectangle(
-                logoPanel.Left + text6 + (text6 / 2), logoPanel.Top + text6, logoWidth, contentHeight));
+                logoPanel.Left + inset + (inset / 2), logoPanel.Top + inset, logoWidth, contentHeight));
         }
         else
         {
@@ -93,15 +93,12 @@ internal sealed class BrandHeader : Panel
 
         // The title in a red block right of the white panel, in a bold font half a point smaller
         // than the header's, floored at 1pt.
-        var titleFont = new Font(Font.FontFamily, Math.Max(1f, Font.Size - 0.5f), FontStyle.Bold);
-        try
-        {
+        using var titleFont = new Font(Font.FontFamily, Math.Max(1f, Font.Size - 0.5f), FontStyle.Bold);
         var titleSize = TextRenderer.MeasureText("GARVOTIX", titleFont);
-        int pad = text4;
-        // The title box is centred using its height minus pad, and is then drawn with text4 extra
-        // height. Because pad equals text4, it sits centred.
-        var titleBox = new Rectangle(logoPanel.Right + text10, (Height - titleSize.Height - pad) / 2,
-            titleSize.Width + (pad * 3), titleSize.Height + text4);
+        // The title box is centred using its height minus pad, and is then drawn with pad extra
+        // height, so it sits centred.
+        var titleBox = new Rectangle(logoPanel.Right + titleGap, (Height - titleSize.Height - pad) / 2,
+            titleSize.Width + (pad * 3), titleSize.Height + pad);
         using (var red = new SolidBrush(Brand.Red))
         {
             graphics.FillRectangle(red, titleBox);
@@ -115,13 +112,8 @@ internal sealed class BrandHeader : Panel
             return;
         }
         // The right inset is 14 logical units, matching the spacing on the left.
-        var versionArea = new Rectangle(0, 0, Width - (text10 + text4), Height);
+        var versionArea = new Rectangle(0, 0, Width - (titleGap + pad), Height);
         TextRenderer.DrawText(graphics, _version, Font, versionArea, Brand.OnInkMuted,
             TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
-        }
-        finally
-        {
-            titleFont?.Dispose();
-        }
     }
 }

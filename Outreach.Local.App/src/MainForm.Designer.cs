@@ -712,7 +712,7 @@ namespace Outreach.Local.App {
             this.gridSlots.DragDrop += this.OnSlotDragDrop;
 
             AddTextColumn(this.gridSlots, ColumnSlotNumber, "#", 34, readOnly: true);
-            AddIconColumn(this.gridSlots, ColumnTransport, "Link", RemoteDeviceRefreshEveryTicks);
+            AddIconColumn(this.gridSlots, ColumnTransport, "Link", 50);
             AddTextColumn(this.gridSlots, ColumnDevice, "Device", 80, readOnly: true);
             AddTextColumn(this.gridSlots, ColumnAddress, "Address/Port", 130, readOnly: false);
             AddTextColumn(this.gridSlots, ColumnTimingPoint, "Timing point", 150, readOnly: false);

@@ -47,9 +47,9 @@ public sealed partial class MainForm : Form
             var slot = slots[slotNumber - 1];
             var status = _fleet.GetStatus(slot.Number);
             var boxes = BoxesForSlot(slot.Number);
-            var multiInlet = boxes.Count > 1;
+            var severalBoxes = boxes.Count > 1;
             // Primary is the first box heard on the inlet, or null when none is.
-            var primary = multiInlet ? boxes[0] : boxes.FirstOrDefault();
+            var primary = severalBoxes ? boxes[0] : boxes.FirstOrDefault();
             ShowTransport(row, slot.Address,
                 primary is not null && SlotDisplay.IsRelaySlave(primary));
 
@@ -61,12 +61,12 @@ public sealed partial class MainForm : Form
             }
             // The inlet's device key is learned only once, and never while several boxes share the
             // inlet, where one MAC would not stand for the whole inlet.
-            if (status.DeviceMac != null && slot.DeviceKey is null && !multiInlet)
+            if (status.DeviceMac != null && slot.DeviceKey is null && !severalBoxes)
             {
                 _fleet.RememberDeviceKey(slot.Number, status.DeviceMac);
             }
 
-            if (multiInlet)
+            if (severalBoxes)
             {
                 // Several boxes are heard on this inlet: the row shows the first of them.
                 FillBoxColumns(row, boxes[0], status.Connected, LinkKindFor(slot.Address, boxes[0]));
@@ -118,7 +118,7 @@ public sealed partial class MainForm : Form
             // would show as collecting.
             ShowCollecting(
                 row.Cells[ColumnAction],
-                multiInlet
+                severalBoxes
                     ? IsBoxCollecting(slot.Number, boxes[0].DeviceMac)
                       && !IsLostReader($"box:{slot.Number}:{boxes[0].DeviceMac}")
                     : slot.Enabled && !IsLostReader($"slot:{slot.Number}"));

@@ -66,12 +66,12 @@ public sealed partial class MainForm : Form
         var identities = new List<object>();
         foreach (DataGridViewRow row in gridSlots.Rows)
         {
-            if (((DataGridViewBand)row).Tag is not (int or BoxRow) || !TryGetSlot(row, out var slot) || slot is null || !slot.IsConfigured)
+            if (row.Tag is not (int or BoxRow) || !TryGetSlot(row, out var slot) || slot is null || !slot.IsConfigured)
             {
                 continue;
             }
 
-            identities.Add(((DataGridViewBand)row).Tag!);
+            identities.Add(row.Tag!);
         }
 
         foreach (var identity in identities)
@@ -105,19 +105,19 @@ public sealed partial class MainForm : Form
         var row = gridSlots.Rows[e.RowIndex];
 
         // Box rows keep only a timing point. Edits to other columns are dropped.
-        if (((DataGridViewBand)row).Tag is BoxRow boxes)
+        if (row.Tag is BoxRow boxRow)
         {
             if (string.Equals(gridSlots.Columns[e.ColumnIndex].Name, ColumnTimingPoint, StringComparison.Ordinal))
             {
                 var name = Trimmed(row.Cells[ColumnTimingPoint].Value);
-                _fleet.SetBoxTimingPoint(boxes.SlotNumber, boxes.DeviceMac, name);
-                lblStatus.Text = $"Box {boxes.DeviceMac} is now {name ?? "unnamed"}.";
+                _fleet.SetBoxTimingPoint(boxRow.SlotNumber, boxRow.DeviceMac, name);
+                lblStatus.Text = $"Box {boxRow.DeviceMac} is now {name ?? "unnamed"}.";
             }
 
             return;
         }
 
-        if (((DataGridViewBand)row).Tag is string remoteDevice)
+        if (row.Tag is string remoteDevice)
         {
             if (string.Equals(gridSlots.Columns[e.ColumnIndex].Name, ColumnTimingPoint, StringComparison.Ordinal))
             {
@@ -217,7 +217,7 @@ public sealed partial class MainForm : Form
         // Calls the end-edit handler directly, so the chosen name is saved along the same path as
         // a typed one, including the several-box case.
         OnSlotCellEndEdit(gridSlots, new DataGridViewCellEventArgs(
-            ((DataGridViewBand)gridSlots.Columns[ColumnTimingPoint]).Index, ((DataGridViewBand)row).Index));
+            gridSlots.Columns[ColumnTimingPoint].Index, row.Index));
 
         return true;
     }
@@ -233,7 +233,7 @@ public sealed partial class MainForm : Form
         {
             // Equals compares boxed slot numbers by value, not by reference. The new-row
             // placeholder is never matched.
-            if (!candidate.IsNewRow && Equals(((DataGridViewBand)candidate).Tag, identity))
+            if (!candidate.IsNewRow && Equals(candidate.Tag, identity))
             {
                 return candidate;
             }
@@ -281,10 +281,10 @@ public sealed partial class MainForm : Form
     /// Used only to label the prompt. A row that is neither a box nor a valid slot gets a generic
     /// name.
     /// </summary>
-    private string DescribeReaderRow(DataGridViewRow row) => ((DataGridViewBand)row).Tag switch
+    private string DescribeReaderRow(DataGridViewRow row) => row.Tag switch
     {
-        BoxRow boxes => "Box " + boxes.DeviceMac,
-        string serial => "Box " + serial,
+        BoxRow boxRow => "Box " + boxRow.DeviceMac,
+        string mac => "Box " + mac,
         _ when TryGetSlot(row, out var slot) && slot is not null => $"Slot {slot.Number}",
         _ => "This reader"
     };
@@ -304,26 +304,26 @@ public sealed partial class MainForm : Form
         var row = gridSlots.Rows[e.RowIndex];
 
         // Whatever this reader leaves showing goes to it.
-        SelectRowByTag(((DataGridViewBand)row).Tag);
+        SelectRowByTag(row.Tag);
 
-        if (((DataGridViewBand)row).Tag is string serial)
+        if (row.Tag is string mac)
         {
             // Switching on asks for a timing point first. Switching off
             // never needs one.
-            if (!_settings.IsCollecting(serial) && !RequireTimingPoint(((DataGridViewBand)row).Tag!))
+            if (!_settings.IsCollecting(mac) && !RequireTimingPoint(row.Tag!))
             {
                 return;
             }
 
-            ToggleRemoteCollection(serial);
+            ToggleRemoteCollection(mac);
             RefreshRemoteRows();
             return;
         }
 
-        if (((DataGridViewBand)row).Tag is BoxRow boxRow)
+        if (row.Tag is BoxRow boxRow)
         {
             if (!IsBoxCollecting(boxRow.SlotNumber, boxRow.DeviceMac) &&
-                !RequireTimingPoint(((DataGridViewBand)row).Tag!))
+                !RequireTimingPoint(row.Tag!))
             {
                 return;
             }
@@ -344,7 +344,7 @@ public sealed partial class MainForm : Form
         {
             // A slot with several boxes toggles its first box, like a box row.
             if (!IsBoxCollecting(slotNumber, boxesAtThisSlot[0].DeviceMac) &&
-                !RequireTimingPoint(((DataGridViewBand)row).Tag!))
+                !RequireTimingPoint(row.Tag!))
             {
                 return;
             }
@@ -368,7 +368,7 @@ public sealed partial class MainForm : Form
             return;
         }
 
-        if (!RequireTimingPoint(((DataGridViewBand)row).Tag!))
+        if (!RequireTimingPoint(row.Tag!))
         {
             return;
         }
@@ -434,7 +434,7 @@ public sealed partial class MainForm : Form
     {
         slot = null;
 
-        var slotNumber = ((DataGridViewBand)row).Tag switch
+        var slotNumber = row.Tag switch
         {
             int n => n,
             BoxRow b => b.SlotNumber,
@@ -459,12 +459,12 @@ public sealed partial class MainForm : Form
         {
             var row = gridSlots.CurrentRow;
 
-            if (((DataGridViewBand?)row)?.Tag is BoxRow boxRow)
+            if (row?.Tag is BoxRow boxRow)
             {
                 return boxRow.DeviceMac;
             }
 
-            if (((DataGridViewBand?)row)?.Tag is int slotNumber)
+            if (row?.Tag is int slotNumber)
             {
                 // A plain slot row sends commands to its first box, or to the reader itself when
                 // no box is known.
@@ -485,8 +485,7 @@ public sealed partial class MainForm : Form
         {
             // The displayed number can differ from the slot number, and it is only used in
             // messages. A non-int cell gives 0.
-            var value = gridSlots.CurrentRow?.Cells[ColumnSlotNumber].Value;
-            return value is int number ? number : 0;
+            return gridSlots.CurrentRow?.Cells[ColumnSlotNumber].Value is int number ? number : 0;
         }
     }
 
@@ -638,7 +637,7 @@ public sealed partial class MainForm : Form
 
     private async void OnSetAllClocksClicked(object? sender, EventArgs e)
     {
-        var update = string.Join(Environment.NewLine, new[]
+        var question = string.Join(Environment.NewLine, new[]
         {
             "Set the clock on every connected reader?",
             string.Empty,
@@ -654,7 +653,7 @@ public sealed partial class MainForm : Form
         // The default button is No, so pressing Enter leaves the clocks alone.
         if (MessageBox.Show(
                 this,
-                update,
+                question,
                 "Set all reader clocks",
                MessageBoxButtons.YesNo,
                MessageBoxIcon.Warning,
@@ -755,7 +754,7 @@ public sealed partial class MainForm : Form
         // Static IP and DHCP both re-address a device, and routing to the old
         // address answers nothing at all, so the addresses the cards last
         // reported are checked against what the network says now.
-        CheckPortChangesAsync();
+        FollowMovedAddresses();
 
         // Every fifth tick. The checks below run at this slower cadence.
         if (_ticks % 5 == 0)

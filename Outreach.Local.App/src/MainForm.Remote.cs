@@ -340,9 +340,7 @@ public sealed partial class MainForm : Form
                 continue;
             }
 
-            object? tag = gridRow.Tag;
-
-            if (tag is BoxRow boxRow)
+            if (gridRow.Tag is BoxRow boxRow)
             {
                 // Matched by MAC ignoring case. A box no longer listed for its slot adds no state.
                 BoxStatus? held = BoxesForSlot(boxRow.SlotNumber)

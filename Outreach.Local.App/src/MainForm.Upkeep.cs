@@ -356,7 +356,7 @@ public sealed partial class MainForm : Form
     /// A reader that answered the last sweep from a new address, and whose slot is not connected,
     /// is moved onto that address.
     /// </summary>
-    private void CheckPortChangesAsync()
+    private void FollowMovedAddresses()
     {
         foreach (var reader in _lastSweep)
         {

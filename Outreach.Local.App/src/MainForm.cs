@@ -634,11 +634,10 @@ public sealed partial class MainForm : Form
         }
 
         // The same box can be under two slots at once: keep the sighting heard last.
-        var unique = sightings
+        return sightings
             .GroupBy(b => b.DeviceMac, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.OrderByDescending(b => b.SeenUtcMs).First())
             .ToList();
-        return unique;
     }
 
     /// <summary>

@@ -12,26 +12,25 @@ static class Program
         DotnetUpdatePC.SelfUpdateWorker.MaybeHandleAndExit(args);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        GenerateApplicationIdentity();
+        ConfigureApplication();
         // A registration failure here must not stop the monitor from starting.
         try { whereui.LocationDiagnostics.EnsureRegistered(); } catch { }
         try
         {
-            var form = new MainForm();
-            Application.Run(form);
+            Application.Run(new MainForm());
         }
         catch (Exception ex)
         {
             // Logging is wrapped too, so a failing logger cannot rethrow out of Main.
             try
             {
-                AuthLogger.AppendFailure($"Program.Main: {ex.Message}", ex);
+                FailureLog.AppendFailure($"Program.Main: {ex.Message}", ex);
             }
             catch { }
         }
     }
 
-    static void GenerateApplicationIdentity()
+    static void ConfigureApplication()
     {
         try
         {

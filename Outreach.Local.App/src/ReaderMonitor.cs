@@ -55,7 +55,7 @@ public sealed class ReaderMonitor : IAsyncDisposable
 
         var label = knownDeviceMac ?? host.Replace('.', '-');
         // Local time to the second keeps each run in its own capture file for the same reader.
-        var captureFile = Path.Combine(capturesDirectory, $"{label}-{DateTime.Now:yyyyMMdd-HHmmss}.outrcap");
+        var captureFile = Path.Combine(capturesDirectory, $"{label}-{DateTime.Now:yyyyMMdd-HHmmss}{RawCaptureWriter.PlainExtension}");
         var databasePath = Path.Combine(dataDirectory, "outreach-local.db");
 
         // The store is opened first, so a store that cannot be opened leaves no capture file open.

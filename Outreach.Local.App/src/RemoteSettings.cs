@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -138,7 +139,7 @@ internal sealed class RemoteSettings
         // Accept the display form ("120-12-50", three decimal bytes: 780C32) or a full MAC, of
         // either kind.
         var groups = value.Trim().Split('-');
-        var hex = groups.Length == 3 && groups.All(g => byte.TryParse(g, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out _))
+        var hex = groups.Length == 3 && groups.All(g => byte.TryParse(g, NumberStyles.None, CultureInfo.InvariantCulture, out _))
             ? string.Concat(groups.Select(g => byte.Parse(g, System.Globalization.CultureInfo.InvariantCulture).ToString("X2", System.Globalization.CultureInfo.InvariantCulture)))
             : new string([..value.Where(Uri.IsHexDigit)]);
         if (hex.Length is not (6 or 12)) // the 6-digit short form also accepted

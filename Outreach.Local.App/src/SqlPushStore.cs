@@ -31,10 +31,9 @@ public static class SqlPushStore
         try
         {
             Directory.CreateDirectory(dataDirectory);
-            string path = PathIn(dataDirectory);
             // Values are written raw, so a value containing a line break would split into extra
             // lines in the file.
-            File.WriteAllLines(path,
+            File.WriteAllLines(PathIn(dataDirectory),
             [
                 "# Where reads are pushed. Not the Outreach cloud server.",
                 "# The password is encrypted for this Windows user and cannot be read elsewhere.",

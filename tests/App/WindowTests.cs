@@ -84,8 +84,8 @@ public sealed class WindowTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_data, "remote-server.txt")));
         Assert.Single(Grid.Rows.Cast<DataGridViewRow>());
 
-        AuthLogger.AppendFailure("Program.Main: test", new InvalidOperationException("boom"));
-        Assert.Contains("boom", File.ReadAllText(Path.Combine(_data, AuthLogger.FileName)));
+        FailureLog.AppendFailure("Program.Main: test", new InvalidOperationException("boom"));
+        Assert.Contains("boom", File.ReadAllText(Path.Combine(_data, FailureLog.FileName)));
     }
 
     [Fact]

@@ -6,7 +6,7 @@ namespace Outreach.Local.App;
 /// The program's own failure log: one entry per failure, appended to a text file in the data
 /// folder, so a failure that closed the window can still be read afterwards.
 /// </summary>
-public static class AuthLogger
+public static class FailureLog
 {
     public const string FileName = "failures.log";
 
